@@ -1,0 +1,16 @@
+namespace LoginToCalmeRel.Models
+{
+    public class FilterableLevel
+    {
+        public string HierarchyUniqueName { get; set; }
+        public string HierarchyCaption { get; set; }
+        public string LevelUniqueName { get; set; }
+        public string LevelCaption { get; set; }
+        public int LevelNumber { get; set; }
+        /// <summary>
+        /// Defaults to true. The parsers shown do not set it, so it stays true unless a caller
+        /// applies the filterability map.
+        /// </summary>
+        public bool IsExcelFilterable { get; set; } = true;
+    }
+}

@@ -1,0 +1,892 @@
+using Microsoft.Office.Interop.Excel;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using LoginToCalmeRel.Models;
+using LoginToCalmeRel.Services;
+using LoginToCalmeRel.Utils;
+
+namespace LoginToCalmeRel.Services
+{
+    public partial class PivotTableManager
+    {
+        internal void RunPendingRefreshAfterSignIn(string serverUrl)
+        {
+            // Read the static slot once into a local, so the null check, the server match and the
+            // run all use the same request even if the slot is replaced meanwhile.
+            PivotTableManager.PendingRefresh pendingRefresh = PivotTableManager.pendingRefresh;
+            if (pendingRefresh == null)
+            {
+                return;
+            }
+            // A sign-in for a different server leaves the pending refresh in place, waiting for
+            // its own server.
+            if (!PendingRefreshMatches(pendingRefresh.ServerUrl, serverUrl))
+            {
+                return;
+            }
+            // Clear the slot before running, not after. A refresh that throws, or that leads to
+            // another sign-in, then cannot replay the same pending request. Only one pending
+            // refresh is held at a time.
+            PivotTableManager.pendingRefresh = null;
+            try
+            {
+                if (pendingRefresh.Pivot != null)
+                {
+                    Logger.LogInfo("Running the Refresh Selected that was waiting on the sign-in");
+                    this.RefreshSelectedPivotTable(pendingRefresh.Workbook, pendingRefresh.Pivot);
+                }
+                else
+                {
+                    Logger.LogInfo("Running the Refresh All that was waiting on the sign-in");
+                    this.helper.RefreshAllConnectionsWithoutAuth(pendingRefresh.Workbook, false);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException("Could not run the refresh that was waiting on the sign-in", ex, true);
+            }
+        }
+
+        public async Task<bool> AuthenticateAndRefreshSelectedAsync(Workbook wb, PivotTable pivot)
+        {
+            if (wb == null || pivot == null)
+            {
+                return false;
+            }
+            try
+            {
+                await this.EnsureWorkbookAuthenticated(wb, this.GetPivotServerUrl(pivot));
+            }
+            catch (TaskCanceledException)
+            {
+                Logger.LogInfo("Authentication was cancelled by user");
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException("Refresh Selected: authentication failed", ex, true);
+                return false;
+            }
+            PivotTableManager.SessionCheck pivotSession = await this.SessionStillAcceptedForPivotAsync(pivot);
+            if (pivotSession == PivotTableManager.SessionCheck.SignInRequired)
+            {
+                // Remember this pivot so the same Refresh Selected runs once the user signs in
+                // again to this pivot's server.
+                this.RememberRefreshAfterSignIn(wb, pivot, this.GetPivotServerUrl(pivot));
+                Logger.LogInfo("Refresh Selected: the server refused the current sign-in — deferred until the user signs in again");
+                return false;
+            }
+            if (pivotSession == PivotTableManager.SessionCheck.NotPermitted)
+            {
+                this.ReportRefreshNotPermitted(this.GetPivotServerUrl(pivot));
+                return false;
+            }
+            Logger.LogInfo("Refresh Selected: refreshing '" + pivot.Name + "'");
+            this.RefreshSelectedPivotTable(wb, pivot);
+            return true;
+        }
+
+        public virtual string GetPivotServerUrl(PivotTable pt)
+        {
+            try
+            {
+                string text = this.ParseConnectionParts(pt).Item1;
+                // Null means the pivot has no engine URL or the connection could not be parsed.
+                // Callers then act with no server.
+                return (!string.IsNullOrEmpty(text) ? new UrlParser().GetServerUrl(text) : null);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogDebug("GetPivotServerUrl: could not resolve the pivot's server: " + ex.Message);
+                return null;
+            }
+        }
+
+        public async Task<ScheduledRefreshRunResult> AuthenticateAndRefreshAllAsync(Workbook wb, bool scheduledRefresh = false)
+        {
+            if (wb == null)
+            {
+                return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, null);
+            }
+            if (scheduledRefresh)
+            {
+                // Scheduled runs suspend the ODC links and mark connections as refreshing before
+                // anything else. The finally block below undoes these steps in reverse order.
+                Dictionary<string, string> odcLinks = Helper.SuspendOdcLinks(wb);
+                Helper.SetRefreshingConnections(true);
+                // This stays null when silent authentication fails, so the restore in the finally
+                // block receives null in that path.
+                Dictionary<string, string> timeoutSaved = null;
+                ScheduledRefreshRunResult result;
+                try
+                {
+                    // Drop this workbook's record of opened connections, so the silent
+                    // authentication sees every connection again on each scheduled run.
+                    Helper.ForgetOpenedConnections(WorkbookKey.For(wb));
+                    ScheduledRefreshOutcome scheduledRefreshOutcome = await this.helper.AuthenticateWorkbookSilentlyAsync(wb);
+                    if (scheduledRefreshOutcome != ScheduledRefreshOutcome.Success)
+                    {
+                        result = new ScheduledRefreshRunResult(scheduledRefreshOutcome, 0, null);
+                    }
+                    else
+                    {
+                        // The scheduled command timeout is applied only after authentication
+                        // succeeds. The original connection strings are kept so they can be
+                        // restored afterwards.
+                        timeoutSaved = Helper.ApplyCommandTimeout(wb, Helper.GetScheduledCommandTimeoutSeconds());
+                        var tuple = this.helper.RefreshAllConnectionsWithoutAuth(wb, true);
+                        // Item1 is the number of connections found and Item2 the number refreshed.
+                        // For example, 3 found and 0 refreshed gives Error, while 3 found and 2
+                        // refreshed gives Success with a count of 2.
+                        if (tuple.Item1 == 0)
+                        {
+                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.NothingToRefresh, 0, null);
+                        }
+                        else if (tuple.Item2 == 0)
+                        {
+                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, string.Format("none of the {0} CalmeRel connection(s) could be refreshed — ", tuple.Item1) + "the query may have timed out or the server may have stopped responding");
+                        }
+                        else
+                        {
+                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, tuple.Item2, null);
+                        }
+                    }
+                }
+                finally
+                {
+                    // Restore in reverse order of setup: connection strings, then the refreshing
+                    // flag, then the ODC links. This runs on every path, including exceptions.
+                    Helper.RestoreConnectionStrings(wb, timeoutSaved);
+                    Helper.SetRefreshingConnections(false);
+                    Helper.RestoreOdcLinks(wb, odcLinks);
+                }
+                return result;
+            }
+            try
+            {
+                // Only cancellation is caught here. Any other authentication exception propagates
+                // to the caller, unlike Refresh Selected, which logs it and returns false.
+                await this.EnsureWorkbookAuthenticated(wb, null);
+            }
+            catch (TaskCanceledException)
+            {
+                Logger.LogInfo("Authentication was cancelled by user");
+                return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.AuthFailed, 0, null);
+            }
+            PivotTableManager.SessionCheck sessionCheck = await this.SessionsStillAcceptedAsync(wb);
+            if (sessionCheck == PivotTableManager.SessionCheck.SignInRequired)
+            {
+                // With no pivot and no server, the pending request is a Refresh All, and
+                // RunPendingRefreshAfterSignIn takes its Refresh All branch.
+                this.RememberRefreshAfterSignIn(wb, null, null);
+                Logger.LogInfo("Refresh All: the server refused the current sign-in — deferred until the user signs in again");
+                return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.AuthFailed, 0, null);
+            }
+            if (sessionCheck == PivotTableManager.SessionCheck.NotPermitted)
+            {
+                this.ReportRefreshNotPermitted(null);
+                return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, null);
+            }
+            Logger.LogInfo("Refresh All: refreshing workbook connections");
+            this.helper.RefreshAllConnectionsWithoutAuth(wb, false);
+            // An interactive Refresh All reports Success with a count of 0. The number of
+            // refreshed connections is not carried back on this path.
+            ScheduledRefreshRunResult scheduledRefreshRunResult = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, 0, null);
+            return scheduledRefreshRunResult;
+        }
+
+        private async Task<PivotTableManager.SessionCheck> SessionsStillAcceptedAsync(Workbook wb)
+        {
+            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            List<ValueTuple<string, string>> list = new List<ValueTuple<string, string>>();
+            try
+            {
+                foreach (Worksheet worksheet in wb.Worksheets)
+                {
+                    foreach (PivotTable pivotTable in ((_Worksheet)worksheet).PivotTables(Type.Missing))
+                    {
+                        try
+                        {
+                            if (!this.IsCalmeRelPivotTable(pivotTable))
+                            {
+                                continue;
+                            }
+                            ValueTuple<string, string, string, string> valueTuple = this.ParseConnectionParts(pivotTable);
+                            string item = valueTuple.Item1;
+                            string item2 = valueTuple.Item2;
+                            if (string.IsNullOrEmpty(item))
+                            {
+                                continue;
+                            }
+                            if (string.IsNullOrEmpty(item2))
+                            {
+                                Helper.TryResolveSessionToken(item, out item2);
+                            }
+                            if (string.IsNullOrEmpty(item2))
+                            {
+                                continue;
+                            }
+                            // Each engine URL is checked once, compared case-insensitively. If
+                            // several pivots share a server, the token of the first such pivot is
+                            // the one verified.
+                            if (hashSet.Add(item))
+                            {
+                                list.Add(new ValueTuple<string, string>(item, item2));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.LogDebug("SessionsStillAccepted: skipped a pivot: " + ex.Message);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                Logger.LogDebug("SessionsStillAccepted: could not enumerate pivots: " + ex2.Message);
+                // If the pivots cannot be enumerated at all, the check passes and Refresh All goes
+                // ahead. Refresh is never blocked just because the check itself could not run.
+                return PivotTableManager.SessionCheck.Accepted;
+            }
+            foreach (ValueTuple<string, string> valueTuple2 in list)
+            {
+                string item3 = valueTuple2.Item1;
+                string item4 = valueTuple2.Item2;
+                // Servers are checked one after another. The first result that is not Accepted is
+                // returned and the remaining servers are not contacted, so a SignInRequired on the
+                // first server hides a NotPermitted on a later one.
+                PivotTableManager.SessionCheck sessionCheck = await this.SessionStillAcceptedAsync(item3, item4);
+                if (sessionCheck != PivotTableManager.SessionCheck.Accepted)
+                {
+                    return sessionCheck;
+                }
+            }
+            return PivotTableManager.SessionCheck.Accepted;
+        }
+
+        private async Task<PivotTableManager.SessionCheck> SessionStillAcceptedForPivotAsync(PivotTable pivot)
+        {
+            string text;
+            string token;
+            try
+            {
+                ValueTuple<string, string, string, string> valueTuple = this.ParseConnectionParts(pivot);
+                text = valueTuple.Item1;
+                token = valueTuple.Item2;
+                if (string.IsNullOrEmpty(text))
+                {
+                    // A pivot with no engine URL, or with no token even after resolving one, has
+                    // no session to verify, so it is let through.
+                    return PivotTableManager.SessionCheck.Accepted;
+                }
+                if (string.IsNullOrEmpty(token))
+                {
+                    Helper.TryResolveSessionToken(text, out token);
+                }
+                if (string.IsNullOrEmpty(token))
+                {
+                    return PivotTableManager.SessionCheck.Accepted;
+                }
+            }
+            catch (Exception ex)
+            {
+                // A connection that cannot be parsed is also let through rather than blocking
+                // Refresh Selected.
+                Logger.LogDebug("Could not read the pivot's connection to check the session (" + ex.Message + "); refreshing anyway");
+                return PivotTableManager.SessionCheck.Accepted;
+            }
+            PivotTableManager.SessionCheck result = await this.SessionStillAcceptedAsync(text, token);
+            return result;
+        }
+
+        /// <summary>
+        /// Only 403 means the user lacks permission. Every other refusal status, such as 401, is
+        /// treated as needing a new sign-in.
+        /// </summary>
+        internal static PivotTableManager.SessionCheck ClassifyRefusal(int statusCode)
+        {
+            if (statusCode != 403)
+            {
+                return PivotTableManager.SessionCheck.SignInRequired;
+            }
+            return PivotTableManager.SessionCheck.NotPermitted;
+        }
+
+        private async Task<PivotTableManager.SessionCheck> SessionStillAcceptedAsync(string engineXmlaUrl, string token)
+        {
+            PivotTableManager.SessionCheck result;
+            try
+            {
+                await MetadataService.VerifySessionAsync(engineXmlaUrl, token);
+                result = PivotTableManager.SessionCheck.Accepted;
+            }
+            catch (CalmeRelAuthenticationException ex)
+            {
+                result = PivotTableManager.ClassifyRefusal(ex.StatusCode);
+            }
+            catch (Exception ex2)
+            {
+                // Network errors, timeouts and other non-authentication failures count as
+                // Accepted. Only an explicit authentication refusal stops the refresh.
+                Logger.LogDebug("Session check did not complete for " + engineXmlaUrl + " (" + ex2.Message + "); refreshing anyway");
+                result = PivotTableManager.SessionCheck.Accepted;
+            }
+            return result;
+        }
+
+        public virtual void EnableAllPivotTablesInWorkbook(Workbook wb, PivotTable exclude = null, bool enableCacheAfter = false)
+        {
+            this.EnablePivotTables(wb, exclude, enableCacheAfter, null);
+        }
+
+        public virtual void EnablePivotTablesForDatasource(Workbook wb, string serverUrl)
+        {
+            this.EnablePivotTables(wb, null, true, serverUrl);
+        }
+
+        private void EnablePivotTables(Workbook wb, PivotTable exclude, bool enableCacheAfter, string onlyServerUrl)
+        {
+            if (wb == null)
+            {
+                return;
+            }
+            try
+            {
+                // When no connection belongs to the target server, or to any server, nothing is
+                // touched, including connection-level EnableRefresh.
+                HashSet<string> calmeRelConnectionNames = this.GetCalmeRelConnectionNames(wb, onlyServerUrl);
+                if (calmeRelConnectionNames.Count == 0)
+                {
+                    return;
+                }
+                if (!string.IsNullOrEmpty(onlyServerUrl))
+                {
+                    this.EnableConnectionsForDatasource(wb, onlyServerUrl);
+                }
+                string text = ((exclude != null) ? exclude.Name : null);
+                // The excluded pivot is matched by both its name and its sheet name, because pivot
+                // names are only unique within a sheet.
+                string excludeSheetName = (((exclude != null) ? exclude.Parent : null) as Worksheet)?.Name;
+                // Stays -1 when there is no excluded pivot or its cache cannot be read. In that
+                // case no pivot is skipped for sharing a cache.
+                int num = -1;
+                if (exclude != null)
+                {
+                    PivotCache pivotCache = null;
+                    try
+                    {
+                        pivotCache = exclude.PivotCache();
+                        num = ((pivotCache != null) ? pivotCache.Index : -1);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogDebug("EnableAllPivotTablesInWorkbook: read exclude PivotCache index: " + ex.Message);
+                    }
+                    finally
+                    {
+                        if (pivotCache != null)
+                        {
+                            Marshal.ReleaseComObject(pivotCache);
+                        }
+                    }
+                }
+                // Collect first, then modify. Changing pivots while the same COM collections are
+                // being enumerated is avoided.
+                List<ValueTuple<PivotTable, PivotCache>> list = new List<ValueTuple<PivotTable, PivotCache>>();
+                foreach (Worksheet worksheet in wb.Worksheets)
+                {
+                    try
+                    {
+                        foreach (PivotTable pivotTable in ((_Worksheet)worksheet).PivotTables(Type.Missing))
+                        {
+                            PivotCache pivotCache2 = null;
+                            WorkbookConnection workbookConnection = null;
+                            bool flag = false;
+                            try
+                            {
+                                if (text == null || !(pivotTable.Name == text) || !(worksheet.Name == excludeSheetName))
+                                {
+                                    // Pivots that share the excluded pivot's cache are skipped
+                                    // too, since changing EnableRefresh on a shared cache would
+                                    // also affect the excluded pivot.
+                                    if (num >= 0)
+                                    {
+                                        PivotCache pivotCache3 = null;
+                                        try
+                                        {
+                                            pivotCache3 = pivotTable.PivotCache();
+                                            if (pivotCache3.Index == num)
+                                            {
+                                                // The continue still runs the finally blocks.
+                                                // pivotCache2 is null at this point, so nothing
+                                                // extra is released.
+                                                continue;
+                                            }
+                                        }
+                                        catch (Exception ex2)
+                                        {
+                                            Logger.LogDebug("EnableAllPivotTablesInWorkbook: probe shared-cache index for '" + pivotTable.Name + "': " + ex2.Message);
+                                        }
+                                        finally
+                                        {
+                                            if (pivotCache3 != null)
+                                            {
+                                                Marshal.ReleaseComObject(pivotCache3);
+                                            }
+                                        }
+                                    }
+                                    pivotCache2 = pivotTable.PivotCache();
+                                    if (pivotCache2 != null && pivotCache2.SourceType == XlPivotTableSourceType.xlExternal)
+                                    {
+                                        workbookConnection = pivotCache2.WorkbookConnection;
+                                        if (workbookConnection != null && calmeRelConnectionNames.Contains(workbookConnection.Name))
+                                        {
+                                            // Ownership of the pivot and its cache passes to this
+                                            // list. The second loop releases both, so they must
+                                            // not be released here.
+                                            list.Add(new ValueTuple<PivotTable, PivotCache>(pivotTable, pivotCache2));
+                                            flag = true;
+                                        }
+                                    }
+                                }
+                            }
+                            catch (Exception ex3)
+                            {
+                                Logger.LogDebug("Error collecting pivot table '" + pivotTable.Name + "': " + ex3.Message);
+                            }
+                            finally
+                            {
+                                if (workbookConnection != null)
+                                {
+                                    Marshal.ReleaseComObject(workbookConnection);
+                                }
+                                // A cache is released here only when it was not collected.
+                                // Otherwise it would be released twice.
+                                if (!flag && pivotCache2 != null)
+                                {
+                                    Marshal.ReleaseComObject(pivotCache2);
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex4)
+                    {
+                        Logger.LogDebug("Error iterating pivot tables in '" + worksheet.Name + "': " + ex4.Message);
+                    }
+                }
+                foreach (ValueTuple<PivotTable, PivotCache> valueTuple in list)
+                {
+                    PivotTable pivotTable2 = valueTuple.Item1;
+                    PivotCache pivotCache4 = valueTuple.Item2;
+                    WorkbookConnection workbookConnection2 = null;
+                    try
+                    {
+                        // Cache refresh is switched off before the visual properties change, so
+                        // those changes do not start a server query. It is switched back on only
+                        // when enableCacheAfter is set.
+                        pivotCache4.EnableRefresh = false;
+                        PivotTableManager.EnablePivotTableVisualProperties(pivotTable2);
+                        if (enableCacheAfter)
+                        {
+                            pivotCache4.EnableRefresh = true;
+                        }
+                        workbookConnection2 = pivotCache4.WorkbookConnection;
+                        if (workbookConnection2 != null)
+                        {
+                            OLEDBConnection oleDbconnection = workbookConnection2.OLEDBConnection;
+                            if (oleDbconnection != null)
+                            {
+                                // The connection-level refresh flag is set on every collected
+                                // pivot, whether or not the cache itself was re-armed.
+                                oleDbconnection.EnableRefresh = true;
+                                Marshal.ReleaseComObject(oleDbconnection);
+                            }
+                        }
+                    }
+                    catch (Exception ex5)
+                    {
+                        Logger.LogDebug("Error enabling pivot table '" + pivotTable2.Name + "': " + ex5.Message);
+                    }
+                    finally
+                    {
+                        if (workbookConnection2 != null)
+                        {
+                            Marshal.ReleaseComObject(workbookConnection2);
+                        }
+                        if (pivotCache4 != null)
+                        {
+                            Marshal.ReleaseComObject(pivotCache4);
+                        }
+                        if (pivotTable2 != null)
+                        {
+                            // The pivot table object from enumeration is released here once it has
+                            // been handled.
+                            Marshal.ReleaseComObject(pivotTable2);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex6)
+            {
+                Logger.LogException("Error enabling all pivot tables in workbook", ex6, true);
+            }
+        }
+
+        public void RemoveValueFilter(Workbook wb, PivotTable pt, string hierarchyUniqueName)
+        {
+            if (string.IsNullOrEmpty(hierarchyUniqueName))
+            {
+                return;
+            }
+            this.RemoveValueFilters(wb, pt, new string[] { hierarchyUniqueName });
+        }
+
+        /// <summary>
+        /// Returns the hierarchy names that could not be cleared. An empty list means every name
+        /// was cleared or there was nothing to do.
+        /// </summary>
+        public IList<string> RemoveValueFilters(Workbook wb, PivotTable pt, IList<string> hierarchyUniqueNames)
+        {
+            List<string> list = new List<string>();
+            IList<string> list2;
+            if (wb == null || pt == null || hierarchyUniqueNames == null || hierarchyUniqueNames.Count == 0)
+            {
+                list2 = list;
+            }
+            else
+            {
+                List<KeyValuePair<string, string>> cleared = new List<KeyValuePair<string, string>>();
+                // Null and empty names are dropped silently. They appear in neither the cleared
+                // list nor the failed list.
+                List<string> list3 = (from h in hierarchyUniqueNames
+                                      where !string.IsNullOrEmpty(h)
+                                      select h).ToList<string>();
+                if (list3.Count > 0)
+                {
+                    this.ClearInManualUpdateBatch(wb, pt, list3, cleared, list);
+                }
+                if (cleared.Count == 0)
+                {
+                    list2 = list;
+                }
+                else
+                {
+                    foreach (KeyValuePair<string, string> keyValuePair in cleared)
+                    {
+                        // Tracked state is forgotten only for fields that were actually cleared.
+                        // Failed fields keep their state, and the state is saved once after the
+                        // loop.
+                        FilterStateStore.ForgetFieldState(FilterStateStore.BuildFilterStateKey(wb, pt, keyValuePair.Value));
+                        Logger.LogInfo(string.Concat(new string[] { "RemoveValueFilter: cleared ", keyValuePair.Key, " (", keyValuePair.Value, ") on '", SafePivotName(pt), "'" }));
+                    }
+                    FilterStateStore.PersistFilterState(wb);
+                    list2 = list;
+                }
+            }
+            return list2;
+        }
+
+        private void ClearInManualUpdateBatch(Workbook wb, PivotTable pt, List<string> batched, List<KeyValuePair<string, string>> cleared, List<string> failed)
+        {
+            // Keep the caller's ManualUpdate value so the finally block can put it back, even if a
+            // clear throws.
+            bool manualUpdate = pt.ManualUpdate;
+            PivotTableManager.BeginSuppressPivotChangeSync();
+            try
+            {
+                // ManualUpdate batches all the field clears into one layout pass instead of one
+                // pass per field.
+                pt.ManualUpdate = true;
+                foreach (string text in batched)
+                {
+                    string text2 = this.ClearFilterOnField(wb, pt, text);
+                    if (!string.IsNullOrEmpty(text2))
+                    {
+                        cleared.Add(new KeyValuePair<string, string>(text, text2));
+                    }
+                    else
+                    {
+                        failed.Add(text);
+                    }
+                }
+            }
+            finally
+            {
+                // Cache refresh is disabled before ManualUpdate is restored, so restoring it does
+                // not start a query. It is re-armed after 500 ms.
+                PivotTableManager.SetCacheRefreshEnabled(pt, false);
+                try
+                {
+                    pt.ManualUpdate = manualUpdate;
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogDebug("RemoveValueFilters: restore ManualUpdate: " + ex.Message);
+                }
+                PivotTableManager.ScheduleCacheRefreshRearm(pt, 500);
+                // Change sync stays suppressed until the rearm is scheduled, so the clears above
+                // are not treated as user filter changes.
+                PivotTableManager.EndSuppressPivotChangeSync();
+            }
+        }
+
+        internal virtual string ClearFilterOnField(Workbook wb, PivotTable pt, string hierarchyUniqueName)
+        {
+            string result;
+            // No level PivotField on any axis means the filter can only be dormant, so the tracked
+            // state is used to find its cube field.
+            PivotField pivotField = PivotTableManager.FindLevelPivotField(pt, hierarchyUniqueName);
+            if (pivotField == null)
+            {
+                result = PivotTableManager.ClearFilterOnOffAxisField(wb, pt, hierarchyUniqueName);
+            }
+            else
+            {
+                string text = null;
+                bool flag = false;
+                CubeField cubeField = null;
+                try
+                {
+                    XlPivotFieldOrientation orient = XlPivotFieldOrientation.xlHidden;
+                    try
+                    {
+                        cubeField = pivotField.CubeField;
+                        text = ((cubeField != null) ? cubeField.Name : null);
+                        orient = (XlPivotFieldOrientation)((cubeField != null) ? cubeField.Orientation : 0);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogDebug("RemoveValueFilter: read CubeField: " + ex.Message);
+                    }
+                    bool wasExclude = false;
+                    if (!string.IsNullOrEmpty(text))
+                    {
+                        // TryGetValue leaves wasExclude false when nothing is tracked, so an
+                        // untracked field is treated as an include filter.
+                        FilterStateStore.lastFilterModeByCubeField.TryGetValue(FilterStateStore.BuildFilterStateKey(wb, pt, text), out wasExclude);
+                    }
+                    flag = PivotTableManager.TryClearFilterOnField(pt, pivotField, cubeField, text, orient, wasExclude);
+                }
+                finally
+                {
+                    PivotTableManager.ReleaseCom(cubeField);
+                    PivotTableManager.ReleaseCom(pivotField);
+                }
+                if (flag)
+                {
+                    result = text;
+                }
+                else
+                {
+                    // Returning null makes the caller count this name as failed and keep its
+                    // tracked state.
+                    Logger.LogWarning("RemoveValueFilter: every clear attempt failed for '" + hierarchyUniqueName + "' on '" + SafePivotName(pt) + "', keeping tracked state");
+                    result = null;
+                }
+            }
+            return result;
+        }
+
+        private static bool TryClearFilterOnField(PivotTable pt, PivotField pageField, CubeField cubeField, string cubeFieldName, XlPivotFieldOrientation orient, bool wasExclude)
+        {
+            // Order for a page field: if it was an exclude filter, ClearAllFilters first; then
+            // hide the cube field and empty its visible items. If hiding fails, the general
+            // attempts below are tried.
+            if (orient == XlPivotFieldOrientation.xlPageField && cubeField != null)
+            {
+                if (wasExclude)
+                {
+                    try
+                    {
+                        pageField.ClearAllFilters();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogDebug("RemoveValueFilter: dormant-exclude ClearAllFilters failed: " + ex.Message);
+                        // A failed exclude clear on a page field is final. The field is not hidden
+                        // while the exclude is still in effect.
+                        return false;
+                    }
+                }
+                bool flag = false;
+                try
+                {
+                    cubeField.Orientation = XlPivotFieldOrientation.xlHidden;
+                    flag = true;
+                }
+                catch (Exception ex2)
+                {
+                    Logger.LogDebug("RemoveValueFilter: Orientation=xlHidden failed: " + ex2.Message);
+                }
+                if (flag)
+                {
+                    if (!string.IsNullOrEmpty(cubeFieldName))
+                    {
+                        PivotTableManager.ClearCubeFieldVisibleItemsList(pt, cubeFieldName);
+                    }
+                    return true;
+                }
+            }
+            // For fields not on the page axis, an exclude filter is cleared with ClearAllFilters.
+            // If that fails, the VisibleItemsList reset and then ClearAllFilters are tried.
+            if (wasExclude)
+            {
+                try
+                {
+                    pageField.ClearAllFilters();
+                    return true;
+                }
+                catch (Exception ex3)
+                {
+                    Logger.LogDebug("RemoveValueFilter: exclude ClearAllFilters failed: " + ex3.Message);
+                }
+            }
+            try
+            {
+                // An empty VisibleItemsList removes the selection. ClearAllFilters is the fallback
+                // when the reset is refused.
+                pageField.VisibleItemsList = new object[0];
+                return true;
+            }
+            catch (Exception ex4)
+            {
+                Logger.LogDebug("RemoveValueFilter: VisibleItemsList reset failed: " + ex4.Message);
+                try
+                {
+                    pageField.ClearAllFilters();
+                    return true;
+                }
+                catch (Exception ex5)
+                {
+                    Logger.LogException("RemoveValueFilter: ClearAllFilters", ex5, true, false);
+                }
+            }
+            return false;
+        }
+
+        private static string ClearFilterOnOffAxisField(Workbook wb, PivotTable pt, string hierarchyUniqueName)
+        {
+            string text = PivotTableManager.ResolveTrackedCubeFieldName(wb, pt, hierarchyUniqueName);
+            if (string.IsNullOrEmpty(text))
+            {
+                Logger.LogDebug("RemoveValueFilter: no PivotField on any axis and no tracked state for " + hierarchyUniqueName);
+                return null;
+            }
+            if (!PivotTableManager.ClearCubeFieldLabelFilters(pt, text, hierarchyUniqueName))
+            {
+                Logger.LogInfo("RemoveValueFilter: off-axis clear failed for '" + text + "', keeping tracked state");
+                return null;
+            }
+            PivotTableManager.ClearCubeFieldVisibleItemsList(pt, text);
+            Logger.LogInfo("RemoveValueFilter: cleared off-axis (dormant) filter on '" + text + "'");
+            return text;
+        }
+
+        private static string ResolveTrackedCubeFieldName(Workbook wb, PivotTable pt, string hierarchyUniqueName)
+        {
+            FilterStateStore.EnsureFilterStateHydrated(wb);
+            // Tracked keys are this prefix followed by the cube field name, so building the key
+            // with an empty name gives the prefix shared by all of this pivot's fields.
+            string prefix = FilterStateStore.BuildFilterStateKey(wb, pt, string.Empty);
+            // The first tracked cube field whose stored level matches, case-insensitively, wins.
+            // With no match, the hierarchy form of the name is used instead.
+            return (from kv in FilterStateStore.lastFilteredLevelByCubeField
+                    where kv.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && string.Equals(kv.Value, hierarchyUniqueName, StringComparison.OrdinalIgnoreCase)
+                    select kv.Key.Substring(prefix.Length)).FirstOrDefault<string>()
+                   ?? PivotTableManager.ExtractHierarchyForm(hierarchyUniqueName);
+        }
+
+        private static bool ClearCubeFieldLabelFilters(PivotTable pt, string cubeFieldName, string hierarchyUniqueName)
+        {
+            CubeFields cubeFields = null;
+            CubeField cubeField = null;
+            PivotFields pivotFields = null;
+            bool flag2;
+            try
+            {
+                cubeFields = pt.CubeFields;
+                try
+                {
+                    cubeField = cubeFields[cubeFieldName];
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogDebug("ClearCubeFieldLabelFilters lookup '" + cubeFieldName + "': " + ex.Message);
+                }
+                if (cubeField == null)
+                {
+                    // If the cube field no longer exists there is no filter left to clear, so this
+                    // counts as success.
+                    flag2 = true;
+                }
+                else
+                {
+                    pivotFields = cubeField.PivotFields;
+                    flag2 = !(pivotFields == null) && PivotTableManager.ClearLabelFiltersOnMatchingLevels(pivotFields, cubeFieldName, hierarchyUniqueName);
+                }
+            }
+            catch (Exception ex2)
+            {
+                Logger.LogDebug("ClearCubeFieldLabelFilters '" + cubeFieldName + "': " + ex2.Message);
+                flag2 = false;
+            }
+            finally
+            {
+                PivotTableManager.ReleaseCom(pivotFields);
+                PivotTableManager.ReleaseCom(cubeField);
+                PivotTableManager.ReleaseCom(cubeFields);
+            }
+            return flag2;
+        }
+
+        private static bool ClearLabelFiltersOnMatchingLevels(PivotFields levelPfs, string cubeFieldName, string hierarchyUniqueName)
+        {
+            // Success unless a ClearAllFilters call throws. No matching level, or a level that
+            // cannot be read, still returns true.
+            bool result = true;
+            bool flag = false;
+            string form = PivotTableManager.ExtractHierarchyForm(hierarchyUniqueName);
+            int count = levelPfs.Count;
+            for (int i = 1; i <= count; i++)
+            {
+                PivotField pivotField = null;
+                try
+                {
+                    pivotField = levelPfs.Item(i);
+                    if (PivotTableManager.IsLevelFieldNamed(pivotField, hierarchyUniqueName, form))
+                    {
+                        flag = true;
+                        try
+                        {
+                            pivotField.ClearAllFilters();
+                        }
+                        catch (Exception ex)
+                        {
+                            result = false;
+                            Logger.LogDebug(string.Format("ClearCubeFieldLabelFilters pf[{0}] ClearAllFilters: {1}", i, ex.Message));
+                        }
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    Logger.LogDebug(string.Format("ClearCubeFieldLabelFilters pf[{0}]: {1}", i, ex2.Message));
+                }
+                finally
+                {
+                    PivotTableManager.ReleaseCom(pivotField);
+                }
+            }
+            if (!flag)
+            {
+                Logger.LogInfo("ClearCubeFieldLabelFilters: no level PivotField matched " + hierarchyUniqueName + " on '" + cubeFieldName + "'");
+            }
+            return result;
+        }
+    }
+}
