@@ -7,9 +7,9 @@ namespace LoginToCalmeRel
     public interface IAuthenticationProvider
     {
         /// <summary>
-        /// Returns the token triple from an interactive sign-in; expiresAt is carried as a string.
+        /// Returns the access token, the refresh token and the signed-in user's id from an interactive sign-in.
         /// </summary>
-        Task<(string accessToken, string refreshToken, string expiresAt)> PerformAuthenticationFlowAsync(
+        Task<(string accessToken, string refreshToken, string userId)> PerformAuthenticationFlowAsync(
             string clientId,
             string redirectUrl,
             string[] scopes,

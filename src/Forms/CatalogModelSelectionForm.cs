@@ -245,7 +245,7 @@ namespace LoginToCalmeRel.Forms
             // Connect stays enabled only if there are models to connect to;
             // otherwise show CatalogHasNoModels.
             disabledTips.SetDisabled(buttonConnect,
-                models.Count > 0 ? (string)null : DisabledReasons.CatalogHasNoModels);
+                models.Count > 0 ? (DisabledReason)null : DisabledReasons.CatalogHasNoModels);
         }
 
         private void buttonConnect_Click(object sender, EventArgs e)

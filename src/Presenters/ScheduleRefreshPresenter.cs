@@ -1,4 +1,3 @@
-using LoginToCalmeRel.Schedule;
 using System;
 using System.Collections.Generic;
 using System.Linq;

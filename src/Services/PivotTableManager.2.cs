@@ -510,7 +510,7 @@ namespace LoginToCalmeRel.Services
                                     }
                                     // Releases the runtime callable wrapper for the cache as soon
                                     // as this table is done, even if re-enabling it failed.
-                                    Marshal.ReleaseComObject(cache);
+                                    Utils.ComRelease.Release(cache);
                                 }
                             }
                         }

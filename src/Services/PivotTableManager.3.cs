@@ -49,7 +49,7 @@ namespace LoginToCalmeRel.Services
             }
             catch (Exception ex)
             {
-                Logger.LogException("Could not run the refresh that was waiting on the sign-in", ex, true);
+                Logger.LogException("Could not run the refresh that was waiting on the sign-in", ex);
             }
         }
 
@@ -70,7 +70,7 @@ namespace LoginToCalmeRel.Services
             }
             catch (Exception ex)
             {
-                Logger.LogException("Refresh Selected: authentication failed", ex, true);
+                Logger.LogException("Refresh Selected: authentication failed", ex);
                 return false;
             }
             PivotTableManager.SessionCheck pivotSession = await this.SessionStillAcceptedForPivotAsync(pivot);
@@ -78,13 +78,13 @@ namespace LoginToCalmeRel.Services
             {
                 // Remember this pivot so the same Refresh Selected runs once the user signs in
                 // again to this pivot's server.
-                this.RememberRefreshAfterSignIn(wb, pivot, this.GetPivotServerUrl(pivot));
+                RememberRefreshAfterSignIn(wb, pivot, this.GetPivotServerUrl(pivot));
                 Logger.LogInfo("Refresh Selected: the server refused the current sign-in — deferred until the user signs in again");
                 return false;
             }
             if (pivotSession == PivotTableManager.SessionCheck.NotPermitted)
             {
-                this.ReportRefreshNotPermitted(this.GetPivotServerUrl(pivot));
+                ReportRefreshNotPermitted(this.GetPivotServerUrl(pivot));
                 return false;
             }
             Logger.LogInfo("Refresh Selected: refreshing '" + pivot.Name + "'");
@@ -184,13 +184,13 @@ namespace LoginToCalmeRel.Services
             {
                 // With no pivot and no server, the pending request is a Refresh All, and
                 // RunPendingRefreshAfterSignIn takes its Refresh All branch.
-                this.RememberRefreshAfterSignIn(wb, null, null);
+                RememberRefreshAfterSignIn(wb, null, null);
                 Logger.LogInfo("Refresh All: the server refused the current sign-in — deferred until the user signs in again");
                 return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.AuthFailed, 0, null);
             }
             if (sessionCheck == PivotTableManager.SessionCheck.NotPermitted)
             {
-                this.ReportRefreshNotPermitted(null);
+                ReportRefreshNotPermitted(null);
                 return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, null);
             }
             Logger.LogInfo("Refresh All: refreshing workbook connections");
@@ -213,7 +213,7 @@ namespace LoginToCalmeRel.Services
                     {
                         try
                         {
-                            if (!this.IsCalmeRelPivotTable(pivotTable))
+                            if (!IsCalmeRelPivotTable(pivotTable))
                             {
                                 continue;
                             }
@@ -392,7 +392,7 @@ namespace LoginToCalmeRel.Services
                     {
                         if (pivotCache != null)
                         {
-                            Marshal.ReleaseComObject(pivotCache);
+                            Utils.ComRelease.Release(pivotCache);
                         }
                     }
                 }
@@ -437,7 +437,7 @@ namespace LoginToCalmeRel.Services
                                         {
                                             if (pivotCache3 != null)
                                             {
-                                                Marshal.ReleaseComObject(pivotCache3);
+                                                Utils.ComRelease.Release(pivotCache3);
                                             }
                                         }
                                     }
@@ -464,13 +464,13 @@ namespace LoginToCalmeRel.Services
                             {
                                 if (workbookConnection != null)
                                 {
-                                    Marshal.ReleaseComObject(workbookConnection);
+                                    Utils.ComRelease.Release(workbookConnection);
                                 }
                                 // A cache is released here only when it was not collected.
                                 // Otherwise it would be released twice.
                                 if (!flag && pivotCache2 != null)
                                 {
-                                    Marshal.ReleaseComObject(pivotCache2);
+                                    Utils.ComRelease.Release(pivotCache2);
                                 }
                             }
                         }
@@ -491,7 +491,7 @@ namespace LoginToCalmeRel.Services
                         // those changes do not start a server query. It is switched back on only
                         // when enableCacheAfter is set.
                         pivotCache4.EnableRefresh = false;
-                        PivotTableManager.EnablePivotTableVisualProperties(pivotTable2);
+                        this.EnablePivotTableVisualProperties(pivotTable2);
                         if (enableCacheAfter)
                         {
                             pivotCache4.EnableRefresh = true;
@@ -505,7 +505,7 @@ namespace LoginToCalmeRel.Services
                                 // The connection-level refresh flag is set on every collected
                                 // pivot, whether or not the cache itself was re-armed.
                                 oleDbconnection.EnableRefresh = true;
-                                Marshal.ReleaseComObject(oleDbconnection);
+                                Utils.ComRelease.Release(oleDbconnection);
                             }
                         }
                     }
@@ -517,24 +517,24 @@ namespace LoginToCalmeRel.Services
                     {
                         if (workbookConnection2 != null)
                         {
-                            Marshal.ReleaseComObject(workbookConnection2);
+                            Utils.ComRelease.Release(workbookConnection2);
                         }
                         if (pivotCache4 != null)
                         {
-                            Marshal.ReleaseComObject(pivotCache4);
+                            Utils.ComRelease.Release(pivotCache4);
                         }
                         if (pivotTable2 != null)
                         {
                             // The pivot table object from enumeration is released here once it has
                             // been handled.
-                            Marshal.ReleaseComObject(pivotTable2);
+                            Utils.ComRelease.Release(pivotTable2);
                         }
                     }
                 }
             }
             catch (Exception ex6)
             {
-                Logger.LogException("Error enabling all pivot tables in workbook", ex6, true);
+                Logger.LogException("Error enabling all pivot tables in workbook", ex6);
             }
         }
 
@@ -641,7 +641,7 @@ namespace LoginToCalmeRel.Services
             string result;
             // No level PivotField on any axis means the filter can only be dormant, so the tracked
             // state is used to find its cube field.
-            PivotField pivotField = PivotTableManager.FindLevelPivotField(pt, hierarchyUniqueName);
+            PivotField pivotField = this.FindLevelPivotField(pt, hierarchyUniqueName);
             if (pivotField == null)
             {
                 result = PivotTableManager.ClearFilterOnOffAxisField(wb, pt, hierarchyUniqueName);
@@ -764,7 +764,7 @@ namespace LoginToCalmeRel.Services
                 }
                 catch (Exception ex5)
                 {
-                    Logger.LogException("RemoveValueFilter: ClearAllFilters", ex5, true, false);
+                    Logger.LogException("RemoveValueFilter: ClearAllFilters", ex5);
                 }
             }
             return false;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Microsoft.Office.Tools.Excel;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using PivotTable = Microsoft.Office.Interop.Excel.PivotTable;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
@@ -473,11 +472,11 @@ namespace LoginToCalmeRel.Services
                         if (!string.IsNullOrEmpty(name)) into.Add(name);
                     }
                     catch (Exception ex) { Logger.LogDebug(string.Format("CollectAxisLevelNames pf[{0}]: {1}", i, ex.Message)); }
-                    finally { if (pf != null) Marshal.ReleaseComObject(pf); }
+                    finally { if (pf != null) Utils.ComRelease.Release(pf); }
                 }
             }
             catch (Exception ex) { Logger.LogDebug("CollectAxisLevelNames: " + ex.Message); }
-            finally { Marshal.ReleaseComObject(fields); }
+            finally { Utils.ComRelease.Release(fields); }
         }
 
         /// <summary>

@@ -81,8 +81,8 @@ namespace LoginToCalmeRel.Services
                     {
                         // Release the cube field before its pivot field. Each is released once per
                         // iteration, even if the body throws.
-                        if (cf != null) Marshal.ReleaseComObject(cf);
-                        if (pf != null) Marshal.ReleaseComObject(pf);
+                        if (cf != null) Utils.ComRelease.Release(cf);
+                        if (pf != null) Utils.ComRelease.Release(pf);
                     }
                 }
             }
@@ -92,7 +92,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (pivotFields != null) Marshal.ReleaseComObject(pivotFields);
+                if (pivotFields != null) Utils.ComRelease.Release(pivotFields);
             }
         }
 
@@ -165,7 +165,7 @@ namespace LoginToCalmeRel.Services
                                 // Each COM object is released in finally, innermost first, so a
                                 // failure on one pivot or sheet does not leak references or stop
                                 // the rest of the loop.
-                                if (pt != null) Marshal.ReleaseComObject(pt);
+                                if (pt != null) Utils.ComRelease.Release(pt);
                             }
                         }
                     }
@@ -175,8 +175,8 @@ namespace LoginToCalmeRel.Services
                     }
                     finally
                     {
-                        if (pivots != null) Marshal.ReleaseComObject(pivots);
-                        if (ws != null) Marshal.ReleaseComObject(ws);
+                        if (pivots != null) Utils.ComRelease.Release(pivots);
+                        if (ws != null) Utils.ComRelease.Release(ws);
                     }
                 }
             }
@@ -186,7 +186,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (sheets != null) Marshal.ReleaseComObject(sheets);
+                if (sheets != null) Utils.ComRelease.Release(sheets);
             }
         }
 

@@ -44,7 +44,7 @@ namespace LoginToCalmeRel.Services
                         }
                     }
                     catch (Exception ex) { Logger.LogDebug($"FindLevelInCollection: pf[{i}] error: {ex.Message}"); }
-                    finally { if (pf != null) Marshal.ReleaseComObject(pf); }
+                    finally { if (pf != null) Utils.ComRelease.Release(pf); }
                 }
             }
             finally
@@ -52,12 +52,12 @@ namespace LoginToCalmeRel.Services
                 // The parent collection is released only when nothing matched, so on a hit the
                 // caller still holds the collection as well as the field.
                 if (releaseParent && result == null)
-                    Marshal.ReleaseComObject(collection);
+                    Utils.ComRelease.Release(collection);
             }
             return result;
         }
 
-        internal virtual (string server, string password, string warehouse, string cube) ParseConnectionParts(PivotTable pt)
+        internal virtual (string engineXmlaUrl, string token, string catalog, string cube) ParseConnectionParts(PivotTable pt)
         {
             PivotCache pCache = null;
             WorkbookConnection wbConnection = null;
@@ -160,7 +160,7 @@ namespace LoginToCalmeRel.Services
                     }
                     catch (Exception ex) { Logger.LogDebug($"ForceVisualRefresh: restore EnableRefresh for '{pt.Name}': {ex.Message}"); }
                     // The cache is released even when restoring EnableRefresh fails.
-                    Marshal.ReleaseComObject(cache);
+                    Utils.ComRelease.Release(cache);
                 }
             }
         }
@@ -209,11 +209,11 @@ namespace LoginToCalmeRel.Services
                         else Logger.LogDebug($"Disabled filter for {fieldType} field '{field.Name}'");
                     }
                     catch { }
-                    finally { if (field != null) Marshal.ReleaseComObject(field); }
+                    finally { if (field != null) Utils.ComRelease.Release(field); }
                 }
             }
             catch { }
-            finally { Marshal.ReleaseComObject(fields); }
+            finally { Utils.ComRelease.Release(fields); }
         }
     }
 }

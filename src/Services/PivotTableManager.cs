@@ -142,7 +142,7 @@ namespace LoginToCalmeRel.Services
             PivotFields pageFields = null;
             try
             {
-                pageFields = pt.PageFields();
+                pageFields = pt.PageFields;
                 int pageFieldCount = pageFields.Count;
                 // Excel collections are 1-based. Count is read once, before the loop.
                 for (int i = 1; i <= pageFieldCount; i++)
@@ -177,8 +177,8 @@ namespace LoginToCalmeRel.Services
                     {
                         // COM wrappers are released in the finally block so a continue or an
                         // exception cannot leak them. The child is released before its parent.
-                        if (cf != null) Marshal.ReleaseComObject(cf);
-                        if (pf != null) Marshal.ReleaseComObject(pf);
+                        if (cf != null) Utils.ComRelease.Release(cf);
+                        if (pf != null) Utils.ComRelease.Release(pf);
                     }
                 }
             }
@@ -188,7 +188,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (pageFields != null) Marshal.ReleaseComObject(pageFields);
+                if (pageFields != null) Utils.ComRelease.Release(pageFields);
             }
             return result;
         }
@@ -667,9 +667,9 @@ namespace LoginToCalmeRel.Services
             {
                 // Released from the innermost object to the outermost, opposite to the order they
                 // were obtained.
-                if (oleDbConn != null) Marshal.ReleaseComObject(oleDbConn);
-                if (wbConn != null) Marshal.ReleaseComObject(wbConn);
-                if (pc != null) Marshal.ReleaseComObject(pc);
+                if (oleDbConn != null) Utils.ComRelease.Release(oleDbConn);
+                if (wbConn != null) Utils.ComRelease.Release(wbConn);
+                if (pc != null) Utils.ComRelease.Release(pc);
             }
         }
 

@@ -273,7 +273,7 @@ namespace LoginToCalmeRel.Services
                         bool deferredBefore = _reportedBusy.Contains(pair.Key);
                         _reportedBusy.Remove(pair.Key);
                         var outcome = deferredBefore
-                            ? ScheduledRefreshOutcome.AbandonedDeferred
+                            ? ScheduledRefreshOutcome.ExcelBusy
                             : ScheduledRefreshOutcome.MissedWindow;
                         var record = RecordOutcome(pair.Key, entry, dueAt, outcome, null, 0);
                         PersistQuietly(wb, entry, AdvanceOrDisarm(pair.Key, entry, now));

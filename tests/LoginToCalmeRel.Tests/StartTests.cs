@@ -1,0 +1,328 @@
+using CalmeRelServerStandIn;
+using LoginToCalmeRel.Auth;
+using LoginToCalmeRel.Services;
+using LoginToCalmeRel.Utils;
+using Microsoft.Office.Interop.Excel;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using WinForms = System.Windows.Forms;
+
+namespace LoginToCalmeRel.Tests
+{
+    // The add-in's start and its event handlers, through the stand-in host (ExcelHost) as a user
+    // drives it, with the stand-in server on a free loopback port. Each test runs in an
+    // application domain of its own whose settings are calmerelPlugin.config, so the add-in's
+    // statics start clean.
+    public class StartTests
+    {
+        private const string FilterStateNs = "urn:calmerel-excel:filter-state:v1";
+
+        private sealed class Session
+        {
+            internal string ServerUrl;
+            internal Application App;
+            internal ThisAddIn AddIn;
+            // What the user was told, as "icon caption: text".
+            internal readonly List<string> Told = new List<string>();
+
+            internal void Start()
+            {
+                (App, AddIn) = ExcelHost.Program.Start(new string[0]);
+                AddIn.ShowMessage = (text, caption, icon) => Told.Add($"{icon} {caption}: {text}");
+            }
+
+            internal string SignIn() => OdcPrewarm.SignIn(AddIn.Helper, ServerUrl, TimeSpan.FromMinutes(1), out _);
+
+            // A saved workbook holding a CalmeRel connection and PivotTable1 at A1; opening it runs
+            // the add-in's open handlers, which are waited for.
+            internal Workbook Open(string selection = "$E$10", bool blocked = false, string part = null)
+            {
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+                string dates = "refreshDate=\"1899-12-30T00:00:00\" enableRefresh=\"true\"";
+                File.WriteAllText(path, $"""
+                    <workbook xmlns="urn:office-stand-in:workbook" activeSheet="Sheet1">
+                      <sheet name="Sheet1" selection="{selection}" />
+                      <connection name="Conn" description="" commandType="1" commandText="Sales" sourceConnectionFile="" savePassword="false" refreshOnFileOpen="false" alwaysUseConnectionFile="false" {dates}>
+                        <connectionString>OLEDB;Provider=MSOLAP.8;Integrated Security=Basic;Persist Security Info=True;User ID=alice@example.com;Data Source={ServerUrl}/xmla?passwordAsJwt=true;Initial Catalog=Sales;Cube=Sales</connectionString>
+                      </connection>
+                      <pivotCache connection="Conn" {dates} />
+                      <pivotTable name="PivotTable1" sheet="Sheet1" row="1" column="1" cache="1" manualUpdate="false" showDrillIndicators="{(!blocked).ToString().ToLower()}" rowGrand="true" />
+                      {(part == null ? "" : "<customXmlPart>" + WebUtility.HtmlEncode(part) + "</customXmlPart>")}
+                    </workbook>
+                    """);
+                var wb = App.Workbooks.Open(path);
+                Pump(() => !Helper.refreshingConnections);
+                return wb;
+            }
+
+            internal string Password(Workbook wb) => ConnectionStringParser.GetPassword(wb.Connections["Conn"].OLEDBConnection.Connection);
+
+            internal static PivotTable Pivot(Workbook wb) => ((Worksheet)wb.ActiveSheet).PivotTables(1);
+
+            // Runs the UI thread's messages (posted handlers, async continuations) until done.
+            internal static bool Pump(Func<bool> done)
+            {
+                for (var end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; Thread.Sleep(20))
+                    WinForms.Application.DoEvents();
+                return done();
+            }
+        }
+
+        private static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            // The server stays in this domain: on Mono, System.Web in the add-in's domain would
+            // replace its settings. The redirect URL is the settings'; the window reads the code from it.
+            var lifetime = TimeSpan.FromSeconds(tokenSeconds);
+            var server = new StandInServer(new ServerOptions { Port = port, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime });
+            server.Start();
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calmerelPlugin.config");
+            var domain = AppDomain.CreateDomain("host", null, setup);
+            try
+            {
+                domain.SetData("body", body);
+                domain.SetData("serverUrl", "http://127.0.0.1:" + port);
+                domain.DoCallBack(RunInHost);
+                return (string[])domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                server.Stop();
+            }
+        }
+
+        private static void RunInHost()
+        {
+            var domain = AppDomain.CurrentDomain;
+            var s = new Session { ServerUrl = (string)domain.GetData("serverUrl") };
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                domain.SetData("result", ((Func<Session, string[]>)domain.GetData("body"))(s));
+            }
+            finally
+            {
+                s.AddIn?.RaiseShutdown();
+                s.App?.Quit();
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private static int LogLines(string text)
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ExcelPluginSSO", "Logs");
+            if (!Directory.Exists(folder)) return 0;
+            return Directory.GetFiles(folder).Sum(f =>
+            {
+                using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd().Split('\n').Count(l => l.Contains(text));
+            });
+        }
+
+        [Fact]
+        public void StartLoadsTheAddInWithItsRibbonSessionAndLog()
+        {
+            int logged = LogLines("CalmeRel add-in shut down");
+            var facts = InHost(s =>
+            {
+                // With persistRefreshToken=false, a refresh token stored earlier is deleted at start.
+                var store = new CredentialManagerTokenStore("StartTests/" + Guid.NewGuid().ToString("N") + "/");
+                store.Save("http://127.0.0.1:1", "refresh");
+                Helper.TokenStore = store;
+                s.Start();
+                var host = s.App.Window.RibbonHost;
+                var names = new[] { "buttonAddConnection", "buttonImportConnection", "buttonEditConnections", "buttonRefreshSelected",
+                    "buttonRefreshAll", "buttonScheduleRefresh", "labelLastRefreshed", "buttonFilterData" };
+                var ribbon = Globals.Ribbons.RefreshConnection;
+                return new[]
+                {
+                    (Globals.ThisAddIn == s.AddIn).ToString(),
+                    Helper.MainThreadContext.GetType().Name,
+                    (s.App.COMAddIns.Item("LoginToCalmeRel").Object == s.AddIn.Helper).ToString(),
+                    ((WinForms.TabControl)host.Controls[0]).TabPages[0].Text,
+                    string.Join("|", names.Select(n => host.Controls.Find(n, true).Single().Text)),
+                    host.Controls.Find("buttonRefreshSelected", true).Single().Enabled + " " + ribbon.buttonRefreshSelected.ScreenTip,
+                    store.TryLoad("http://127.0.0.1:1", out _).ToString(),
+                    SessionKeepAlive.ConfiguredIntervalMinutes.ToString()
+                };
+            });
+            Assert.Equal(new[]
+            {
+                "True", "WindowsFormsSynchronizationContext", "True", "CalmeRel",
+                "Add Connection|Import Connection File|Edit Connections|Refresh Selected|Refresh All|Schedule Refresh|Last Refreshed: NA|Filter Data",
+                "False No PivotTable Selected!", "False", "15"
+            }, facts);
+            Assert.True(LogLines("CalmeRel add-in shut down") > logged);
+        }
+
+        [Fact]
+        public void SelectionInsideAPivotEnablesRefreshSelectedAndFilterData()
+        {
+            var states = InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = s.Open();
+                var ribbon = Globals.Ribbons.RefreshConnection;
+                string State() => $"{ribbon.buttonRefreshSelected.Enabled} {ribbon.buttonFilterData.Enabled} {ribbon.buttonFilterData.ScreenTip}";
+                string outside = State();
+                ((Worksheet)wb.ActiveSheet).Cells[2, 1].Select();
+                return new[] { outside, State() };
+            });
+            Assert.Equal(new[] { "False False No PivotTable Selected!", "True True " }, states);
+        }
+
+        [Fact]
+        public void WorkbookOpenSignsTheConnectionsInAndRearmsTheSavedSchedule()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                string token = s.SignIn();
+                var wb = s.Open(part: "<scheduledRefresh xmlns=\"urn:calmerel-excel:scheduled-refresh:v1\"><nextRunAt>2099-01-01T09:00:00</nextRunAt>" +
+                    "<repeatDaily>false</repeatDaily><keepAwake>false</keepAwake></scheduledRefresh>");
+                return new[] { (s.Password(wb) == token).ToString(), s.AddIn.ScheduledRefreshManager.GetSchedule(wb)?.ToString("s") };
+            });
+            Assert.Equal(new[] { "True", "2099-01-01T09:00:00" }, facts);
+        }
+
+        [Fact]
+        public void WorkbookActivationPutsTheCachedTokenIntoItsConnections()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                string token = s.SignIn();
+                var wb = s.Open();
+                var conn = wb.Connections["Conn"].OLEDBConnection;
+                conn.Connection = ConnectionStringParser.SetPassword(conn.Connection, "stale");
+                s.App.Workbooks.Add();
+                wb.Activate();
+                return new[] { (s.Password(wb) == token).ToString() };
+            });
+            Assert.Equal(new[] { "True" }, facts);
+        }
+
+        [Fact]
+        public void SavingWritesTheFilterStateIntoTheWorkbook()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                var wb = s.App.Workbooks.Add();
+                wb.SaveAs(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx"));
+                return new[] { wb.CustomXMLParts.Cast<Microsoft.Office.Core.CustomXMLPart>().Count(p => p.NamespaceURI == FilterStateNs).ToString() };
+            });
+            Assert.Equal(new[] { "1" }, facts);
+        }
+
+        [Fact]
+        public void ClosingForgetsTheWorkbooksState()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                var wb = s.App.Workbooks.Add();
+                string key = WorkbookKey.For(wb);
+                Helper.MarkConnectionOpenedForTests(key, "Conn");
+                wb.Close(false);
+                return new[] { Helper.IsConnectionMarkedOpened(key, "Conn").ToString() };
+            });
+            Assert.Equal(new[] { "False" }, facts);
+        }
+
+        [Fact]
+        public void DoubleClickOnABlockedPivotSignsInAndUnblocksIt()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = s.Open("$A$2", blocked: true);
+                s.App.DoubleClick();
+                return new[] { Session.Pump(() => Session.Pivot(wb).ShowDrillIndicators).ToString() };
+            });
+            Assert.Equal(new[] { "True" }, facts);
+        }
+
+        [Fact]
+        public void PivotUpdateRepublishesTheLastRefreshedStamp()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = s.Open("$A$2");
+                var label = Globals.Ribbons.RefreshConnection.labelLastRefreshed;
+                string before = label.Label;
+                Session.Pivot(wb).RefreshTable();
+                return new[] { before, (label.Label != before).ToString(), label.ScreenTip };
+            });
+            Assert.Equal(new[] { "Last Refreshed: NA", "True", "When PivotTable 'PivotTable1' was last refreshed" }, facts);
+        }
+
+        [Fact]
+        public void KeepAliveAsksForASignInWhenTheSessionIsLost()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                Thread.Sleep(2500);
+                var beat = s.AddIn.RunKeepAliveAsync();
+                Session.Pump(() => beat.IsCompleted);
+                return s.Told.ToArray();
+            }, tokenSeconds: 2);
+            Assert.StartsWith($"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required: Your sign-in to this CalmeRel server has ended", Assert.Single(facts));
+        }
+
+        [Fact]
+        public void RejectionBlocksTheServerUntilANewSignInRestoresItsPivots()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = s.Open(blocked: true);
+                Helper.NotifyAuthenticationRejected(s.ServerUrl + "/xmla");
+                Session.Pump(() => s.Told.Count > 0);
+                bool blocked = SessionKeepAlive.IsBlocked(s.ServerUrl);
+                // A new token for the server, here from a silent renewal.
+                var renewal = s.AddIn.Helper.TryRenewSessionTokenAsync(s.ServerUrl);
+                Session.Pump(() => renewal.IsCompleted && !SessionKeepAlive.IsBlocked(s.ServerUrl));
+                return new[] { blocked.ToString(), SessionKeepAlive.IsBlocked(s.ServerUrl).ToString(),
+                    Session.Pivot(wb).ShowDrillIndicators.ToString(), s.Told.Single().Split(':')[0] };
+            });
+            Assert.Equal(new[] { "True", "False", "True", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required" }, facts);
+        }
+
+        [Fact]
+        public void AScheduledRunIsShownAndAcknowledged()
+        {
+            var facts = InHost(s =>
+            {
+                s.Start();
+                ScheduledRefreshStatus.FilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+                var wb = s.App.Workbooks.Add();
+                var manager = s.AddIn.ScheduledRefreshManager;
+                // Due five hours ago: past the catch-up window, so the run is recorded as missed.
+                manager.SetSchedule(wb, DateTime.Now.AddHours(-5), false, false);
+                manager.OnTimerTick();
+                Session.Pump(() => s.Told.Count > 0);
+                return new[] { s.Told.Single().Split(':')[0], ScheduledRefreshStatus.Get(WorkbookKey.For(wb)).Acknowledged.ToString() };
+            });
+            Assert.Equal(new[] { $"{WinForms.MessageBoxIcon.Error} CalmeRel scheduled refresh", "True" }, facts);
+        }
+    }
+}
