@@ -71,7 +71,7 @@ namespace LoginToCalmeRel
             Application.SheetPivotTableUpdate += Application_SheetPivotTableUpdate;
 
             ScheduledRefreshManager = new ScheduledRefreshManager(Application);
-            // The manager raises this from its run's continuation, so it is shown on the UI thread.
+            // The manager leaves marshalling to its subscribers: the result is shown on the UI thread.
             ScheduledRefreshManager.RunCompleted += record =>
                 Helper.MainThreadContext?.Post(_ => ShowScheduledRefreshResult(record), null);
             scheduleTimer = new System.Windows.Forms.Timer { Interval = ScheduleTickMilliseconds };

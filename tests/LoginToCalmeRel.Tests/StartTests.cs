@@ -57,7 +57,7 @@ namespace LoginToCalmeRel.Tests
                     </workbook>
                     """);
                 var wb = App.Workbooks.Open(path);
-                Pump(() => !Helper.refreshingConnections);
+                Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
                 return wb;
             }
 
@@ -83,7 +83,11 @@ namespace LoginToCalmeRel.Tests
             // The server stays in this domain: on Mono, System.Web in the add-in's domain would
             // replace its settings. The redirect URL is the settings'; the window reads the code from it.
             var lifetime = TimeSpan.FromSeconds(tokenSeconds);
-            var server = new StandInServer(new ServerOptions { Port = port, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime });
+            var server = new StandInServer(new ServerOptions
+            {
+                Port = port, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime,
+                ModelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
+            });
             server.Start();
             var setup = AppDomain.CurrentDomain.SetupInformation;
             setup.ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calmerelPlugin.config");
@@ -189,10 +193,11 @@ namespace LoginToCalmeRel.Tests
             var facts = InHost(s =>
             {
                 s.Start();
-                string token = s.SignIn();
+                // Not signed in yet: opening the workbook signs in.
                 var wb = s.Open(part: "<scheduledRefresh xmlns=\"urn:calmerel-excel:scheduled-refresh:v1\"><nextRunAt>2099-01-01T09:00:00</nextRunAt>" +
                     "<repeatDaily>false</repeatDaily><keepAwake>false</keepAwake></scheduledRefresh>");
-                return new[] { (s.Password(wb) == token).ToString(), s.AddIn.ScheduledRefreshManager.GetSchedule(wb)?.ToString("s") };
+                Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
+                return new[] { (token != null && s.Password(wb) == token).ToString(), s.AddIn.ScheduledRefreshManager.GetSchedule(wb)?.ToString("s") };
             });
             Assert.Equal(new[] { "True", "2099-01-01T09:00:00" }, facts);
         }

@@ -62,15 +62,16 @@ namespace LoginToCalmeRel.Tests
         }
 
         [Fact]
-        public void OdcTextLosesOnlyItsPassword()
+        public void OdcScrubLosesOnlyThePasswordAndInjectionPutsItBack()
         {
             string odc = Odc(Built());
             Assert.Equal(Jwt, ConnectionStringParser.GetPassword(odc));
 
-            string scrubbed = ConnectionStringParser.StripPassword(odc);
-            Assert.Equal(odc.Replace("Password=" + Jwt + ";", ""), scrubbed);
+            string scrubbed = ExcelService.ScrubOdcContent(odc);
+            Assert.Equal(odc.Replace("Password=" + Jwt + ";", "").Replace(">true</odc:SavePassword>", ">False</odc:SavePassword>"), scrubbed);
             Assert.Null(ConnectionStringParser.GetPassword(scrubbed));
-            Assert.Same(scrubbed, ConnectionStringParser.StripPassword(scrubbed));
+            Assert.Same(scrubbed, ExcelService.ScrubOdcContent(scrubbed));
+            Assert.Equal("t2", ConnectionStringParser.GetPassword(ExcelService.InjectOdcCredential(scrubbed, "t2")));
 
             // A password that ends the element stops at the element's closing tag.
             string last = Odc("Provider=MSOLAP.8;Data Source=" + Engine + ";Password=" + Jwt);
