@@ -146,6 +146,8 @@ namespace LoginToCalmeRel.Services
                     return;
                 }
                 launchPath = path;
+                // Excel records the connection's source file by its full path; warm and note it so.
+                path = Path.GetFullPath(path);
                 Logger.LogInfo("ODC pre-warm: Excel was launched with '" + path + "'");
 
                 string content = ExcelService.ReadOdcContent(path);

@@ -23,7 +23,7 @@ namespace LoginToCalmeRel.Tests
     {
         private const string FilterStateNs = "urn:calmerel-excel:filter-state:v1";
 
-        private sealed class Session
+        internal sealed class Session
         {
             internal string ServerUrl;
             internal Application App;
@@ -74,7 +74,7 @@ namespace LoginToCalmeRel.Tests
             }
         }
 
-        private static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300)
+        internal static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -15,7 +15,7 @@ namespace Microsoft.Office.Interop.Excel
 {
     internal sealed class OdcFile
     {
-        internal string ConnectionString, CommandType, CommandText, Description;
+        internal string ConnectionString, CommandType, CommandText, Description, SavePassword;
 
         internal static bool IsOdc(string path) =>
             string.Equals(Path.GetExtension(path), ".odc", StringComparison.OrdinalIgnoreCase);
@@ -31,6 +31,7 @@ namespace Microsoft.Office.Interop.Excel
                 CommandType = Element(text, "CommandType"),
                 CommandText = Element(text, "CommandText"),
                 Description = Element(text, "Description"),
+                SavePassword = Element(text, "SavePassword"),
             };
             if (odc.ConnectionString == null) throw Com.Error($"'{path}' is not a connection file.");
             return odc;
@@ -42,6 +43,7 @@ namespace Microsoft.Office.Interop.Excel
                 ? ConnectionString : "OLEDB;" + ConnectionString;
             if (string.Equals(CommandType, "Cube", StringComparison.OrdinalIgnoreCase)) c.CommandType = XlCmdType.xlCmdCube;
             c.CommandText = CommandText ?? string.Empty;
+            c.SavePassword = string.Equals(SavePassword, "True", StringComparison.OrdinalIgnoreCase);
         }
 
         internal static void Write(string path, OLEDBConnection c, string description)
