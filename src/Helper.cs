@@ -1652,7 +1652,7 @@ namespace LoginToCalmeRel
                 catch (Exception ex)
                 {
                     Logger.LogException($"Authentication failed", ex);
-                    ExitAddConnection($"Authentication failed: {ex.Message}\n\nPlease check your credentials and try again.", "Authentication Error");
+                    ExitAddConnection(ex is TaskCanceledException ? null : $"Authentication failed: {ex.Message}\n\nPlease check your credentials and try again.", "Authentication Error");
                     return;
                 }
             }
@@ -1759,7 +1759,7 @@ namespace LoginToCalmeRel
             CreatePivotConnection(activeWorkbook, connectionName, connectionDescription, connectionString, selectedModelId);
 
             // Wait for connection to be registered before creating pivot table
-            WaitForConnectionReady(activeWorkbook, connectionName, 2000, 50);
+            WaitForConnectionReady(activeWorkbook, ExcelService.SanitizeConnectionName(connectionName), 2000, 50);
 
             // Insert a pivot table using the new connection
             if (!CreatePivotTable(activeWorkbook, connectionName)) return;

@@ -61,8 +61,8 @@ namespace LoginToCalmeRel
 
             Logger.LogInfo("Opening the sign-in window for " + Helper.TryGetHost(authUrl));
             ShowSignInWindow(redirectUrl, authorizationUrl, completionSource);
-            // Nothing after this needs a UI thread: the window's thread is ending and the add-in's may be
-            // blocked waiting for this sign-in.
+            // Nothing after this needs a UI thread: the window's thread is ending, and the add-in's
+            // may be blocked waiting for this sign-in.
             string code = await completionSource.Task.ConfigureAwait(false);
             Logger.LogDebug("Authorization code received; exchanging it for tokens");
 

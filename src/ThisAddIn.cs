@@ -167,15 +167,28 @@ namespace LoginToCalmeRel
         }
 
         /// <summary>
-        /// The engine refused a datasource's token: the keep-alive stops renewing it and the user
-        /// is asked to sign in again.
+        /// The engine refused a datasource's token: the refused token is dropped, so the next
+        /// refresh signs in instead of sending it again, and the user is asked to sign in.
         /// </summary>
         internal void ReportAuthenticationRejected(string serverUrl)
         {
             Logger.LogInfo($"'{serverUrl}' refused the current sign-in");
-            SessionKeepAlive.MarkBlocked(serverUrl);
-            SessionKeepAlive.MarkSignInRequired(serverUrl);
+            // Only the access token was refused, so a stored refresh token is left on disk.
+            Helper.InvalidateSessionToken(serverUrl, null);
+            BlockUntilSignedIn(serverUrl);
             PromptForSignInIfDue();
+        }
+
+        /// <summary>
+        /// A lost session's pivots wait for a new sign-in, which a double-click on one starts; the
+        /// keep-alive skips the datasource until the sign-in restores it.
+        /// </summary>
+        private void BlockUntilSignedIn(string serverUrl)
+        {
+            SessionKeepAlive.MarkBlocked(serverUrl);
+            foreach (Workbook wb in Application.Workbooks)
+                Helper.PivotTableManager.BlockPivotTablesForDatasource(wb, serverUrl);
+            SessionKeepAlive.MarkSignInRequired(serverUrl);
         }
 
         /// <summary>
@@ -188,7 +201,11 @@ namespace LoginToCalmeRel
             SessionKeepAlive.TryClearBlocked(serverUrl);
             SessionKeepAlive.ClearPendingSignIn(serverUrl);
             foreach (Workbook wb in Application.Workbooks)
+            {
+                // The new token goes in first, so the refresh below does not send the refused one.
+                Helper.ApplyCachedTokensToWorkbook(wb);
                 Helper.PivotTableManager.EnablePivotTablesForDatasource(wb, serverUrl);
+            }
             Helper.PivotTableManager.RunPendingRefreshAfterSignIn(serverUrl);
             Globals.Ribbons.RefreshConnection.UpdateButtonStates();
         }
@@ -246,8 +263,9 @@ namespace LoginToCalmeRel
         }
 
         /// <summary>
-        /// One keep-alive beat: renews every renewable session, queues a sign-in for the lost
-        /// ones, re-injects tokens that would expire before the next beat, and prompts.
+        /// One keep-alive beat: renews every renewable session and runs a refresh held for it,
+        /// blocks the lost ones until a sign-in, re-injects tokens that would expire before the
+        /// next beat, and prompts.
         /// </summary>
         internal async Task RunKeepAliveAsync()
         {
@@ -258,7 +276,7 @@ namespace LoginToCalmeRel
             var outcome = await SessionKeepAlive.RunOnceAsync(
                 renewable, Helper.TryRenewSessionTokenAsync, s => Helper.TryGetSessionToken(s, out _, out _));
             foreach (var serverUrl in outcome.LostDatasources)
-                SessionKeepAlive.MarkSignInRequired(serverUrl);
+                BlockUntilSignedIn(serverUrl);
             foreach (var serverUrl in outcome.RenewedDatasources)
                 SessionKeepAlive.ClearPendingSignIn(serverUrl);
 
@@ -266,6 +284,9 @@ namespace LoginToCalmeRel
             foreach (Workbook wb in Application.Workbooks)
                 foreach (var serverUrl in renewable)
                     Helper.ReinjectTokenIfNearingExpiry(wb, serverUrl, margin);
+            // A refresh held for a renewed datasource can now run.
+            foreach (var serverUrl in outcome.RenewedDatasources)
+                Helper.PivotTableManager.RunPendingRefreshAfterSignIn(serverUrl);
 
             PromptForSignInIfDue();
         }

@@ -149,9 +149,10 @@ namespace LoginToCalmeRel.Services
             => catalog == null ? "" : "<Catalog>" + SecurityElement.Escape(catalog) + "</Catalog>";
 
         /// <summary>
-        /// POSTs one SOAP request and returns the response text. A 401 or 403 is reported through
-        /// <see cref="Helper.NotifyAuthenticationRejected"/> and thrown as
-        /// <see cref="CalmeRelAuthenticationException"/>; a SOAP fault is thrown with its fault
+        /// POSTs one SOAP request and returns the response text. A 401 is reported through
+        /// <see cref="Helper.NotifyAuthenticationRejected"/>; a 401 or 403 is thrown as
+        /// <see cref="CalmeRelAuthenticationException"/> (a 403 refuses permission, not the
+        /// sign-in, so it asks for none); a SOAP fault is thrown with its fault
         /// string; any other failing status is thrown as <see cref="HttpRequestException"/>.
         /// Network failures and timeouts surface as HttpClient raises them.
         /// </summary>
@@ -173,7 +174,8 @@ namespace LoginToCalmeRel.Services
                     if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
                     {
                         Logger.LogWarning($"XMLA {method} to {engineXmlaUrl} was refused ({status})");
-                        Helper.NotifyAuthenticationRejected(engineXmlaUrl);
+                        if (response.StatusCode == HttpStatusCode.Unauthorized)
+                            Helper.NotifyAuthenticationRejected(engineXmlaUrl);
                         throw new CalmeRelAuthenticationException(engineXmlaUrl, status,
                             $"{failure}: the server refused the request ({status} {response.ReasonPhrase})");
                     }

@@ -116,7 +116,7 @@ namespace LoginToCalmeRel.Services
             // is reported as a read failure.
             try
             {
-                content = ExcelService.ReadOdcContent(odcPath);
+                content = ExcelService.ReadOdcContent(odcPath) ?? throw new System.IO.FileNotFoundException("The file was not found.", odcPath);
             }
             catch (Exception ex)
             {
@@ -191,7 +191,7 @@ namespace LoginToCalmeRel.Services
                     modelId);
 
                 // Waits a bounded time for the connection to be ready before building on it.
-                helper.WaitForConnectionReady(activeWorkbook, connectionName, 2000, 50);
+                helper.WaitForConnectionReady(activeWorkbook, ExcelService.SanitizeConnectionName(connectionName), 2000, 50);
                 helper.CreatePivotTable(activeWorkbook, connectionName);
             }
             catch (TaskCanceledException)

@@ -457,7 +457,7 @@ namespace LoginToCalmeRel.Services
                     new XElement(ns + "Connection",
                         new XElement(ns + "ConnectionString", connectionString ?? string.Empty),
                         new XElement(ns + "CommandType", "Cube"),
-                        new XElement(ns + "CommandText", sanitizedName),
+                        new XElement(ns + "CommandText", Utils.ConnectionStringParser.GetCube(connectionString) ?? string.Empty),
                         new XElement(ns + "AlwaysUseConnectionFile", bool.FalseString),
                         new XElement(ns + "Description", BuildDescription(description, connectionString))
                     ),
@@ -556,7 +556,7 @@ namespace LoginToCalmeRel.Services
             }
 
             // Ensure doesn't start with number
-            if (char.IsDigit(sanitized[0])) sanitized = "Conn_" + sanitized;
+            if (sanitized.Length > 0 && char.IsDigit(sanitized[0])) sanitized = "Conn_" + sanitized;
 
             // Final safety check
             if (sanitized.All(c => !char.IsLetterOrDigit(c))) sanitized = "CalmeRelConnection";

@@ -146,7 +146,7 @@ namespace LoginToCalmeRel.Services
                 // The missed run is compared by its due time against the last recorded status, so
                 // reopening after a restart does not record the same window twice.
                 if (!AlreadyKnowAbout(workbookKey, missedAt))
-                    RecordOutcome(workbookKey, entry, missedAt, ScheduledRefreshOutcome.MissedWindow, null, 0);
+                    NotifyRunCompleted(RecordOutcome(workbookKey, entry, missedAt, ScheduledRefreshOutcome.MissedWindow, null, 0));
 
                 bool stillArmed = AdvanceOrDisarm(workbookKey, entry, now);
                 // The saved state is preserved here because hydrating happens on open, and a user

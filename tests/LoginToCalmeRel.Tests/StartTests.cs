@@ -74,7 +74,7 @@ namespace LoginToCalmeRel.Tests
             }
         }
 
-        internal static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300)
+        internal static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300, string user = "alice@example.com")
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -85,7 +85,7 @@ namespace LoginToCalmeRel.Tests
             var lifetime = TimeSpan.FromSeconds(tokenSeconds);
             var server = new StandInServer(new ServerOptions
             {
-                Port = port, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime,
+                Port = port, User = user, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime,
                 ModelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
             });
             server.Start();
@@ -123,7 +123,7 @@ namespace LoginToCalmeRel.Tests
             }
         }
 
-        private static int LogLines(string text)
+        internal static int LogLines(string text)
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ExcelPluginSSO", "Logs");
             if (!Directory.Exists(folder)) return 0;
@@ -193,13 +193,17 @@ namespace LoginToCalmeRel.Tests
             var facts = InHost(s =>
             {
                 s.Start();
+                // Seen once the add-in's own open handler has run, while its sign-in is under way.
+                string duringSignIn = null;
+                s.App.WorkbookOpen += b => duringSignIn = $"{Helper.IsAuthenticatingOnOpen} {Session.Pivot(b).ShowDrillIndicators}";
                 // Not signed in yet: opening the workbook signs in.
                 var wb = s.Open(part: "<scheduledRefresh xmlns=\"urn:calmerel-excel:scheduled-refresh:v1\"><nextRunAt>2099-01-01T09:00:00</nextRunAt>" +
                     "<repeatDaily>false</repeatDaily><keepAwake>false</keepAwake></scheduledRefresh>");
                 Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
-                return new[] { (token != null && s.Password(wb) == token).ToString(), s.AddIn.ScheduledRefreshManager.GetSchedule(wb)?.ToString("s") };
+                return new[] { duringSignIn, (token != null && s.Password(wb) == token).ToString(), Session.Pivot(wb).ShowDrillIndicators.ToString(),
+                    s.AddIn.ScheduledRefreshManager.GetSchedule(wb)?.ToString("s") };
             });
-            Assert.Equal(new[] { "True", "2099-01-01T09:00:00" }, facts);
+            Assert.Equal(new[] { "True False", "True", "True", "2099-01-01T09:00:00" }, facts);
         }
 
         [Fact]
@@ -253,12 +257,18 @@ namespace LoginToCalmeRel.Tests
             var facts = InHost(s =>
             {
                 s.Start();
-                s.SignIn();
+                string first = s.SignIn();
                 var wb = s.Open("$A$2", blocked: true);
+                // The session is gone, so the double-click has to sign in again.
+                Helper.InvalidateSessionToken(s.ServerUrl, null);
+                bool cancelled = false;
+                s.App.SheetBeforeDoubleClick += (object sh, Range target, ref bool cancel) => cancelled = cancel;
                 s.App.DoubleClick();
-                return new[] { Session.Pump(() => Session.Pivot(wb).ShowDrillIndicators).ToString() };
+                bool unblocked = Session.Pump(() => Session.Pivot(wb).ShowDrillIndicators);
+                Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
+                return new[] { cancelled.ToString(), unblocked.ToString(), (token != null && token != first).ToString() };
             });
-            Assert.Equal(new[] { "True" }, facts);
+            Assert.Equal(new[] { "True", "True", "True" }, facts);
         }
 
         [Fact]
@@ -284,12 +294,20 @@ namespace LoginToCalmeRel.Tests
             {
                 s.Start();
                 s.SignIn();
+                var wb = s.Open();
                 Thread.Sleep(2500);
+                // The refresh token has expired too: the beat loses the session, but waits while a cell is edited.
+                s.App.IsEditingCell = true;
                 var beat = s.AddIn.RunKeepAliveAsync();
                 Session.Pump(() => beat.IsCompleted);
-                return s.Told.ToArray();
+                string whileEditing = $"{s.Told.Count} {Session.Pivot(wb).ShowDrillIndicators} {SessionKeepAlive.IsBlocked(s.ServerUrl)}";
+                s.App.IsEditingCell = false;
+                beat = s.AddIn.RunKeepAliveAsync();
+                Session.Pump(() => beat.IsCompleted);
+                return new[] { whileEditing }.Concat(s.Told).ToArray();
             }, tokenSeconds: 2);
-            Assert.StartsWith($"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required: Your sign-in to this CalmeRel server has ended", Assert.Single(facts));
+            Assert.Equal("0 False True", facts[0]);
+            Assert.StartsWith($"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required: Your sign-in to this CalmeRel server has ended", Assert.Single(facts.Skip(1)));
         }
 
         [Fact]
@@ -299,17 +317,17 @@ namespace LoginToCalmeRel.Tests
             {
                 s.Start();
                 s.SignIn();
-                var wb = s.Open(blocked: true);
+                var wb = s.Open();
                 Helper.NotifyAuthenticationRejected(s.ServerUrl + "/xmla");
                 Session.Pump(() => s.Told.Count > 0);
-                bool blocked = SessionKeepAlive.IsBlocked(s.ServerUrl);
-                // A new token for the server, here from a silent renewal.
-                var renewal = s.AddIn.Helper.TryRenewSessionTokenAsync(s.ServerUrl);
-                Session.Pump(() => renewal.IsCompleted && !SessionKeepAlive.IsBlocked(s.ServerUrl));
-                return new[] { blocked.ToString(), SessionKeepAlive.IsBlocked(s.ServerUrl).ToString(),
-                    Session.Pivot(wb).ShowDrillIndicators.ToString(), s.Told.Single().Split(':')[0] };
+                // The refused token is dropped, so the next refresh signs in instead of sending it again.
+                string rejected = $"{SessionKeepAlive.IsBlocked(s.ServerUrl)} {Helper.TryGetSessionToken(s.ServerUrl, out _, out _)} {Session.Pivot(wb).ShowDrillIndicators}";
+                string token = s.SignIn();
+                Session.Pump(() => !SessionKeepAlive.IsBlocked(s.ServerUrl));
+                return new[] { rejected, SessionKeepAlive.IsBlocked(s.ServerUrl).ToString(), Session.Pivot(wb).ShowDrillIndicators.ToString(),
+                    (s.Password(wb) == token).ToString(), s.Told.Single().Split(':')[0] };
             });
-            Assert.Equal(new[] { "True", "False", "True", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required" }, facts);
+            Assert.Equal(new[] { "True False False", "False", "True", "True", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required" }, facts);
         }
 
         [Fact]

@@ -1,0 +1,153 @@
+using LoginToCalmeRel.Services;
+using LoginToCalmeRel.Utils;
+using Microsoft.Office.Interop.Excel;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+using WinForms = System.Windows.Forms;
+
+namespace LoginToCalmeRel.Tests
+{
+    // Refresh All and Refresh Selected through PivotTableManager as the ribbon calls them, on a
+    // workbook holding two CalmeRel pivots on one server, in the stand-in host (StartTests.InHost).
+    public class RefreshTests
+    {
+        // The saved workbook's PivotTable1 (Conn, cube Sales) at A1, and PivotTable2 (Conn2, cube
+        // Stock) added at E10 by Add Connection's own steps.
+        private static Workbook TwoPivots(StartTests.Session s)
+        {
+            var wb = s.Open();
+            string cs = wb.Connections["Conn"].OLEDBConnection.Connection;
+            s.AddIn.Helper.CreatePivotConnection(wb, "Conn2", "", cs.Replace("Cube=Sales", "Cube=Stock"), "Stock");
+            s.AddIn.Helper.CreatePivotTable(wb, "Conn2");
+            return wb;
+        }
+
+        private static OLEDBConnection Oledb(Workbook wb, string name) => wb.Connections[name].OLEDBConnection;
+
+        private static T Run<T>(Task<T> refresh)
+        {
+            StartTests.Session.Pump(() => refresh.IsCompleted);
+            return refresh.Result;
+        }
+
+        // Runs the refresh to its end, reading and closing the message boxes it shows as the user would.
+        private static List<string> Boxes(Func<Task> refresh)
+        {
+            var boxes = new List<string>();
+            var timer = new WinForms.Timer { Interval = 50 };
+            timer.Tick += (o, e) =>
+            {
+                var box = WinForms.Application.OpenForms.Cast<WinForms.Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+                if (box == null) return;
+                boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                box.Close();
+            };
+            timer.Start();
+            var task = refresh();
+            StartTests.Session.Pump(() => task.IsCompleted);
+            timer.Dispose();
+            return boxes;
+        }
+
+        [Fact]
+        public void RefreshAllSignsInPutsTheNewTokenIntoBothConnectionsAndRefreshesThem()
+        {
+            var facts = StartTests.InHost(s =>
+            {
+                s.Start();
+                string old = s.SignIn();
+                var wb = TwoPivots(s);
+                var before = Oledb(wb, "Conn2").RefreshDate;
+                // No session: Refresh All opens the sign-in window.
+                Helper.ClearSessionTokensForTests();
+                var result = Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
+                Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
+                var stamp = Oledb(wb, "Conn2").RefreshDate;
+                return new[]
+                {
+                    result.Outcome.ToString(), (token != null && token != old).ToString(),
+                    string.Join(" ", new[] { "Conn", "Conn2" }.Select(n => ConnectionStringParser.GetPassword(Oledb(wb, n).Connection) == token)),
+                    (Oledb(wb, "Conn").RefreshDate > before && stamp > before).ToString(),
+                    (Globals.Ribbons.RefreshConnection.labelLastRefreshed.Label == $"Last Refreshed: {stamp:g}").ToString()
+                };
+            });
+            Assert.Equal(new[] { "Success", "True", "True True", "True", "True" }, facts);
+        }
+
+        [Fact]
+        public void RefreshSelectedRefreshesThatPivotAloneAndTheStampFollowsTheSelection()
+        {
+            var facts = StartTests.InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = TwoPivots(s);
+                var ws = (Worksheet)wb.ActiveSheet;
+                var other = Oledb(wb, "Conn2").RefreshDate;
+                ws.Cells[2, 1].Select();
+                bool refreshed = Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshSelectedAsync(wb, s.App.ActiveCell.PivotTable));
+                var label = Globals.Ribbons.RefreshConnection.labelLastRefreshed;
+                string first = label.ScreenTip;
+                ws.Cells[11, 5].Select();
+                return new[]
+                {
+                    refreshed.ToString(), (Oledb(wb, "Conn").RefreshDate > other).ToString(), (Oledb(wb, "Conn2").RefreshDate == other).ToString(),
+                    first, label.ScreenTip
+                };
+            });
+            Assert.Equal(new[]
+            {
+                "True", "True", "True", "When PivotTable 'PivotTable1' was last refreshed", "When PivotTable 'PivotTable2' was last refreshed"
+            }, facts);
+        }
+
+        [Fact]
+        public void A403StopsTheRefreshWithTheNotPermittedMessageAndKeepsTheSession()
+        {
+            var facts = StartTests.InHost(s =>
+            {
+                s.Start();
+                // The server's user is granted no catalog; opening the workbook signs in.
+                var wb = s.Open();
+                ScheduledRefreshRunResult result = null;
+                var boxes = Boxes(async () => result = await s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
+                return new[]
+                {
+                    result.Outcome.ToString(), string.Join("|", boxes.Select(b => b.Split('\n')[0])), string.Join("|", s.Told),
+                    Helper.TryGetSessionToken(s.ServerUrl, out _, out _) + " " + SessionKeepAlive.IsBlocked(s.ServerUrl)
+                };
+            }, user: "carol@example.com");
+            Assert.Equal(new[] { "Error", "CalmeRel refused this refresh for the CalmeRel server.", "", "True False" }, facts);
+        }
+
+        [Fact]
+        public void A401HoldsTheRefreshUntilTheUserSignsInAndThenRunsIt()
+        {
+            var facts = StartTests.InHost(s =>
+            {
+                s.Start();
+                s.SignIn();
+                var wb = s.Open();
+                // A token that looks current but that the server no longer accepts.
+                string B64(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                Helper.StoreSessionToken(s.ServerUrl, B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x", null, null);
+                var result = Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
+                StartTests.Session.Pump(() => s.Told.Count > 0);
+                var held = Oledb(wb, "Conn").RefreshDate;
+                string token = s.SignIn();
+                StartTests.Session.Pump(() => Oledb(wb, "Conn").RefreshDate > held);
+                return new[]
+                {
+                    result.Outcome.ToString(), s.Told.Distinct().Single().Split(':')[0], (Oledb(wb, "Conn").RefreshDate > held).ToString(),
+                    (s.Password(wb) == token).ToString()
+                };
+            });
+            Assert.Equal(new[] { "AuthFailed", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required", "True", "True" }, facts);
+        }
+    }
+}
