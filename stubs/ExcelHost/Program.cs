@@ -27,6 +27,8 @@ namespace ExcelHost
             }
 
             var (application, addIn) = Start(args);
+            // As excel.exe started without a file, the window opens on a blank workbook.
+            if (args.Length == 0) application.Workbooks.Add();
             System.Windows.Forms.Application.Run(application.Window);
             addIn.RaiseShutdown();
             return 0;

@@ -109,7 +109,8 @@ namespace CalmeRelServerStandIn
                 return;
             }
 
-            string code = tokens.IssueCode(q["client_id"], q["redirect_uri"], q["code_challenge"]);
+            bool offline = (" " + q["scope"] + " ").Contains(" offline_access ");
+            string code = tokens.IssueCode(q["client_id"], q["redirect_uri"], q["code_challenge"], offline);
             string location = q["redirect_uri"] + (q["redirect_uri"].Contains("?") ? "&" : "?") + "code=" + Uri.EscapeDataString(code);
             if (q["state"] != null) location += "&state=" + Uri.EscapeDataString(q["state"]);
             ctx.Response.StatusCode = 302;
@@ -129,10 +130,11 @@ namespace CalmeRelServerStandIn
             }
 
             string refusal;
+            bool offline = true;
             switch (form["grant_type"])
             {
                 case "authorization_code":
-                    refusal = tokens.RedeemCode(form["code"], form["client_id"], form["redirect_uri"], form["code_verifier"]);
+                    refusal = tokens.RedeemCode(form["code"], form["client_id"], form["redirect_uri"], form["code_verifier"], out offline);
                     break;
                 case "refresh_token":
                     var claims = tokens.Validate(form["refresh_token"], "Refresh");
@@ -146,7 +148,7 @@ namespace CalmeRelServerStandIn
             }
 
             if (refusal != null) Json(ctx, 400, Error("invalid_grant", refusal));
-            else Json(ctx, 200, tokens.IssueTokens());
+            else Json(ctx, 200, tokens.IssueTokens(offline));
         }
 
         private static JObject Error(string error, string description) =>

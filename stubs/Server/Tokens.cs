@@ -20,6 +20,7 @@ namespace CalmeRelServerStandIn
             public string ClientId;
             public string RedirectUri;
             public string Challenge;
+            public bool Offline;
             public DateTime ExpiresUtc;
         }
 
@@ -32,7 +33,7 @@ namespace CalmeRelServerStandIn
             this.options = options;
         }
 
-        public string IssueCode(string clientId, string redirectUri, string challenge)
+        public string IssueCode(string clientId, string redirectUri, string challenge, bool offline)
         {
             string code = Base64Url(RandomBytes(32));
             codes[code] = new PendingCode
@@ -40,6 +41,7 @@ namespace CalmeRelServerStandIn
                 ClientId = clientId,
                 RedirectUri = redirectUri,
                 Challenge = challenge,
+                Offline = offline,
                 ExpiresUtc = DateTime.UtcNow + options.CodeLifetime
             };
             return code;
@@ -47,11 +49,13 @@ namespace CalmeRelServerStandIn
 
         /// <summary>
         /// Redeems a code (once: it is removed whatever the outcome). Returns why it is refused, or
-        /// null when the grant is good.
+        /// null when the grant is good. offline tells whether the sign-in asked for offline_access.
         /// </summary>
-        public string RedeemCode(string code, string clientId, string redirectUri, string verifier)
+        public string RedeemCode(string code, string clientId, string redirectUri, string verifier, out bool offline)
         {
+            offline = false;
             if (string.IsNullOrEmpty(code) || !codes.TryRemove(code, out var pending)) return "Code not valid";
+            offline = pending.Offline;
             if (pending.ExpiresUtc < DateTime.UtcNow) return "Code expired";
             if (pending.ClientId != clientId) return "Code was issued to another client";
             if (pending.RedirectUri != redirectUri) return "Incorrect redirect_uri";
@@ -60,18 +64,23 @@ namespace CalmeRelServerStandIn
         }
 
         /// <summary>
-        /// The token endpoint's answer: a new access token and a new refresh token.
+        /// The token endpoint's answer: a new access token, and a new refresh token only for a
+        /// sign-in that asked for offline_access.
         /// </summary>
-        public JObject IssueTokens()
+        public JObject IssueTokens(bool offline)
         {
-            return new JObject
+            var answer = new JObject
             {
                 ["access_token"] = Sign("Bearer", options.AccessTokenLifetime),
                 ["expires_in"] = (int)options.AccessTokenLifetime.TotalSeconds,
-                ["refresh_token"] = Sign("Refresh", options.RefreshTokenLifetime),
-                ["refresh_expires_in"] = (int)options.RefreshTokenLifetime.TotalSeconds,
                 ["token_type"] = "Bearer"
             };
+            if (offline)
+            {
+                answer["refresh_token"] = Sign("Refresh", options.RefreshTokenLifetime);
+                answer["refresh_expires_in"] = (int)options.RefreshTokenLifetime.TotalSeconds;
+            }
+            return answer;
         }
 
         /// <summary>

@@ -20,9 +20,14 @@ using WinForms = System.Windows.Forms;
 
 namespace LoginToCalmeRel.Tests
 {
+    [CollectionDefinition(nameof(ConnectionTests), DisableParallelization = true)]
+    public class ConnectionTestsRunAlone { }
+
     // Add Connection and Import Connection File as the ribbon runs them, in the stand-in host with
     // the stand-in server on a free loopback port. Each host test runs in an application domain of
     // its own whose settings are calmerelPlugin.config; a timer answers the dialogs as a user would.
+    // They run apart from the other classes: add-ins started alongside StartTests' roll its log.
+    [Collection(nameof(ConnectionTests))]
     public class ConnectionTests
     {
         private sealed class Host

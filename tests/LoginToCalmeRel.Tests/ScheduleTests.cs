@@ -13,7 +13,7 @@ namespace LoginToCalmeRel.Tests
     // session against the stand-in server. The missed run past the catch-up window is in StartTests.
     public class ScheduleTests
     {
-        private static readonly string Told = $"{WinForms.MessageBoxIcon.Information} CalmeRel scheduled refresh: ";
+        private static readonly string ToldInfo = $"{WinForms.MessageBoxIcon.Information} CalmeRel scheduled refresh: ";
         private static readonly string ToldFailure = $"{WinForms.MessageBoxIcon.Error} CalmeRel scheduled refresh: ";
 
         // The execution state held by this thread, read back from the Windows API stand-in (a call
@@ -56,7 +56,7 @@ namespace LoginToCalmeRel.Tests
                 manager.SetSchedule(wb, null, false, false);
                 return new[] { told.Substring(0, told.IndexOf(" at ")), during, after, ScheduledRefreshStatus.Get(WorkbookKey.For(wb)).Outcome.ToString(), ExecutionState() };
             });
-            Assert.Equal(new[] { Told + "Scheduled refresh completed", "True '' 80000001", "False '/tmp/Conn.odc' True", "Success", "80000000" }, facts);
+            Assert.Equal(new[] { ToldInfo + "Scheduled refresh completed", "True '' 80000001", "False '/tmp/Conn.odc' True", "Success", "80000000" }, facts);
         }
 
         [Fact]

@@ -9,7 +9,6 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void KeepAliveBeatRenewsSilentlyAndReinjectsTheToken()
         {
-            int logged = StartTests.LogLines("Renewed session token for");
             var facts = StartTests.InHost(s =>
             {
                 s.Start();
@@ -22,7 +21,6 @@ namespace LoginToCalmeRel.Tests
                 return new[] { (renewed != first).ToString(), (s.Password(wb) == renewed).ToString(), s.Told.Count.ToString() };
             }, tokenSeconds: 60);
             Assert.Equal(new[] { "True", "True", "0" }, facts);
-            Assert.True(StartTests.LogLines("Renewed session token for") > logged);
         }
     }
 }

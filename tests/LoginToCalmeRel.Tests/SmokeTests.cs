@@ -1,4 +1,8 @@
 using Xunit;
+
+// The add-in keeps its session in statics (Helper, Globals), as one Excel process does: test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LoginToCalmeRel.Tests
 {
     public class SmokeTests

@@ -123,7 +123,7 @@ namespace LoginToCalmeRel.Tests
             }
         }
 
-        internal static int LogLines(string text)
+        private static int LogLines(string text)
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ExcelPluginSSO", "Logs");
             if (!Directory.Exists(folder)) return 0;

@@ -268,8 +268,9 @@ namespace OfficeStandIn.Window
         private void OnGridSelection()
         {
             var ws = Sheet;
-            // Only the user's selecting counts; the grid also moves its current cell by itself when shown.
-            if (syncing || !grid.Focused || ws == null || grid.SelectedCells.Count == 0) return;
+            // Only the user's selecting (a click, or keys in the focused grid) counts; the grid also
+            // moves its current cell by itself when shown.
+            if (syncing || !(grid.Focused || MouseButtons != MouseButtons.None) || ws == null || grid.SelectedCells.Count == 0) return;
             var cells = grid.SelectedCells.Cast<DataGridViewCell>().ToList();
             var range = new Range(ws, cells.Min(c => c.RowIndex) + 1, cells.Min(c => c.ColumnIndex) + 1,
                                       cells.Max(c => c.RowIndex) + 1, cells.Max(c => c.ColumnIndex) + 1);
