@@ -1,90 +1,40 @@
-using CalmeRelServerStandIn;
 using LoginToCalmeRel.Forms;
 using LoginToCalmeRel.Services;
 using LoginToCalmeRel.Utils;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 using WinForms = System.Windows.Forms;
 
 namespace LoginToCalmeRel.Tests
 {
-    [CollectionDefinition(nameof(ConnectionTests), DisableParallelization = true)]
-    public class ConnectionTestsRunAlone { }
-
-    // Add Connection and Import Connection File as the ribbon runs them, in the stand-in host with
-    // the stand-in server on a free loopback port. Each host test runs in an application domain of
-    // its own whose settings are calmerelPlugin.config; a timer answers the dialogs as a user would.
-    // They run apart from the other classes: add-ins started alongside StartTests' roll its log.
-    [Collection(nameof(ConnectionTests))]
+    // Add Connection and Import Connection File as the ribbon runs them, in the stand-in host
+    // (TestSupport.InHost) with the stand-in server on a free loopback port; the session's Run
+    // answers the dialogs as a user would.
     public class ConnectionTests
     {
-        private sealed class Host
+        // The host as started on a blank workbook.
+        private static void Begin(Session s)
         {
-            internal string ServerUrl;
-            internal Application App;
-            internal Workbook Book;
-            // The texts of the message boxes the user was shown.
-            internal readonly List<string> Told = new List<string>();
-            internal RefreshConnection Ribbon => Globals.Ribbons.RefreshConnection;
-
-            internal void Start()
-            {
-                App = ExcelHost.Program.Start(new string[0]).application;
-                Book = App.Workbooks.Add();
-            }
-
-            internal void Select(int row, int column) => ((Worksheet)Book.ActiveSheet).Cells[row, column].Select();
-
-            // Starts the action, then answers the dialog on top with the next step until every step
-            // is used; message boxes are read and closed on the way. A dialog still up after 30
-            // seconds is closed, so a failing test ends.
-            internal void Run(Func<Task> action, params Func<WinForms.Form, bool>[] steps)
-            {
-                int next = 0;
-                var timer = new WinForms.Timer { Interval = 50 };
-                var giveUp = DateTime.Now.AddSeconds(30);
-                timer.Tick += (s, e) =>
-                {
-                    var top = WinForms.Application.OpenForms.Cast<WinForms.Form>().LastOrDefault(f => f.Visible && f != App.Window);
-                    var text = top?.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (text != null) Told.Add((string)text.GetValue(top));
-                    if (text != null || top != null && DateTime.Now > giveUp) top.Invoke((Action)top.Close);
-                    else if (top != null && next < steps.Length && steps[next](top)) next++;
-                };
-                timer.Start();
-                var task = action();
-                Pump(() => task.IsCompleted && next == steps.Length);
-                // Half a second more lets what the last step set off finish.
-                Pump(() => false, 0.5);
-                timer.Dispose();
-                Assert.Equal(steps.Length, next);
-            }
-
-            internal void Click(RibbonButton button, params Func<WinForms.Form, bool>[] steps)
-                => Run(() => { button.PerformClick(); return Task.CompletedTask; }, steps);
-
-            // Add Connection from the given cell to the server's Sales model under the default name.
-            internal WorkbookConnection AddSales(int row, int column)
-            {
-                Select(row, column);
-                Click(Ribbon.buttonAddConnection, f => Next(f, ServerUrl), Connect, Ok);
-                return Book.Connections[Book.Connections.Count];
-            }
+            s.Start();
+            s.Book = s.App.Workbooks.Add();
         }
 
-        private static T Find<T>(WinForms.Form form, string name) where T : WinForms.Control => (T)form.Controls.Find(name, true).Single();
+        // Add Connection from the given cell to the server's Sales model under the default name.
+        private static WorkbookConnection AddSales(Session s, int row, int column)
+        {
+            s.Select(row, column);
+            s.Click(s.Ribbon.buttonAddConnection, f => Next(f, s.ServerUrl), Connect, Ok);
+            return s.Book.Connections[s.Book.Connections.Count];
+        }
 
         // Posted, so a dialog the click opens runs its loop outside the timer's tick.
         private static bool Press(WinForms.Form form, string button)
@@ -108,71 +58,12 @@ namespace LoginToCalmeRel.Tests
         // The name dialog: keeps the name and presses OK.
         private static bool Ok(WinForms.Form form) => form is ConnectionInfoForm && Press(form, "buttonOK");
 
-        private static bool Pump(Func<bool> done, double seconds = 20)
-        {
-            for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(20))
-                WinForms.Application.DoEvents();
-            return done();
-        }
-
-        private static string[] InHost(Func<Host, string[]> body)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            // The server stays in this domain; the redirect URL is the settings', from which the
-            // sign-in window reads the code.
-            var server = new StandInServer(new ServerOptions
-            {
-                Port = port, RedirectUri = "http://127.0.0.1:18080/signin-complete",
-                ModelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
-            });
-            server.Start();
-            var setup = AppDomain.CurrentDomain.SetupInformation;
-            setup.ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calmerelPlugin.config");
-            var domain = AppDomain.CreateDomain("host", null, setup);
-            try
-            {
-                domain.SetData("body", body);
-                domain.SetData("serverUrl", "http://127.0.0.1:" + port);
-                domain.DoCallBack(RunInHost);
-                return (string[])domain.GetData("result");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                server.Stop();
-            }
-        }
-
-        private static void RunInHost()
-        {
-            var domain = AppDomain.CurrentDomain;
-            var s = new Host { ServerUrl = (string)domain.GetData("serverUrl") };
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                domain.SetData("result", ((Func<Host, string[]>)domain.GetData("body"))(s));
-            }
-            finally
-            {
-                // The .odc files Add Connection wrote for this server's port.
-                if (Directory.Exists(ExcelService.OdcDirectory))
-                    foreach (var odc in Directory.GetFiles(ExcelService.OdcDirectory, "*_" + new Uri(s.ServerUrl).Port + "_*.odc"))
-                        File.Delete(odc);
-                Globals.ThisAddIn?.RaiseShutdown();
-                s.App?.Quit();
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
         [Fact]
         public void AddConnectionCreatesTheConnectionItsOdcAndAPivotThenReusesTheToken()
         {
             var facts = InHost(s =>
             {
-                s.Start();
+                Begin(s);
                 string prefilled = null;
                 s.Select(3, 3);
                 s.Click(s.Ribbon.buttonAddConnection, f =>
@@ -188,14 +79,14 @@ namespace LoginToCalmeRel.Tests
                 // Inside the pivot, Add Connection asks for another cell and starts nothing.
                 s.Select(4, 3);
                 s.Click(s.Ribbon.buttonAddConnection);
-                var second = s.AddSales(10, 1);
+                var second = AddSales(s, 10, 1);
                 return new[]
                 {
                     prefilled, first.Name, Regex.Match(cs, "User ID=([^;]*)").Groups[1].Value,
                     (ConnectionStringParser.GetPassword(cs) == token).ToString(), ConnectionStringParser.GetDataSource(cs),
                     Path.GetDirectoryName(first.OLEDBConnection.SourceConnectionFile) == ExcelService.OdcDirectory ? "odc folder" : "elsewhere",
                     odc.Contains("Password=") + " " + odc.Contains("Cube=Sales"),
-                    pivot.Name + " " + pivot.CubeFields.Count, string.Join("|", s.Told),
+                    pivot.Name + " " + pivot.CubeFields.Count, string.Join("|", s.Boxes),
                     (second.Name.StartsWith(first.Name + "_") && second.Name.Length == first.Name.Length + 9).ToString(),
                     (ConnectionStringParser.GetPassword(second.OLEDBConnection.Connection) == token).ToString()
                 };
@@ -214,8 +105,8 @@ namespace LoginToCalmeRel.Tests
         {
             var facts = InHost(s =>
             {
-                s.Start();
-                string odc = s.AddSales(1, 1).OLEDBConnection.SourceConnectionFile;
+                Begin(s);
+                string odc = AddSales(s, 1, 1).OLEDBConnection.SourceConnectionFile;
                 Helper.ClearSessionTokensForTests();
                 var book = s.Book = s.App.Workbooks.Add();
                 var importer = new ConnectionFileImporter(Globals.ThisAddIn.Helper);
@@ -227,7 +118,7 @@ namespace LoginToCalmeRel.Tests
                 return new[]
                 {
                     signedIn.ToString(), book.Connections.Count.ToString(), (ConnectionStringParser.GetPassword(book.Connections[1].OLEDBConnection.Connection) == token).ToString(),
-                    pivots.Count + " " + pivots.Item(2).CubeFields.Count, string.Join("|", s.Told)
+                    pivots.Count + " " + pivots.Item(2).CubeFields.Count, string.Join("|", s.Boxes)
                 };
             });
             Assert.Equal(new[] { "True", "1", "True", "2 3", "" }, facts);
@@ -238,8 +129,8 @@ namespace LoginToCalmeRel.Tests
         {
             var facts = InHost(s =>
             {
-                s.Start();
-                s.Click(s.Ribbon.buttonAddConnection, f => Next(f, ""), f => s.Told.Count == 1 && Press(f, "buttonCancel"));
+                Begin(s);
+                s.Click(s.Ribbon.buttonAddConnection, f => Next(f, ""), f => s.Boxes.Count == 1 && Press(f, "buttonCancel"));
                 string reason = null;
                 s.Click(s.Ribbon.buttonAddConnection, f => Next(f, s.ServerUrl),
                     f => f is CatalogModelSelectionForm && (Find<WinForms.ComboBox>(f, "comboBoxCatalogs").SelectedIndex = 1) == 1,
@@ -250,7 +141,7 @@ namespace LoginToCalmeRel.Tests
                         reason = connect.Enabled ? null : tips.ReasonFor(connect);
                         return reason == DisabledReasons.CatalogHasNoModels.ToString() && Press(f, "buttonCancel");
                     });
-                return new[] { string.Join("|", s.Told), reason, s.Book.Connections.Count.ToString() };
+                return new[] { string.Join("|", s.Boxes), reason, s.Book.Connections.Count.ToString() };
             });
             Assert.Equal(new[] { "Please enter the CalmeRel server URL.", DisabledReasons.CatalogHasNoModels.ToString(), "0" }, facts);
         }
@@ -260,13 +151,13 @@ namespace LoginToCalmeRel.Tests
         {
             var facts = InHost(s =>
             {
-                s.Start();
+                Begin(s);
                 s.Click(s.Ribbon.buttonAddConnection, f => Next(f, s.ServerUrl), Connect, f =>
                 {
                     Find<WinForms.TextBox>(f, "textBoxConnectionName").Text = " ";
                     return Press(f, "buttonOK");
-                }, f => s.Told.Count == 1 && Press(f, "buttonCancel"));
-                return new[] { string.Join("|", s.Told), s.Book.Connections.Count.ToString() };
+                }, f => s.Boxes.Count == 1 && Press(f, "buttonCancel"));
+                return new[] { string.Join("|", s.Boxes), s.Book.Connections.Count.ToString() };
             });
             Assert.Equal(new[] { "Connection Name is required.", "0" }, facts);
         }
@@ -277,14 +168,13 @@ namespace LoginToCalmeRel.Tests
             var facts = InHost(s =>
             {
                 // A server that takes the connection and never answers keeps the window on its page.
-                var silent = new TcpListener(IPAddress.Loopback, 0);
-                silent.Start();
+                var silent = Silent();
                 try
                 {
-                    s.Start();
-                    s.Click(s.Ribbon.buttonAddConnection, f => Next(f, "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port),
+                    Begin(s);
+                    s.Click(s.Ribbon.buttonAddConnection, f => Next(f, Url(silent)),
                         f => f is AuthorizationUrlWebBrowser && (bool)f.Invoke((Func<bool>)(() => { f.Close(); return true; })));
-                    return new[] { string.Join("|", s.Told), Helper.creatingConnection.ToString() };
+                    return new[] { string.Join("|", s.Boxes), Helper.creatingConnection.ToString() };
                 }
                 finally
                 {

@@ -6,13 +6,10 @@ using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 
 namespace LoginToCalmeRel.Tests
 {
@@ -32,35 +29,11 @@ namespace LoginToCalmeRel.Tests
         {
             // No message loop runs here, so the form's awaits must not be posted to one.
             WindowsFormsSynchronizationContext.AutoInstall = false;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(new ServerOptions
-            {
-                Port = port,
-                ModelPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
-            });
-            server.Start();
-
-            string root = "http://127.0.0.1:" + port, redirect = root + "/signin-complete", verifier = Helper.GenerateCodeVerifier();
-            string token;
-            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var auth = client.GetAsync(root + "/realms/calmerel/protocol/openid-connect/auth?response_type=code&client_id=calmerel-excel" +
-                    "&redirect_uri=" + Uri.EscapeDataString(redirect) + "&code_challenge=" + Helper.GenerateCodeChallenge(verifier) +
-                    "&code_challenge_method=S256").Result;
-                var form = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["grant_type"] = "authorization_code", ["redirect_uri"] = redirect, ["client_id"] = "calmerel-excel", ["code_verifier"] = verifier,
-                    ["code"] = Uri.UnescapeDataString(Regex.Match(auth.Headers.Location.Query, "code=([^&]+)").Groups[1].Value)
-                });
-                string json = client.PostAsync(root + "/realms/calmerel/protocol/openid-connect/token", form).Result.Content.ReadAsStringAsync().Result;
-                token = Regex.Match(json, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
-            }
+            server = StartServer(new ServerOptions());
+            string token = SignIn(server).access;
 
             wb = new Microsoft.Office.Interop.Excel.Application().Workbooks.Add();
-            var cs = new ConnectionBuilder().BuildConnectionString(root + "/xmla?passwordAsJwt=true", "Sales", "Sales", "alice@example.com", token);
+            var cs = new ConnectionBuilder().BuildConnectionString(Root(server) + "/xmla?passwordAsJwt=true", "Sales", "Sales", "alice@example.com", token);
             var conn = wb.Connections.Add2("Sales", "", cs, "Sales", XlCmdType.xlCmdCube);
             var ws = (Worksheet)wb.Worksheets[1];
             ((_Worksheet)ws).PivotTables().Add(wb.PivotCaches().Create(XlPivotTableSourceType.xlExternal, conn), ws.Cells[1, 1], "PivotTable1");
@@ -82,8 +55,6 @@ namespace LoginToCalmeRel.Tests
             Assert.True(await form.LoadAsync());
             return form;
         }
-
-        private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
         private static void PickField(Form form, string label)
         {

@@ -4,13 +4,10 @@ using LoginToCalmeRel.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 
 namespace LoginToCalmeRel.Tests
 {
@@ -24,34 +21,9 @@ namespace LoginToCalmeRel.Tests
         // Starts a server on a free loopback port; returns its engine URL (as connections carry it) and a fresh token.
         private (string url, string token) Start(string user = "alice@example.com", int accessSeconds = 300)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new StandInServer(new ServerOptions
-            {
-                Port = port, User = user, AccessTokenLifetime = TimeSpan.FromSeconds(accessSeconds),
-                // The runner shadow-copies assemblies, so the model is read from the output folder.
-                ModelPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
-            });
-            server.Start();
+            var server = StartServer(new ServerOptions { User = user, AccessTokenLifetime = TimeSpan.FromSeconds(accessSeconds) });
             servers.Add(server);
-
-            string root = "http://127.0.0.1:" + port, redirect = root + "/signin-complete", verifier = Helper.GenerateCodeVerifier();
-            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var auth = client.GetAsync(root + "/realms/calmerel/protocol/openid-connect/auth?response_type=code&client_id=calmerel-excel" +
-                    "&redirect_uri=" + Uri.EscapeDataString(redirect) + "&code_challenge=" + Helper.GenerateCodeChallenge(verifier) +
-                    "&code_challenge_method=S256").Result;
-                string code = Uri.UnescapeDataString(Regex.Match(auth.Headers.Location.Query, "code=([^&]+)").Groups[1].Value);
-                var form = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = redirect,
-                    ["client_id"] = "calmerel-excel", ["code_verifier"] = verifier
-                });
-                string json = client.PostAsync(root + "/realms/calmerel/protocol/openid-connect/token", form).Result.Content.ReadAsStringAsync().Result;
-                return (root + "/xmla?passwordAsJwt=true", Regex.Match(json, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
-            }
+            return (Root(server) + "/xmla?passwordAsJwt=true", SignIn(server).access);
         }
 
         [Fact]

@@ -2,10 +2,9 @@ using LoginToCalmeRel.Services;
 using LoginToCalmeRel.Utils;
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 
 namespace LoginToCalmeRel.Tests
 {
@@ -32,7 +31,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void StartedWithAnOdcSignsInWarmsTheFileAndCoolsItOnceTheWorkbookOpens()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 s.Start();
                 string odc = WriteOdc(s.ServerUrl), note = odc + ".note";
@@ -43,10 +42,10 @@ namespace LoginToCalmeRel.Tests
                 string warm = ConnectionStringParser.GetPassword(File.ReadAllText(odc));
                 // The host then opens its command line's file, as Excel does.
                 var wb = s.App.Workbooks.Open(args[1]);
-                StartTests.Session.Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
+                Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
                 var conn = wb.Connections[1].OLEDBConnection;
                 // Throws if the server refuses the connection's token.
-                StartTests.Session.Pivot(wb).RefreshTable();
+                Session.Pivot(wb).RefreshTable();
                 return new[]
                 {
                     (token != null && warm == token).ToString(), (prewarm.WarmedPath == null).ToString(),
@@ -60,28 +59,27 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void ClosingTheSignInWindowTellsTheUserAndQuitsExcel()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 // A server that takes the connection and never answers keeps the window on its page.
-                var silent = new TcpListener(IPAddress.Loopback, 0);
-                silent.Start();
+                var silent = Silent();
                 try
                 {
                     s.Start();
-                    string serverUrl = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, told = null;
+                    string serverUrl = Url(silent), told = null;
                     string odc = WriteOdc(serverUrl);
                     var prewarm = s.AddIn.Helper.OdcPrewarm;
-                    var closer = Task.Run(() => new SignInTests.AddIn().CloseSignInWindowOnceShown());
+                    var closer = Task.Run(CloseSignInWindowOnceShown);
                     // What CloseAfterDecline does, but the message is recorded rather than shown.
                     prewarm.Run(s.AddIn.Helper, CommandLine(odc), url =>
                     {
                         told = OdcPrewarm.BuildDeclinedMessage(url);
                         prewarm.QuitAfterStartup(Helper.MainThreadContext);
                     }, TimeSpan.FromMinutes(1), odc + ".note");
-                    closer.Wait();
+                    Assert.True(closer.Wait(TimeSpan.FromSeconds(30)));
                     s.App.Workbooks.Add();
                     bool pending = prewarm.QuitPending;
-                    StartTests.Session.Pump(() => !prewarm.QuitPending);
+                    Pump(() => !prewarm.QuitPending);
                     return new[] { (told == OdcPrewarm.BuildDeclinedMessage(serverUrl)).ToString(), pending.ToString(), s.App.Workbooks.Count.ToString(), File.Exists(odc + ".note").ToString() };
                 }
                 finally

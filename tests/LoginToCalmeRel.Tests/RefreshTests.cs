@@ -2,23 +2,22 @@ using LoginToCalmeRel.Services;
 using LoginToCalmeRel.Utils;
 using Microsoft.Office.Interop.Excel;
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 using WinForms = System.Windows.Forms;
 
 namespace LoginToCalmeRel.Tests
 {
     // Refresh All and Refresh Selected through PivotTableManager as the ribbon calls them, on a
-    // workbook holding two CalmeRel pivots on one server, in the stand-in host (StartTests.InHost).
+    // workbook holding two CalmeRel pivots on one server, in the stand-in host (TestSupport.InHost).
     public class RefreshTests
     {
         // The saved workbook's PivotTable1 (Conn, cube Sales) at A1, and PivotTable2 (Conn2, cube
         // Stock) added at E10 by Add Connection's own steps.
-        private static Workbook TwoPivots(StartTests.Session s)
+        private static Workbook TwoPivots(Session s)
         {
             var wb = s.Open();
             string cs = wb.Connections["Conn"].OLEDBConnection.Connection;
@@ -31,33 +30,15 @@ namespace LoginToCalmeRel.Tests
 
         private static T Run<T>(Task<T> refresh)
         {
-            StartTests.Session.Pump(() => refresh.IsCompleted);
+            // Result would block the thread the refresh's continuations are posted to.
+            Assert.True(Pump(() => refresh.IsCompleted), "The refresh did not finish.");
             return refresh.Result;
-        }
-
-        // Runs the refresh to its end, reading and closing the message boxes it shows as the user would.
-        private static List<string> Boxes(Func<Task> refresh)
-        {
-            var boxes = new List<string>();
-            var timer = new WinForms.Timer { Interval = 50 };
-            timer.Tick += (o, e) =>
-            {
-                var box = WinForms.Application.OpenForms.Cast<WinForms.Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
-                if (box == null) return;
-                boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                box.Close();
-            };
-            timer.Start();
-            var task = refresh();
-            StartTests.Session.Pump(() => task.IsCompleted);
-            timer.Dispose();
-            return boxes;
         }
 
         [Fact]
         public void RefreshAllSignsInPutsTheNewTokenIntoBothConnectionsAndRefreshesThem()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 s.Start();
                 string old = s.SignIn();
@@ -82,7 +63,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void RefreshSelectedRefreshesThatPivotAloneAndTheStampFollowsTheSelection()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 s.Start();
                 s.SignIn();
@@ -109,16 +90,17 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void A403StopsTheRefreshWithTheNotPermittedMessageAndKeepsTheSession()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 s.Start();
                 // The server's user is granted no catalog; opening the workbook signs in.
                 var wb = s.Open();
                 ScheduledRefreshRunResult result = null;
-                var boxes = Boxes(async () => result = await s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
+                // Run reads and closes the message boxes the refresh shows, as the user would.
+                s.Run(async () => result = await s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
                 return new[]
                 {
-                    result.Outcome.ToString(), string.Join("|", boxes.Select(b => b.Split('\n')[0])), string.Join("|", s.Told),
+                    result.Outcome.ToString(), string.Join("|", s.Boxes.Select(b => b.Split('\n')[0])), string.Join("|", s.Told),
                     Helper.TryGetSessionToken(s.ServerUrl, out _, out _) + " " + SessionKeepAlive.IsBlocked(s.ServerUrl)
                 };
             }, user: "carol@example.com");
@@ -128,7 +110,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void A401HoldsTheRefreshUntilTheUserSignsInAndThenRunsIt()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 s.Start();
                 s.SignIn();
@@ -137,10 +119,10 @@ namespace LoginToCalmeRel.Tests
                 string B64(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
                 Helper.StoreSessionToken(s.ServerUrl, B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x", null, null);
                 var result = Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
-                StartTests.Session.Pump(() => s.Told.Count > 0);
+                Pump(() => s.Told.Count > 0);
                 var held = Oledb(wb, "Conn").RefreshDate;
                 string token = s.SignIn();
-                StartTests.Session.Pump(() => Oledb(wb, "Conn").RefreshDate > held);
+                Pump(() => Oledb(wb, "Conn").RefreshDate > held);
                 return new[]
                 {
                     result.Outcome.ToString(), s.Told.Distinct().Single().Split(':')[0], (Oledb(wb, "Conn").RefreshDate > held).ToString(),

@@ -5,12 +5,14 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 using WinForms = System.Windows.Forms;
 
 namespace LoginToCalmeRel.Tests
 {
-    // Scheduled refresh through the add-in's own manager and timer tick, in StartTests' host
-    // session against the stand-in server. The missed run past the catch-up window is in StartTests.
+    // Scheduled refresh through the add-in's own manager and timer tick, in the host session
+    // (TestSupport.InHost) against the stand-in server. The missed run past the catch-up window
+    // is in StartTests.
     public class ScheduleTests
     {
         private static readonly string ToldInfo = $"{WinForms.MessageBoxIcon.Information} CalmeRel scheduled refresh: ";
@@ -21,7 +23,7 @@ namespace LoginToCalmeRel.Tests
         private static string ExecutionState() => ((uint)typeof(PowerManagement)
             .GetMethod("SetThreadExecutionState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 0u })).ToString("X");
 
-        private static ScheduledRefreshManager Begin(StartTests.Session s)
+        private static ScheduledRefreshManager Begin(Session s)
         {
             s.Start();
             ScheduledRefreshStatus.FilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
@@ -29,17 +31,17 @@ namespace LoginToCalmeRel.Tests
         }
 
         // The timer's tick starts the due run; what the user is told once it has finished.
-        private static string Tick(StartTests.Session s, ScheduledRefreshManager manager)
+        private static string Tick(Session s, ScheduledRefreshManager manager)
         {
             manager.OnTimerTick();
-            StartTests.Session.Pump(() => s.Told.Count > 0);
+            Pump(() => s.Told.Count > 0);
             return string.Join("|", s.Told);
         }
 
         [Fact]
         public void DueScheduleRunsRefreshAllSilentlyAndMovesToTheNextDay()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 var manager = Begin(s);
                 s.SignIn();
@@ -62,7 +64,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void LostSessionEndsAsAuthFailedWithoutSigningIn()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 var manager = Begin(s);
                 s.SignIn();
@@ -81,7 +83,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void WorkbookWithoutCalmeRelPivotsHasNothingToRefresh()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 var manager = Begin(s);
                 var wb = s.App.Workbooks.Add();
@@ -94,7 +96,7 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void EditingCellDefersTheRunUntilTheCatchUpWindowEndsAsExcelBusy()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 Begin(s);
                 var due = DateTime.Now;
@@ -117,18 +119,18 @@ namespace LoginToCalmeRel.Tests
         [Fact]
         public void RunMissedWhileClosedIsRecordedAndToldOnce()
         {
-            var facts = StartTests.InHost(s =>
+            var facts = InHost(s =>
             {
                 var manager = Begin(s);
                 s.SignIn();
                 var due = DateTime.Now.AddMinutes(-30);
                 var wb = s.Open(part: "<scheduledRefresh xmlns=\"urn:calmerel-excel:scheduled-refresh:v1\"><nextRunAt>" + due.ToString("s") +
                     "</nextRunAt><repeatDaily>true</repeatDaily><keepAwake>false</keepAwake></scheduledRefresh>");
-                StartTests.Session.Pump(() => s.Told.Count > 0);
+                Pump(() => s.Told.Count > 0);
                 string path = wb.FullName, key = WorkbookKey.For(wb);
                 wb.Close(false);
                 wb = s.App.Workbooks.Open(path);
-                StartTests.Session.Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
+                Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
                 WinForms.Application.DoEvents();
                 return new[] { s.Told.Count + " " + s.Told[0].StartsWith(ToldFailure), ScheduledRefreshStatus.Get(key).Outcome.ToString(),
                     (manager.GetSchedule(wb)?.ToString("s") == due.AddDays(1).ToString("s")).ToString() };

@@ -1,16 +1,13 @@
-using CalmeRelServerStandIn;
 using LoginToCalmeRel.Auth;
 using LoginToCalmeRel.Services;
 using LoginToCalmeRel.Utils;
 using Microsoft.Office.Interop.Excel;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 using WinForms = System.Windows.Forms;
 
 namespace LoginToCalmeRel.Tests
@@ -23,123 +20,27 @@ namespace LoginToCalmeRel.Tests
     {
         private const string FilterStateNs = "urn:calmerel-excel:filter-state:v1";
 
-        internal sealed class Session
-        {
-            internal string ServerUrl;
-            internal Application App;
-            internal ThisAddIn AddIn;
-            // What the user was told, as "icon caption: text".
-            internal readonly List<string> Told = new List<string>();
-
-            internal void Start()
-            {
-                (App, AddIn) = ExcelHost.Program.Start(new string[0]);
-                AddIn.ShowMessage = (text, caption, icon) => Told.Add($"{icon} {caption}: {text}");
-            }
-
-            internal string SignIn() => OdcPrewarm.SignIn(AddIn.Helper, ServerUrl, TimeSpan.FromMinutes(1), out _);
-
-            // A saved workbook holding a CalmeRel connection and PivotTable1 at A1; opening it runs
-            // the add-in's open handlers, which are waited for.
-            internal Workbook Open(string selection = "$E$10", bool blocked = false, string part = null)
-            {
-                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
-                string dates = "refreshDate=\"1899-12-30T00:00:00\" enableRefresh=\"true\"";
-                File.WriteAllText(path, $"""
-                    <workbook xmlns="urn:office-stand-in:workbook" activeSheet="Sheet1">
-                      <sheet name="Sheet1" selection="{selection}" />
-                      <connection name="Conn" description="" commandType="1" commandText="Sales" sourceConnectionFile="" savePassword="false" refreshOnFileOpen="false" alwaysUseConnectionFile="false" {dates}>
-                        <connectionString>OLEDB;Provider=MSOLAP.8;Integrated Security=Basic;Persist Security Info=True;User ID=alice@example.com;Data Source={ServerUrl}/xmla?passwordAsJwt=true;Initial Catalog=Sales;Cube=Sales</connectionString>
-                      </connection>
-                      <pivotCache connection="Conn" {dates} />
-                      <pivotTable name="PivotTable1" sheet="Sheet1" row="1" column="1" cache="1" manualUpdate="false" showDrillIndicators="{(!blocked).ToString().ToLower()}" rowGrand="true" />
-                      {(part == null ? "" : "<customXmlPart>" + WebUtility.HtmlEncode(part) + "</customXmlPart>")}
-                    </workbook>
-                    """);
-                var wb = App.Workbooks.Open(path);
-                Pump(() => !Helper.refreshingConnections && !Helper.IsAuthenticatingOnOpen);
-                return wb;
-            }
-
-            internal string Password(Workbook wb) => ConnectionStringParser.GetPassword(wb.Connections["Conn"].OLEDBConnection.Connection);
-
-            internal static PivotTable Pivot(Workbook wb) => ((Worksheet)wb.ActiveSheet).PivotTables(1);
-
-            // Runs the UI thread's messages (posted handlers, async continuations) until done.
-            internal static bool Pump(Func<bool> done)
-            {
-                for (var end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; Thread.Sleep(20))
-                    WinForms.Application.DoEvents();
-                return done();
-            }
-        }
-
-        internal static string[] InHost(Func<Session, string[]> body, int tokenSeconds = 300, string user = "alice@example.com")
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            // The server stays in this domain: on Mono, System.Web in the add-in's domain would
-            // replace its settings. The redirect URL is the settings'; the window reads the code from it.
-            var lifetime = TimeSpan.FromSeconds(tokenSeconds);
-            var server = new StandInServer(new ServerOptions
-            {
-                Port = port, User = user, RedirectUri = "http://127.0.0.1:18080/signin-complete", AccessTokenLifetime = lifetime, RefreshTokenLifetime = lifetime,
-                ModelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.xml")
-            });
-            server.Start();
-            var setup = AppDomain.CurrentDomain.SetupInformation;
-            setup.ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calmerelPlugin.config");
-            var domain = AppDomain.CreateDomain("host", null, setup);
-            try
-            {
-                domain.SetData("body", body);
-                domain.SetData("serverUrl", "http://127.0.0.1:" + port);
-                domain.DoCallBack(RunInHost);
-                return (string[])domain.GetData("result");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                server.Stop();
-            }
-        }
-
-        private static void RunInHost()
-        {
-            var domain = AppDomain.CurrentDomain;
-            var s = new Session { ServerUrl = (string)domain.GetData("serverUrl") };
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                domain.SetData("result", ((Func<Session, string[]>)domain.GetData("body"))(s));
-            }
-            finally
-            {
-                s.AddIn?.RaiseShutdown();
-                s.App?.Quit();
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
-        private static int LogLines(string text)
+        // The log text after the given line, in the log file that holds it.
+        private static string LogAfter(string marker)
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ExcelPluginSSO", "Logs");
-            if (!Directory.Exists(folder)) return 0;
-            return Directory.GetFiles(folder).Sum(f =>
-            {
-                using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                    return reader.ReadToEnd().Split('\n').Count(l => l.Contains(text));
-            });
+            foreach (var f in Directory.GetFiles(folder))
+                using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    string text = reader.ReadToEnd();
+                    int at = text.IndexOf(marker);
+                    if (at >= 0) return text.Substring(at + marker.Length);
+                }
+            return null;
         }
 
         [Fact]
         public void StartLoadsTheAddInWithItsRibbonSessionAndLog()
         {
-            int logged = LogLines("CalmeRel add-in shut down");
             var facts = InHost(s =>
             {
+                // A line unique to this run, logged through the add-in's log before its shutdown.
+                string marker = "StartTests " + Guid.NewGuid().ToString("N");
                 // With persistRefreshToken=false, a refresh token stored earlier is deleted at start.
                 var store = new CredentialManagerTokenStore("StartTests/" + Guid.NewGuid().ToString("N") + "/");
                 store.Save("http://127.0.0.1:1", "refresh");
@@ -149,9 +50,10 @@ namespace LoginToCalmeRel.Tests
                 var names = new[] { "buttonAddConnection", "buttonImportConnection", "buttonEditConnections", "buttonRefreshSelected",
                     "buttonRefreshAll", "buttonScheduleRefresh", "labelLastRefreshed", "buttonFilterData" };
                 var ribbon = Globals.Ribbons.RefreshConnection;
+                Logger.LogInfo(marker);
                 return new[]
                 {
-                    (Globals.ThisAddIn == s.AddIn).ToString(),
+                    marker, (Globals.ThisAddIn == s.AddIn).ToString(),
                     Helper.MainThreadContext.GetType().Name,
                     (s.App.COMAddIns.Item("LoginToCalmeRel").Object == s.AddIn.Helper).ToString(),
                     ((WinForms.TabControl)host.Controls[0]).TabPages[0].Text,
@@ -163,11 +65,11 @@ namespace LoginToCalmeRel.Tests
             });
             Assert.Equal(new[]
             {
-                "True", "WindowsFormsSynchronizationContext", "True", "CalmeRel",
+                facts[0], "True", "WindowsFormsSynchronizationContext", "True", "CalmeRel",
                 "Add Connection|Import Connection File|Edit Connections|Refresh Selected|Refresh All|Schedule Refresh|Last Refreshed: NA|Filter Data",
                 "False No PivotTable Selected!", "False", "15"
             }, facts);
-            Assert.True(LogLines("CalmeRel add-in shut down") > logged);
+            Assert.Contains("CalmeRel add-in shut down", LogAfter(facts[0]));
         }
 
         [Fact]
@@ -264,7 +166,7 @@ namespace LoginToCalmeRel.Tests
                 bool cancelled = false;
                 s.App.SheetBeforeDoubleClick += (object sh, Range target, ref bool cancel) => cancelled = cancel;
                 s.App.DoubleClick();
-                bool unblocked = Session.Pump(() => Session.Pivot(wb).ShowDrillIndicators);
+                bool unblocked = Pump(() => Session.Pivot(wb).ShowDrillIndicators);
                 Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
                 return new[] { cancelled.ToString(), unblocked.ToString(), (token != null && token != first).ToString() };
             });
@@ -299,11 +201,11 @@ namespace LoginToCalmeRel.Tests
                 // The refresh token has expired too: the beat loses the session, but waits while a cell is edited.
                 s.App.IsEditingCell = true;
                 var beat = s.AddIn.RunKeepAliveAsync();
-                Session.Pump(() => beat.IsCompleted);
+                Pump(() => beat.IsCompleted);
                 string whileEditing = $"{s.Told.Count} {Session.Pivot(wb).ShowDrillIndicators} {SessionKeepAlive.IsBlocked(s.ServerUrl)}";
                 s.App.IsEditingCell = false;
                 beat = s.AddIn.RunKeepAliveAsync();
-                Session.Pump(() => beat.IsCompleted);
+                Pump(() => beat.IsCompleted);
                 return new[] { whileEditing }.Concat(s.Told).ToArray();
             }, tokenSeconds: 2);
             Assert.Equal("0 False True", facts[0]);
@@ -319,11 +221,11 @@ namespace LoginToCalmeRel.Tests
                 s.SignIn();
                 var wb = s.Open();
                 Helper.NotifyAuthenticationRejected(s.ServerUrl + "/xmla");
-                Session.Pump(() => s.Told.Count > 0);
+                Pump(() => s.Told.Count > 0);
                 // The refused token is dropped, so the next refresh signs in instead of sending it again.
                 string rejected = $"{SessionKeepAlive.IsBlocked(s.ServerUrl)} {Helper.TryGetSessionToken(s.ServerUrl, out _, out _)} {Session.Pivot(wb).ShowDrillIndicators}";
                 string token = s.SignIn();
-                Session.Pump(() => !SessionKeepAlive.IsBlocked(s.ServerUrl));
+                Pump(() => !SessionKeepAlive.IsBlocked(s.ServerUrl));
                 return new[] { rejected, SessionKeepAlive.IsBlocked(s.ServerUrl).ToString(), Session.Pivot(wb).ShowDrillIndicators.ToString(),
                     (s.Password(wb) == token).ToString(), s.Told.Single().Split(':')[0] };
             });
@@ -342,7 +244,7 @@ namespace LoginToCalmeRel.Tests
                 // Due five hours ago: past the catch-up window, so the run is recorded as missed.
                 manager.SetSchedule(wb, DateTime.Now.AddHours(-5), false, false);
                 manager.OnTimerTick();
-                Session.Pump(() => s.Told.Count > 0);
+                Pump(() => s.Told.Count > 0);
                 return new[] { s.Told.Single().Split(':')[0], ScheduledRefreshStatus.Get(WorkbookKey.For(wb)).Acknowledged.ToString() };
             });
             Assert.Equal(new[] { $"{WinForms.MessageBoxIcon.Error} CalmeRel scheduled refresh", "True" }, facts);

@@ -1,14 +1,13 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using LoginToCalmeRel.Models;
 using LoginToCalmeRel.Services;
 using LoginToCalmeRel.Utils;
 using Xunit;
+using static LoginToCalmeRel.Tests.TestSupport;
 
 namespace LoginToCalmeRel.Tests
 {
@@ -116,10 +115,7 @@ namespace LoginToCalmeRel.Tests
             Assert.Equal(ScheduledRefreshOutcome.AuthFailed, RefreshFailureClassifier.Classify(refused));
 
             // A real connection attempt to a port nobody listens on.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             Exception unreachable;
             using (var client = new HttpClient())
                 unreachable = await Record.ExceptionAsync(() => client.GetAsync($"http://127.0.0.1:{port}/xmla"));
