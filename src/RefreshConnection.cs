@@ -88,6 +88,7 @@ namespace LoginToCalmeRel
         {
             var workbook = GetActiveWorkbook();
             if (workbook == null) return;
+            PivotTableManager.ForgetPendingRefresh();
             var settings = ConfigurationManager.AppSettings;
             string clientId = settings["clientId"];
             await Globals.ThisAddIn.Helper.ExecuteAddConnection(workbook, clientId, settings["redirectUrl"],
@@ -100,6 +101,7 @@ namespace LoginToCalmeRel
         {
             var workbook = GetActiveWorkbook();
             if (workbook == null) return;
+            PivotTableManager.ForgetPendingRefresh();
             string path;
             using (var dialog = new OpenFileDialog
             {
@@ -134,6 +136,7 @@ namespace LoginToCalmeRel
             var workbook = GetActiveWorkbook();
             var pivot = GetSelectedPivotTable(Globals.ThisAddIn.Application);
             if (workbook == null || pivot == null) return;
+            PivotTableManager.ForgetPendingRefresh();
             await Globals.ThisAddIn.Helper.PivotTableManager.AuthenticateAndRefreshSelectedAsync(workbook, pivot);
             UpdateButtonStates();
         }
@@ -142,6 +145,7 @@ namespace LoginToCalmeRel
         {
             var workbook = GetActiveWorkbook();
             if (workbook == null) return;
+            PivotTableManager.ForgetPendingRefresh();
             await Globals.ThisAddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(workbook);
             UpdateButtonStates();
         }

@@ -673,6 +673,7 @@ namespace LoginToCalmeRel.Services
                 // This runs only if authentication did not throw. A cancelled sign-in therefore
                 // leaves the tables blocked.
                 EnableAllPivotTablesInWorkbook(wb, null, true);
+                Globals.Ribbons.RefreshConnection.UpdateButtonStates();
                 Logger.LogInfo("Authenticated and unlocked CalmeRel pivot tables (fact query deferred)");
             }
             catch (TaskCanceledException)

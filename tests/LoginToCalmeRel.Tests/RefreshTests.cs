@@ -123,13 +123,19 @@ namespace LoginToCalmeRel.Tests
                 var held = Oledb(wb, "Conn").RefreshDate;
                 string token = s.SignIn();
                 Pump(() => Oledb(wb, "Conn").RefreshDate > held);
+                string resumed = (Oledb(wb, "Conn").RefreshDate > held) + " " + (s.Password(wb) == token);
+                // Held again; the user's own Refresh All signs in and refreshes once, not the held one too.
+                Helper.StoreSessionToken(s.ServerUrl, B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x", null, null);
+                Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
+                int updates = 0;
+                s.App.SheetPivotTableUpdate += (sh, pt) => updates++;
+                s.Click(s.Ribbon.buttonRefreshAll);
                 return new[]
                 {
-                    result.Outcome.ToString(), s.Told.Distinct().Single().Split(':')[0], (Oledb(wb, "Conn").RefreshDate > held).ToString(),
-                    (s.Password(wb) == token).ToString()
+                    result.Outcome.ToString(), s.Told.Distinct().Single().Split(':')[0], resumed, updates.ToString()
                 };
             });
-            Assert.Equal(new[] { "AuthFailed", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required", "True", "True" }, facts);
+            Assert.Equal(new[] { "AuthFailed", $"{WinForms.MessageBoxIcon.Information} CalmeRel sign-in required", "True True", "1" }, facts);
         }
     }
 }

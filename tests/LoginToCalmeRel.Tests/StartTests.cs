@@ -168,9 +168,10 @@ namespace LoginToCalmeRel.Tests
                 s.App.DoubleClick();
                 bool unblocked = Pump(() => Session.Pivot(wb).ShowDrillIndicators);
                 Helper.TryGetSessionToken(s.ServerUrl, out var token, out _);
-                return new[] { cancelled.ToString(), unblocked.ToString(), (token != null && token != first).ToString() };
+                // The ribbon follows the unblocked pivot under the selection.
+                return new[] { cancelled.ToString(), unblocked.ToString(), (token != null && token != first).ToString(), s.Ribbon.buttonFilterData.Enabled.ToString() };
             });
-            Assert.Equal(new[] { "True", "True", "True" }, facts);
+            Assert.Equal(new[] { "True", "True", "True", "True" }, facts);
         }
 
         [Fact]
