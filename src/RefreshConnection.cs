@@ -101,7 +101,6 @@ namespace LoginToCalmeRel
         {
             var workbook = GetActiveWorkbook();
             if (workbook == null) return;
-            PivotTableManager.ForgetPendingRefresh();
             string path;
             using (var dialog = new OpenFileDialog
             {
@@ -113,6 +112,7 @@ namespace LoginToCalmeRel
                 if (dialog.ShowDialog() != DialogResult.OK) return;
                 path = dialog.FileName;
             }
+            PivotTableManager.ForgetPendingRefresh();
             importInProgress = true;
             UpdateButtonStates();
             try
