@@ -117,7 +117,8 @@ namespace LoginToCalmeRel.Tests
                 var wb = s.Open();
                 // A token that looks current but that the server no longer accepts.
                 string B64(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-                Helper.StoreSessionToken(s.ServerUrl, B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x", null, null);
+                string refused = B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x";
+                Helper.StoreSessionToken(s.ServerUrl, refused, null, null);
                 var result = Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
                 Pump(() => s.Told.Count > 0);
                 var held = Oledb(wb, "Conn").RefreshDate;
@@ -125,7 +126,7 @@ namespace LoginToCalmeRel.Tests
                 Pump(() => Oledb(wb, "Conn").RefreshDate > held);
                 string resumed = (Oledb(wb, "Conn").RefreshDate > held) + " " + (s.Password(wb) == token);
                 // Held again; the user's own Refresh All signs in and refreshes once, not the held one too.
-                Helper.StoreSessionToken(s.ServerUrl, B64("{\"alg\":\"HS256\"}") + "." + B64("{\"exp\":4102444800}") + ".x", null, null);
+                Helper.StoreSessionToken(s.ServerUrl, refused, null, null);
                 Run(s.AddIn.Helper.PivotTableManager.AuthenticateAndRefreshAllAsync(wb));
                 int updates = 0;
                 s.App.SheetPivotTableUpdate += (sh, pt) => updates++;
