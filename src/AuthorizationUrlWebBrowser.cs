@@ -234,9 +234,9 @@ namespace LoginToCalmeRel
             
             if (webView.Source.AbsoluteUri.StartsWith(rUrl))
             {
-                // Decoding the whole query before splitting means an encoded '&' or '=' inside a
-                // value will break the pairs apart.
-                string responseUri = WebUtility.UrlDecode(webView.Source.Query);
+                // The query is split while still encoded, so an escaped '&', '=' or '+' inside a
+                // value stays in it; ParseQueryString decodes each key and value.
+                string responseUri = webView.Source.Query;
 
                 // Extract the authorization code from the response URI
                 Dictionary<string, string> queryParams = ParseQueryString(responseUri);
@@ -275,12 +275,12 @@ namespace LoginToCalmeRel
                 foreach (string keyValuePair in keyValuePairs)
                 {
                     string[] pair = keyValuePair.Split('=');
-                    // Pairs without exactly one '=' are dropped, including a value that itself
-                    // contains '='. A key that appears twice keeps its last value.
+                    // Pairs without exactly one '=' are dropped. A key that appears twice keeps its
+                    // last value.
                     if (pair.Length == 2)
                     {
-                        string key = pair[0];
-                        string value = pair[1];
+                        string key = WebUtility.UrlDecode(pair[0]);
+                        string value = WebUtility.UrlDecode(pair[1]);
                         queryParams[key] = value;
                     }
                 }

@@ -31,10 +31,7 @@ namespace LoginToCalmeRel
                     {
                         var workbookConnection = pivotTableCache.WorkbookConnection;
 
-                        // WorkbookConnection is read here before the null check on the next line,
-                        // so a pivot without a connection raises inside this try and is only
-                        // logged.
-                        var oleDbConnection = workbookConnection.OLEDBConnection;
+                        var oleDbConnection = workbookConnection?.OLEDBConnection;
                         if (workbookConnection != null && oleDbConnection != null)
                         {
                             DateTime connectionLastRefresh = oleDbConnection.RefreshDate;

@@ -611,20 +611,21 @@ namespace LoginToCalmeRel
         }
 
 
-        internal virtual void CreatePivotConnection(Workbook activeWorkbook, string connectionName, string connectionDescription, string connectionString, string modelId)
+        internal virtual bool CreatePivotConnection(Workbook activeWorkbook, string connectionName, string connectionDescription, string connectionString, string modelId)
         {
             try
             {
                 Logger.LogDebug("Creating pivot connection");
-                // Errors are reported and swallowed, so the caller goes on to wait for the
-                // connection and create the pivot.
+                // Errors are reported and return false, so the caller stops before the pivot.
                 excelService.CreatePivotConnection(activeWorkbook, connectionName, connectionDescription, connectionString, modelId);
                 Logger.LogInfo("Pivot connection '" + connectionName + "' created successfully");
+                return true;
             }
             catch (Exception exc)
             {
                 Logger.LogException("Error creating connection '" + connectionName + "'", exc);
                 ExitAddConnection("There was an error creating the connection: " + exc.Message, "Error");
+                return false;
             }
         }
         internal virtual bool CreatePivotTable(Workbook activeWorkbook, string connectionName)
@@ -1305,7 +1306,7 @@ namespace LoginToCalmeRel
 
         private bool UpdateConnectionString(WorkbookConnection connection, string authToken, string userId, bool shouldRefreshConnection, string serverUrl = null, bool scheduledRefresh = false)
         {
-            if (connection == null || connection.OLEDBConnection == null) return false;
+            if (connection == null || connection.Type != XlConnectionType.xlConnectionTypeOLEDB || connection.OLEDBConnection == null) return false;
 
             var oledb = connection.OLEDBConnection;
             var connectionString = (string)oledb.Connection;
@@ -1382,10 +1383,10 @@ namespace LoginToCalmeRel
                 {
                     Directory.CreateDirectory(LoginToCalmeRel.Services.ExcelService.OdcDirectory);
                     oledb.SaveAsODC(localOdcSave, Type.Missing, Type.Missing);
-                    LoginToCalmeRel.Services.ExcelService.SanitizeOdcFile(localOdcSave);
                     // The path is marked clean only after SaveAsODC and SanitizeOdcFile have both
                     // succeeded. After a failure it stays unmarked, so the next call tries again.
-                    MarkOdcClean(localOdcSave);
+                    if (LoginToCalmeRel.Services.ExcelService.SanitizeOdcFile(localOdcSave))
+                        MarkOdcClean(localOdcSave);
                     Logger.LogDebug("Re-wrote ODC file without credentials: " + localOdcSave);
                 }
                 catch (Exception ex) { Logger.LogDebug($"Could not re-write ODC file for '{connection.Name}': {ex.Message}"); }
@@ -1756,7 +1757,7 @@ namespace LoginToCalmeRel
             Logger.LogDebug("Connection string built successfully");
 
             // Create the pivot connection
-            CreatePivotConnection(activeWorkbook, connectionName, connectionDescription, connectionString, selectedModelId);
+            if (!CreatePivotConnection(activeWorkbook, connectionName, connectionDescription, connectionString, selectedModelId)) return;
 
             // Wait for connection to be registered before creating pivot table
             WaitForConnectionReady(activeWorkbook, ExcelService.SanitizeConnectionName(connectionName), 2000, 50);
@@ -1858,7 +1859,8 @@ namespace LoginToCalmeRel
             var result = new List<(string, string, string)>();
             foreach (WorkbookConnection conn in wb.Connections)
             {
-                if (conn.OLEDBConnection != null)
+                // Only an OLE DB connection has an OLEDBConnection; reading it on another type throws.
+                if (conn.Type == XlConnectionType.xlConnectionTypeOLEDB && conn.OLEDBConnection != null)
                 {
                     var oledb = conn.OLEDBConnection;
                     string connStr = oledb.Connection;

@@ -183,12 +183,12 @@ namespace LoginToCalmeRel.Services
                 string connectionName = connectionBuilder.BuildConnectionName(datasourceUrlToUse, catalogId, modelId);
                 string connectionString = connectionBuilder.BuildConnectionString(datasourceUrlToUse, catalogId, modelId, userGuid, sessionToken);
 
-                helper.CreatePivotConnection(
+                if (!helper.CreatePivotConnection(
                     activeWorkbook,
                     connectionName,
                     $"Opened from {System.IO.Path.GetFileName(odcPath)}",
                     connectionString,
-                    modelId);
+                    modelId)) return;
 
                 // Waits a bounded time for the connection to be ready before building on it.
                 helper.WaitForConnectionReady(activeWorkbook, ExcelService.SanitizeConnectionName(connectionName), 2000, 50);
@@ -270,10 +270,9 @@ namespace LoginToCalmeRel.Services
                 return false;
             }
 
-            // All three of server, catalog and model must match. Because the server is compared as
-            // the raw datasource URL, a connection whose URL differs only by added query text,
-            // such as passwordAsJwt=true, is not counted as a match.
-            return Same(ConnectionStringParser.GetDataSource(connectionString), datasourceUrl)
+            // All three of server, catalog and model must match. The server is compared with the
+            // passwordAsJwt=true flag on both sides, as a connection made from the file gets it.
+            return Same(AppendPasswordAsJwt(ConnectionStringParser.GetDataSource(connectionString)), AppendPasswordAsJwt(datasourceUrl))
                 && Same(ConnectionStringParser.GetCatalog(connectionString), catalogId)
                 && Same(ConnectionStringParser.GetCube(connectionString), modelId);
         }

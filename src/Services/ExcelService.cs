@@ -132,8 +132,10 @@ namespace LoginToCalmeRel.Services
                     {
                         SaveAsOdc(excelConnection.OLEDBConnection, odcFilePath);
                         // SaveAsODC persists the live connection, which may carry the token
-                        // in its Password= attribute. Scrub it straight off the file.
-                        SanitizeOdcFile(odcFilePath);
+                        // in its Password= attribute. Scrub it straight off the file; a file it
+                        // stays in is written again by the manual generation below.
+                        if (!SanitizeOdcFile(odcFilePath))
+                            throw new IOException("Could not remove the credential from " + odcFilePath);
                         Logger.LogInfo("Connection saved via SaveAsODC at: " + odcFilePath);
                     }
                     else

@@ -95,10 +95,10 @@ namespace LoginToCalmeRel.Services
                 }
             }
 
-            // At least three opening brackets are needed in the part before ".&[". For example,
-            // "[A].[B].[C].&[x]" yields "[A].[B].[C]", while "[A].[B].&[x]" has two and yields
-            // null.
-            if (bracketCount < 3)
+            // At least two opening brackets are needed in the part before ".&[". For example,
+            // "[A].[B].[C].&[x]" yields "[A].[B].[C]" and "[A].[B].&[x]" yields "[A].[B]", while
+            // "[A].&[x]" has one and yields null.
+            if (bracketCount < 2)
             {
                 return null;
             }

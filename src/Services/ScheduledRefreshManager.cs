@@ -277,6 +277,7 @@ namespace LoginToCalmeRel.Services
                             : ScheduledRefreshOutcome.MissedWindow;
                         var record = RecordOutcome(pair.Key, entry, dueAt, outcome, null, 0);
                         PersistQuietly(wb, entry, AdvanceOrDisarm(pair.Key, entry, now));
+                        LoginToCalmeRel.Utils.ComRelease.Release(wb);
                         UpdatePowerState();
                         NotifyRunCompleted(record);
                         continue;
@@ -294,6 +295,7 @@ namespace LoginToCalmeRel.Services
                             Logger.LogInfo($"ScheduledRefresh: '{pair.Key}' is due but Excel is busy " +
                                 $"(a dialog is open, or a cell is being edited); will retry until {dueAt + CatchUpWindow:g}");
                         }
+                        LoginToCalmeRel.Utils.ComRelease.Release(wb);
                         continue;
                     }
 
@@ -344,9 +346,13 @@ namespace LoginToCalmeRel.Services
                 if (transientHold) PowerManagement.AllowSleep();
                 // The next run is computed from the time the run finished, not when it was due, so
                 // a run that ran past its next daily slot skips that slot rather than firing
-                // straight away.
-                bool stillArmed = AdvanceOrDisarm(key, entry, _now());
-                PersistQuietly(wb, entry, stillArmed);
+                // straight away. A schedule the user set or cleared during the run is left as is.
+                if (_schedules.TryGetValue(key, out var current) && ReferenceEquals(current, entry))
+                {
+                    bool stillArmed = AdvanceOrDisarm(key, entry, _now());
+                    PersistQuietly(wb, entry, stillArmed);
+                }
+                LoginToCalmeRel.Utils.ComRelease.Release(wb);
                 UpdatePowerState();
                 NotifyRunCompleted(record);
             }

@@ -345,7 +345,7 @@ namespace LoginToCalmeRel.Services
         internal static void RecordSuccessfulRenewal(string serverUrl, DateTimeOffset at)
         {
             if (!string.IsNullOrEmpty(serverUrl))
-                _lastRenewal[serverUrl] = at;
+                _lastRenewal[BlockKey(serverUrl)] = at;
         }
 
         /// <summary>
@@ -359,9 +359,8 @@ namespace LoginToCalmeRel.Services
             if (string.IsNullOrEmpty(serverUrl))
                 return false;
 
-            // RecordSuccessfulRenewal stores the URL as given, without BlockKey normalisation, so
-            // a lookup with a trailing slash and one without it find different entries.
-            if (!_lastRenewal.TryGetValue(serverUrl, out var renewedAt))
+            // Stamps are kept under BlockKey, so a trailing slash finds the same entry.
+            if (!_lastRenewal.TryGetValue(BlockKey(serverUrl), out var renewedAt))
                 return false;
 
             elapsed = now - renewedAt;

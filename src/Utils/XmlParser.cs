@@ -159,10 +159,11 @@ namespace LoginToCalmeRel.Utils
                                   StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                // Levels that have the All bit set are skipped. A missing or unparsable LEVEL_TYPE
+                // All levels are skipped. LEVEL_TYPE is a code, not a set of bits: geography and
+                // business codes such as 0x2003 are odd too. A missing or unparsable LEVEL_TYPE
                 // keeps the row.
                 if (int.TryParse(row.Element(ns + "LEVEL_TYPE")?.Value, out int levelType)
-                    && (levelType & 1) != 0) // MDLEVEL_TYPE_ALL
+                    && levelType == 1) // MDLEVEL_TYPE_ALL
                     continue;
 
                 string levelUniqueName = row.Element(ns + "LEVEL_UNIQUE_NAME")?.Value;

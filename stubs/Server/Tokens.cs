@@ -35,7 +35,8 @@ namespace CalmeRelServerStandIn
 
         public string IssueCode(string clientId, string redirectUri, string challenge, bool offline)
         {
-            string code = Base64Url(RandomBytes(32));
+            // Plain base64, padding and all, as some servers issue codes; the redirect escapes it.
+            string code = Convert.ToBase64String(RandomBytes(32));
             codes[code] = new PendingCode
             {
                 ClientId = clientId,

@@ -130,7 +130,7 @@ namespace CalmeRelServerStandIn
                         ("DIMENSION_UNIQUE_NAME", DimensionUName(h)), ("HIERARCHY_UNIQUE_NAME", HierarchyUName(h)),
                         ("HIERARCHY_CAPTION", Name(h)), ("LEVEL_NAME", Name(l)), ("LEVEL_UNIQUE_NAME", LevelUName(h, l)),
                         ("LEVEL_CAPTION", Name(l)), ("LEVEL_NUMBER", n),
-                        ("LEVEL_TYPE", l.Name == "all" ? 1 : 0),
+                        ("LEVEL_TYPE", l.Name == "all" ? 1 : (int?)l.Attribute("type") ?? 0),
                         ("LEVEL_IS_EXCEL_FILTERABLE", (string)l.Attribute("excelFilterable") ?? "true"))))));
                 default:
                     throw new Exception("Unsupported Discover request type '" + requestType + "'");

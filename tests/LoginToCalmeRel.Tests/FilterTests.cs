@@ -148,6 +148,8 @@ namespace LoginToCalmeRel.Tests
             Assert.Equal("From Sheet1!$E$20", Find<Label>(form, "lblSource").Text);
             Find<TextBox>(form, "txtValues").Text = "Seattle";
             Assert.Equal("", Find<Label>(form, "lblSource").Text);
+            // A filter's range is kept by level, and a two-part member reference names its level too.
+            Assert.Equal("[Store Geography].[Store City]", PivotTableManager.DeriveLevelFromMemberUName("[Store Geography].[Store City].&[Hoffman Estates]"));
         }
     }
 }

@@ -54,11 +54,19 @@ namespace LoginToCalmeRel.Tests
                 var due = DateTime.Now.AddSeconds(-1);
                 manager.SetSchedule(wb, due, true, true);
                 string told = Tick(s, manager);
-                string after = $"{conn.Connection.Contains("Timeout")} '{conn.SourceConnectionFile}' {manager.GetSchedule(wb) == due.AddDays(1)}";
+                string after = $"{conn.Connection.Contains("Timeout")} '{conn.SourceConnectionFile}' {manager.GetSchedule(wb) == due.AddDays(1)}", first = during;
+
+                // A schedule the user sets while a run is going stays as they set it.
+                var later = DateTime.Now.AddHours(1);
+                s.App.SheetPivotTableUpdate += (sh, pt) => manager.SetSchedule(wb, later, false, false);
+                manager.SetSchedule(wb, DateTime.Now.AddSeconds(-1), false, false);
+                s.Told.Clear();
+                Tick(s, manager);
+                string kept = (manager.GetSchedule(wb) == later).ToString();
                 manager.SetSchedule(wb, null, false, false);
-                return new[] { told.Substring(0, told.IndexOf(" at ")), during, after, ScheduledRefreshStatus.Get(WorkbookKey.For(wb)).Outcome.ToString(), ExecutionState() };
+                return new[] { told.Substring(0, told.IndexOf(" at ")), first, after, ScheduledRefreshStatus.Get(WorkbookKey.For(wb)).Outcome.ToString(), kept, ExecutionState() };
             });
-            Assert.Equal(new[] { ToldInfo + "Scheduled refresh completed", "True '' 80000001", "False '/tmp/Conn.odc' True", "Success", "80000000" }, facts);
+            Assert.Equal(new[] { ToldInfo + "Scheduled refresh completed", "True '' 80000001", "False '/tmp/Conn.odc' True", "Success", "True", "80000000" }, facts);
         }
 
         [Fact]
