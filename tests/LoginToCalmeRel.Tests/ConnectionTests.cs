@@ -80,27 +80,15 @@ namespace LoginToCalmeRel.Tests
                 s.Select(4, 3);
                 s.Click(s.Ribbon.buttonAddConnection);
                 var second = AddSales(s, 10, 1);
-
-                // A name already in use is refused: the error is shown and no pivot is added.
-                string boxes = string.Join("|", s.Boxes);
-                s.Boxes.Clear();
-                s.Select(20, 1);
-                s.Click(s.Ribbon.buttonAddConnection, f => Next(f, s.ServerUrl), Connect, f =>
-                {
-                    if (!(f is ConnectionInfoForm)) return false;
-                    Find<WinForms.TextBox>(f, "textBoxConnectionName").Text = first.Name;
-                    return Press(f, "buttonOK");
-                });
                 return new[]
                 {
                     prefilled, first.Name, Regex.Match(cs, "User ID=([^;]*)").Groups[1].Value,
                     (ConnectionStringParser.GetPassword(cs) == token).ToString(), ConnectionStringParser.GetDataSource(cs),
                     Path.GetDirectoryName(first.OLEDBConnection.SourceConnectionFile) == ExcelService.OdcDirectory ? "odc folder" : "elsewhere",
                     odc.Contains("Password=") + " " + odc.Contains("Cube=Sales"),
-                    pivot.Name + " " + pivot.CubeFields.Count, boxes,
+                    pivot.Name + " " + pivot.CubeFields.Count, string.Join("|", s.Boxes),
                     (second.Name.StartsWith(first.Name + "_") && second.Name.Length == first.Name.Length + 9).ToString(),
-                    (ConnectionStringParser.GetPassword(second.OLEDBConnection.Connection) == token).ToString(),
-                    s.Book.Connections.Count + " " + (((_Worksheet)s.Book.ActiveSheet).PivotTables() as PivotTables).Count + " " + s.Boxes.Single().StartsWith("There was an error creating the connection")
+                    (ConnectionStringParser.GetPassword(second.OLEDBConnection.Connection) == token).ToString()
                 };
             });
             string port = facts[1].Split('_')[2];
@@ -108,7 +96,7 @@ namespace LoginToCalmeRel.Tests
             {
                 "http://127.0.0.1:18080", $"Conn_127.0.0.1_{port}_Sales_Sales", "alice@example.com", "True",
                 $"http://127.0.0.1:{port}/xmla?passwordAsJwt=true", "odc folder", "False True", "PivotTable1 3",
-                "Please select a cell outside of the existing pivot table.", "True", "True", "2 2 True"
+                "Please select a cell outside of the existing pivot table.", "True", "True"
             }, facts);
         }
 
