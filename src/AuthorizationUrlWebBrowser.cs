@@ -19,13 +19,13 @@ namespace LoginToCalmeRel
     {
         private readonly WebView2 webView = new WebView2();
         private readonly TaskCompletionSource<string> completionSource;
-        private readonly string rUrl = "";
+        private readonly string redirectUrl = "";
         private readonly string authorizationUrl = "";
         private Exception navigationFailure;
 
-        public AuthorizationUrlWebBrowser(string rUrl, string authorizationUrl)
+        public AuthorizationUrlWebBrowser(string redirectUrl, string authorizationUrl)
         {
-            this.rUrl = rUrl;
+            this.redirectUrl = redirectUrl;
             this.authorizationUrl = authorizationUrl;
             // The task is shared through Helper rather than created here, so the awaiting caller
             // and this form must both use the same instance.
@@ -214,7 +214,7 @@ namespace LoginToCalmeRel
             // Load errors on the redirect page are ignored so the code can still be read from its
             // URL. Cancelled navigations are also skipped, because moving on to the redirect
             // cancels the page before it.
-            if (webView.Source.AbsoluteUri.StartsWith(rUrl) == false && 
+            if (webView.Source.AbsoluteUri.StartsWith(redirectUrl) == false && 
                 e.IsSuccess == false && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 // The authentication page itself failed to load. Report it as an
@@ -232,14 +232,14 @@ namespace LoginToCalmeRel
                 return;
             }
             
-            if (webView.Source.AbsoluteUri.StartsWith(rUrl))
+            if (webView.Source.AbsoluteUri.StartsWith(redirectUrl))
             {
                 // The query is split while still encoded, so an escaped '&', '=' or '+' inside a
                 // value stays in it; ParseQueryString decodes each key and value.
-                string responseUri = webView.Source.Query;
+                string query = webView.Source.Query;
 
-                // Extract the authorization code from the response URI
-                Dictionary<string, string> queryParams = ParseQueryString(responseUri);
+                // Extract the authorization code from the redirect's query
+                Dictionary<string, string> queryParams = ParseQueryString(query);
 
                 if (queryParams.ContainsKey("code"))
                 {

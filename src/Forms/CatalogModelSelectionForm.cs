@@ -141,8 +141,7 @@ namespace LoginToCalmeRel.Forms
         {
             try
             {
-                var selectedItem = comboBoxCatalogs.SelectedItem;
-                if (selectedItem is Catalog selectedCatalog)
+                if (comboBoxCatalogs.SelectedItem is Catalog selectedCatalog)
                 {
                     if (cachedModels.TryGetValue(selectedCatalog.Id, out var cached))
                     {
@@ -245,7 +244,7 @@ namespace LoginToCalmeRel.Forms
             // Connect stays enabled only if there are models to connect to;
             // otherwise show CatalogHasNoModels.
             disabledTips.SetDisabled(buttonConnect,
-                models.Count > 0 ? (DisabledReason)null : DisabledReasons.CatalogHasNoModels);
+                models.Count > 0 ? null : DisabledReasons.CatalogHasNoModels);
         }
 
         private void buttonConnect_Click(object sender, EventArgs e)
@@ -283,7 +282,6 @@ namespace LoginToCalmeRel.Forms
                 comboBoxToolTip?.Dispose();
 
 
-                // Existing cleanup
                 disabledTips?.Dispose();
                 components?.Dispose();
 

@@ -19,7 +19,7 @@ namespace LoginToCalmeRel.Forms
         internal int ClosedHeight
         {
             get { return _closedHeight; }
-            // Height is assigned first so the remainder is measured against the new target.
+            // Height is assigned first so the excess is measured against the new target.
             set { _closedHeight = value; Height = value; FitClosedHeight(); }
         }
 
@@ -42,15 +42,15 @@ namespace LoginToCalmeRel.Forms
             if (_closedHeight <= 0 || !IsHandleCreated) return;
             // Extra height the control has over the target; e.g. Height 24 with ClosedHeight 21
             // gives 3, so an item height of 18 becomes 15.
-            int remainder = Height - _closedHeight;
+            int excess = Height - _closedHeight;
 
             // wParam -1 addresses the selection field height rather than a list item.
-            int getItemHeight = SendMessage(Handle, CB_GETITEMHEIGHT, new IntPtr(-1), IntPtr.Zero).ToInt32();
-            if (getItemHeight <= 0) return;
-            int wanted = getItemHeight - remainder;
+            int itemHeight = SendMessage(Handle, CB_GETITEMHEIGHT, new IntPtr(-1), IntPtr.Zero).ToInt32();
+            if (itemHeight <= 0) return;
+            int wanted = itemHeight - excess;
             // Skips non-positive results and a no-op resend, which also stops repeat calls from
             // drifting.
-            if (wanted <= 0 || wanted == getItemHeight) return;
+            if (wanted <= 0 || wanted == itemHeight) return;
             SendMessage(Handle, CB_SETITEMHEIGHT, new IntPtr(-1), new IntPtr(wanted));
         }
     }

@@ -8,8 +8,8 @@ namespace LoginToCalmeRel.Models
         public string LevelCaption { get; set; }
         public int LevelNumber { get; set; }
         /// <summary>
-        /// Defaults to true. The parsers shown do not set it, so it stays true unless a caller
-        /// applies the filterability map.
+        /// Defaults to true. XmlParser.ParseFilterableLevelsFromXml does not set it, so it stays true
+        /// unless a caller applies the filterability map.
         /// </summary>
         public bool IsExcelFilterable { get; set; } = true;
     }

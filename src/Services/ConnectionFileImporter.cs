@@ -250,9 +250,9 @@ namespace LoginToCalmeRel.Services
                     Logger.LogWarning("Import connection file: a matching connection has an unreadable name; adding a new one");
                     return null;
                 }
-                catch (Exception citEx)
+                catch (Exception compareEx)
                 {
-                    Logger.LogDebug($"Could not compare connection '{name}' against the saved file: {citEx.Message}");
+                    Logger.LogDebug($"Could not compare connection '{name}' against the saved file: {compareEx.Message}");
                 }
             }
 

@@ -307,7 +307,7 @@ namespace LoginToCalmeRel.Services
                 .ToList();
         }
 
-        // rest is "SheetName|PivotName|CubeField"
+        // sheetPivotField is "SheetName|PivotName|CubeField"
         private static FilterStateEntry PersistedEntry(string key, string sheetPivotField)
         {
             // Split limit 3 keeps any '|' in the cube field inside the last part; sheet and pivot
@@ -389,29 +389,29 @@ namespace LoginToCalmeRel.Services
                 // SheetName so the hosting-sheet lookup applies.
                 string sheetName = pivotEl.Attribute("sheet")?.Value;
 
-                foreach (var level in pivotEl.Elements(ns + "hierarchy"))
+                foreach (var hierarchyEl in pivotEl.Elements(ns + "hierarchy"))
                 {
-                    string cubeField = level.Attribute("cubeField")?.Value;
+                    string cubeField = hierarchyEl.Attribute("cubeField")?.Value;
                     if (string.IsNullOrEmpty(cubeField)) continue;
 
-                    bool isExclude = string.Equals(level.Attribute("mode")?.Value, "exclude", StringComparison.OrdinalIgnoreCase);
+                    bool isExclude = string.Equals(hierarchyEl.Attribute("mode")?.Value, "exclude", StringComparison.OrdinalIgnoreCase);
                     // Empty values are dropped on read, so an empty string in a value list does
                     // not survive a round trip.
-                    var values = level.Elements(ns + ValueName)
+                    var values = hierarchyEl.Elements(ns + ValueName)
                         .Select(v => v.Value)
                         .Where(v => !string.IsNullOrEmpty(v))
                         .ToList();
                     // Elements need the namespace, while attributes are read unqualified, matching
                     // how BuildFilterStateXml writes them.
-                    string raw = level.Element(ns + "rawText")?.Value;
+                    string raw = hierarchyEl.Element(ns + "rawText")?.Value;
 
                     entries.Add(new FilterStateEntry
                     {
                         PivotName = pivotName,
                         SheetName = string.IsNullOrEmpty(sheetName) ? null : sheetName,
                         CubeField = cubeField,
-                        LastLevel = level.Attribute("lastLevel")?.Value,
-                        RangeAddress = level.Attribute("rangeAddress")?.Value,
+                        LastLevel = hierarchyEl.Attribute("lastLevel")?.Value,
+                        RangeAddress = hierarchyEl.Attribute("rangeAddress")?.Value,
                         IsExclude = isExclude,
                         ExcludeValues = isExclude ? values : null,
                         IncludeValues = (!isExclude && values.Count > 0) ? values : null,
@@ -448,29 +448,29 @@ namespace LoginToCalmeRel.Services
                     root.Add(pivotEl);
                 }
 
-                var level = new XElement(ns + "hierarchy", new XAttribute("cubeField", e.CubeField));
+                var hierarchyEl = new XElement(ns + "hierarchy", new XAttribute("cubeField", e.CubeField));
                 if (!string.IsNullOrEmpty(e.LastLevel))
-                    level.Add(new XAttribute("lastLevel", e.LastLevel));
+                    hierarchyEl.Add(new XAttribute("lastLevel", e.LastLevel));
                 if (!string.IsNullOrEmpty(e.RangeAddress))
-                    level.Add(new XAttribute("rangeAddress", e.RangeAddress));
+                    hierarchyEl.Add(new XAttribute("rangeAddress", e.RangeAddress));
                 if (e.IsExclude)
                 {
-                    level.Add(new XAttribute("mode", "exclude"));
+                    hierarchyEl.Add(new XAttribute("mode", "exclude"));
                     if (e.ExcludeValues != null)
                     {
                         foreach (string v in e.ExcludeValues)
-                            level.Add(new XElement(ns + ValueName, v));
+                            hierarchyEl.Add(new XElement(ns + ValueName, v));
                     }
                 }
                 else if (e.IncludeValues != null)
                 {
                     foreach (string v in e.IncludeValues)
-                        level.Add(new XElement(ns + ValueName, v));
+                        hierarchyEl.Add(new XElement(ns + ValueName, v));
                 }
                 // raw filter text
                 if (!string.IsNullOrEmpty(e.RawText))
-                    level.Add(new XElement(ns + "rawText", e.RawText));
-                pivotEl.Add(level);
+                    hierarchyEl.Add(new XElement(ns + "rawText", e.RawText));
+                pivotEl.Add(hierarchyEl);
             }
 
             var doc = new XDocument(root);

@@ -45,7 +45,7 @@ namespace LoginToCalmeRel.Utils
                               Name = row.Element(ns + "CUBE_NAME")?.Value
                           });
 
-            return models.Where(c => !string.IsNullOrEmpty(c.Id)).ToList();
+            return models.Where(m => !string.IsNullOrEmpty(m.Id)).ToList();
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace LoginToCalmeRel.Utils
                                   StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                // All levels are skipped. LEVEL_TYPE is a code, not a set of bits: geography and
+                // The (All) level is skipped. LEVEL_TYPE is a code, not a set of bits: geography and
                 // business codes such as 0x2003 are odd too. A missing or unparsable LEVEL_TYPE
                 // keeps the row.
                 if (int.TryParse(row.Element(ns + "LEVEL_TYPE")?.Value, out int levelType)
