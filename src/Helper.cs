@@ -53,7 +53,7 @@ namespace LoginToCalmeRel
         /// Compared against COMException.HResult to recognise Excel refusing calls while busy. That
         /// case is logged as a warning, not shown to the user.
         /// </summary>
-        private const int VBA_E_IGNORE = -2146777998;
+        private const int VBA_E_IGNORE = unchecked((int)0x800AC472);
         /// <summary>
         /// 1800 seconds, that is 30 minutes per query during a scheduled refresh.
         /// </summary>
@@ -186,7 +186,7 @@ namespace LoginToCalmeRel
             Logger.LogDebug($"Stored session token for '{key}' (silent renewal available: {!string.IsNullOrEmpty(refreshToken)})");
             // The restore runs after the new entry is written, so anything reading the cache while
             // pivots are unblocked already finds the renewed token.
-            if (LoginToCalmeRel.Services.SessionKeepAlive.IsBlocked(key)) NotifySessionRestored(key);
+            if (SessionKeepAlive.IsBlocked(key)) NotifySessionRestored(key);
         }
 
         // Virtual so unit tests can stub out the renewal.
@@ -348,7 +348,7 @@ namespace LoginToCalmeRel
             // from the renewal history, and once the stamp is forgotten every loss would look like
             // a loss before the first renewal.
             WarnIfSessionDiedBeforeFirstRenewal(key);
-            LoginToCalmeRel.Services.SessionKeepAlive.ForgetRenewalStamp(key);
+            SessionKeepAlive.ForgetRenewalStamp(key);
             Logger.LogInfo($"Cleared the session credentials for '{key}' after an authentication failure");
         }
 
@@ -479,7 +479,7 @@ namespace LoginToCalmeRel
             catch { return; }
             if (workbook == null) return;
 
-            var workbookKey = LoginToCalmeRel.Services.WorkbookKey.For(workbook);
+            var workbookKey = WorkbookKey.For(workbook);
             if (string.IsNullOrEmpty(workbookKey)) return;
 
             var names = _openedConnections.GetOrAdd(
@@ -779,13 +779,13 @@ namespace LoginToCalmeRel
             if (!TryGetRefreshToken(serverUrl, out var refreshToken)) return false;
             try
             {
-                var p = provider ?? new KeycloakAuthenticationProvider();
+                var authProvider = provider ?? new KeycloakAuthenticationProvider();
                 var providerConfig = new Dictionary<string, string>();
                 // With an empty tokenUrl the key is left out, and the provider gets an empty
                 // configuration.
                 if (!string.IsNullOrEmpty(tokenUrl)) providerConfig["tokenUrl"] = tokenUrl;
 
-                var result = await p.TryRenewAsync(clientId, refreshToken, providerConfig);
+                var result = await authProvider.TryRenewAsync(clientId, refreshToken, providerConfig);
                 if (!result.Succeeded)
                 {
                     // Only a refusal from the server clears the credentials. Network or other
@@ -798,9 +798,9 @@ namespace LoginToCalmeRel
                 // The token is stored before the renewal stamp is recorded. StoreSessionToken also
                 // unblocks pivots for a datasource that was blocked.
                 StoreSessionToken(serverUrl, result.AccessToken, result.RefreshToken, result.UserId);
-                LoginToCalmeRel.Services.SessionKeepAlive.RecordSuccessfulRenewal(
+                SessionKeepAlive.RecordSuccessfulRenewal(
                     DatasourceKey(serverUrl), DateTimeOffset.UtcNow);
-                LoginToCalmeRel.Services.SessionKeepAlive.NoteObservedTokenLifetime(result.ExpiresInSeconds);
+                SessionKeepAlive.NoteObservedTokenLifetime(result.ExpiresInSeconds);
                 Logger.LogInfo($"Renewed session token for '{serverUrl}' without user interaction");
                 return true;
             }
@@ -848,8 +848,8 @@ namespace LoginToCalmeRel
                     wb, config.AuthUrlTemplate, config.TokenUrlTemplate);
                 foreach (var ds in datasources)
                 {
-                    if (TryGetSessionToken(ds.Item1, out var token, out var userId))
-                        UpdateWorkbookConnectionsSilently(wb, token, userId, false, ds.Item1);
+                    if (TryGetSessionToken(ds.serverUrl, out var token, out var userId))
+                        UpdateWorkbookConnectionsSilently(wb, token, userId, false, ds.serverUrl);
                 }
             }
             catch (Exception ex)
@@ -869,18 +869,18 @@ namespace LoginToCalmeRel
                 // With a null serverUrl both lookups miss and the interactive flow runs.
                 // StoreSessionToken then ignores the null key, so the token from that sign-in is
                 // not cached.
-                if (TryGetSessionToken(serverUrl, out var at, out var uid))
+                if (TryGetSessionToken(serverUrl, out var cachedToken, out var cachedUserId))
                 {
                     Logger.LogDebug($"Token valid for '{serverUrl}' — applying cached token (refresh={shouldRefreshConnection})");
-                    UpdateWorkbookConnection(activeWorkbook, at, uid, shouldRefreshConnection, serverUrl);
+                    UpdateWorkbookConnection(activeWorkbook, cachedToken, cachedUserId, shouldRefreshConnection, serverUrl);
                     return;
                 }
 
                 // Silent renewal with the refresh token — no user interaction
                 if (await TryRenewSessionTokenAsync(serverUrl, clientId, tokenUrl)
-                    && TryGetSessionToken(serverUrl, out var renewedAt, out var renewedUid))
+                    && TryGetSessionToken(serverUrl, out var renewedToken, out var renewedUserId))
                 {
-                    UpdateWorkbookConnection(activeWorkbook, renewedAt, renewedUid, shouldRefreshConnection, serverUrl);
+                    UpdateWorkbookConnection(activeWorkbook, renewedToken, renewedUserId, shouldRefreshConnection, serverUrl);
                     return;
                 }
 
@@ -908,18 +908,18 @@ namespace LoginToCalmeRel
             {
                 Logger.LogDebug("Refresh Worksheet Connection Started");
 
-                if (TryGetSessionToken(serverUrl, out var at, out var uid))
+                if (TryGetSessionToken(serverUrl, out var cachedToken, out var cachedUserId))
                 {
                     Logger.LogDebug($"Token valid for '{serverUrl}' — refreshing sheet data without re-auth");
-                    UpdateWorksheetConnection(activeWorkbook, activeSheet, at, uid, serverUrl);
+                    UpdateWorksheetConnection(activeWorkbook, activeSheet, cachedToken, cachedUserId, serverUrl);
                     return;
                 }
 
                 // Silent renewal with the refresh token — no user interaction
                 if (await TryRenewSessionTokenAsync(serverUrl, clientId, tokenUrl)
-                    && TryGetSessionToken(serverUrl, out var renewedAt, out var renewedUid))
+                    && TryGetSessionToken(serverUrl, out var renewedToken, out var renewedUserId))
                 {
-                    UpdateWorksheetConnection(activeWorkbook, activeSheet, renewedAt, renewedUid, serverUrl);
+                    UpdateWorksheetConnection(activeWorkbook, activeSheet, renewedToken, renewedUserId, serverUrl);
                     return;
                 }
 
@@ -1073,18 +1073,18 @@ namespace LoginToCalmeRel
                 {
                     // This never prompts. The first datasource that has no cached token and cannot
                     // renew ends the whole workbook's run with AuthFailed.
-                    if (!TryGetSessionToken(ds.Item1, out var token, out var userId))
+                    if (!TryGetSessionToken(ds.serverUrl, out var token, out var userId))
                     {
-                        if (!await TryRenewSessionTokenAsync(ds.Item1, config.ClientId, ds.Item3)
-                            || !TryGetSessionToken(ds.Item1, out token, out userId))
+                        if (!await TryRenewSessionTokenAsync(ds.serverUrl, config.ClientId, ds.tokenUrl)
+                            || !TryGetSessionToken(ds.serverUrl, out token, out userId))
                         {
-                            Logger.LogWarning($"Scheduled refresh: could not obtain a token for '{ds.Item1}' without user interaction");
+                            Logger.LogWarning($"Scheduled refresh: could not obtain a token for '{ds.serverUrl}' without user interaction");
                             return ScheduledRefreshOutcome.AuthFailed;
                         }
                     }
                     // Connections are updated without refresh and with scheduledRefresh set, so
                     // ODC links stay cleared and no dialog is shown.
-                    UpdateWorkbookConnection(wb, token, userId, false, ds.Item1, true);
+                    UpdateWorkbookConnection(wb, token, userId, false, ds.serverUrl, true);
                 }
                 // The pre-flight result becomes the outcome of the whole call, so authentication
                 // alone does not count as success.
@@ -1165,12 +1165,12 @@ namespace LoginToCalmeRel
         {
             var configured = GetConfigValueOrDefault(
                 "scheduledRefreshCommandTimeoutSeconds",
-                DefaultScheduledCommandTimeoutSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                DefaultScheduledCommandTimeoutSeconds.ToString(CultureInfo.InvariantCulture));
             // Zero is accepted and leaves queries unbounded, because ApplyCommandTimeout does
             // nothing for zero. Negative or non-numeric values fall back: "-5" and "abc" both give
             // 1800.
-            if (int.TryParse(configured, System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out var seconds) && seconds >= 0)
+            if (int.TryParse(configured, NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out var seconds) && seconds >= 0)
                 return seconds;
 
             Logger.LogWarning($"scheduledRefreshCommandTimeoutSeconds is '{configured}', which is not a whole number of " +
@@ -1338,7 +1338,7 @@ namespace LoginToCalmeRel
 
             // This is the string still in place before the write below. It is the baseline for the
             // inlineIsCurrent comparison, so it must be read before Connection is assigned.
-            var connString = (string)oledb.Connection;
+            var previousConnectionString = (string)oledb.Connection;
             // With AlwaysUseConnectionFile set to false, Excel uses the inline string written
             // below rather than re-reading the .odc file. Each setting is best-effort and is
             // logged when it fails.
@@ -1352,18 +1352,18 @@ namespace LoginToCalmeRel
             try
             {
                 if (connection.Parent is Workbook localWorkbook)
-                    ForgetOpenedConnection(LoginToCalmeRel.Services.WorkbookKey.For(localWorkbook), connection.Name);
+                    ForgetOpenedConnection(WorkbookKey.For(localWorkbook), connection.Name);
             }
             catch (Exception ex) { Logger.LogDebug($"Could not reset the opened-connection marker for '{connection.Name}': {ex.Message}"); }
 
             // Write ODC file with credentials stripped. The workbook retains its SourceConnectionFile
             // path so it relinks on next open but Excel finds no credentials there.
-            string localOdcSave = null;
+            string odcPath = null;
             try
             {
-                localOdcSave = Path.Combine(
-                    LoginToCalmeRel.Services.ExcelService.OdcDirectory,
-                    LoginToCalmeRel.Services.ExcelService.SanitizeConnectionName(connection.Name) + ".odc");
+                odcPath = Path.Combine(
+                    ExcelService.OdcDirectory,
+                    ExcelService.SanitizeConnectionName(connection.Name) + ".odc");
             }
             catch (Exception ex) { Logger.LogDebug($"Could not resolve ODC path for '{connection.Name}': {ex.Message}"); }
 
@@ -1371,23 +1371,23 @@ namespace LoginToCalmeRel
             // the token leaves inlineIsCurrent true. The .odc file is then re-written only when it
             // is not already known clean.
             var inlineIsCurrent = string.Equals(
-                ConnectionStringParser.StripPassword(connString),
+                ConnectionStringParser.StripPassword(previousConnectionString),
                 ConnectionStringParser.StripPassword(connectionString),
                 StringComparison.Ordinal);
             // The ODC is re-written when a non-password part of the string changed, or when this
             // process has no record of a sanitized file at that path (for example after the file
             // was deleted).
-            if (localOdcSave != null && (!inlineIsCurrent || !OdcKnownClean(localOdcSave)))
+            if (odcPath != null && (!inlineIsCurrent || !OdcKnownClean(odcPath)))
             {
                 try
                 {
-                    Directory.CreateDirectory(LoginToCalmeRel.Services.ExcelService.OdcDirectory);
-                    oledb.SaveAsODC(localOdcSave, Type.Missing, Type.Missing);
+                    Directory.CreateDirectory(ExcelService.OdcDirectory);
+                    oledb.SaveAsODC(odcPath, Type.Missing, Type.Missing);
                     // The path is marked clean only after SaveAsODC and SanitizeOdcFile have both
                     // succeeded. After a failure it stays unmarked, so the next call tries again.
-                    if (LoginToCalmeRel.Services.ExcelService.SanitizeOdcFile(localOdcSave))
-                        MarkOdcClean(localOdcSave);
-                    Logger.LogDebug("Re-wrote ODC file without credentials: " + localOdcSave);
+                    if (ExcelService.SanitizeOdcFile(odcPath))
+                        MarkOdcClean(odcPath);
+                    Logger.LogDebug("Re-wrote ODC file without credentials: " + odcPath);
                 }
                 catch (Exception ex) { Logger.LogDebug($"Could not re-write ODC file for '{connection.Name}': {ex.Message}"); }
             }
@@ -1399,9 +1399,9 @@ namespace LoginToCalmeRel
                 // This only fills an empty link, so it never points a connection at a different
                 // file. During a scheduled refresh the link stays as SuspendOdcLinks left it until
                 // RestoreOdcLinks runs.
-                if (!scheduledRefresh && localOdcSave != null && File.Exists(localOdcSave)
+                if (!scheduledRefresh && odcPath != null && File.Exists(odcPath)
                     && string.IsNullOrEmpty(oledb.SourceConnectionFile))
-                    oledb.SourceConnectionFile = localOdcSave;
+                    oledb.SourceConnectionFile = odcPath;
             }
             catch (Exception ex) { Logger.LogDebug($"Could not restore SourceConnectionFile for '{connection.Name}': {ex.Message}"); }
 
@@ -1431,7 +1431,7 @@ namespace LoginToCalmeRel
                 UpdateWorkbookConnectionsSilently(wb, token, userId, false, serverUrl);
                 return true;
             }
-            catch (COMException ex) when (LoginToCalmeRel.Utils.ComErrors.IsTransientBusy(ex))
+            catch (COMException ex) when (ComErrors.IsTransientBusy(ex))
             {
                 // Excel is busy (modal dialog/edit mode); the next keep-alive tick retries.
                 Logger.LogDebug($"Re-injection skipped for '{serverUrl}' (Excel busy): {ex.Message}");
@@ -1605,13 +1605,12 @@ namespace LoginToCalmeRel
             }
             Logger.LogDebug($"User provided Server URL: {serverForm.ServerUrl}");
 
-            string raw = UrlParser.GetServerUrl(serverForm.ServerUrl);
-            if (string.IsNullOrWhiteSpace(raw))
+            string serverUrl = UrlParser.GetServerUrl(serverForm.ServerUrl);
+            if (string.IsNullOrWhiteSpace(serverUrl))
             {
                 Logger.LogDebug("Parsed Server URL is empty after processing");
                 return;
             }
-            string serverUrl = raw;
             Logger.LogDebug($"Parsed Server URL: {serverUrl}");
 
             // Temporarily negate the automatic authentication
@@ -1627,18 +1626,18 @@ namespace LoginToCalmeRel
             string refreshToken = null;
             string userId = null;
 
-            // Reuse de la session token existant — pas de re-auth si la session est encore valide
-            if (TryGetSessionToken(serverUrl, out var cachedAt, out var cachedUid))
+            // Reuse the existing session token: no new sign-in while the session is still valid
+            if (TryGetSessionToken(serverUrl, out var cachedToken, out var cachedUserId))
             {
                 Logger.LogDebug($"ExecuteAddConnection: reusing session token for key='{serverUrl}'");
-                accessToken = cachedAt;
-                userId = cachedUid;
+                accessToken = cachedToken;
+                userId = cachedUserId;
             }
             else if (await TryRenewSessionTokenAsync(serverUrl, clientId, tokenUrl)
-                     && TryGetSessionToken(serverUrl, out var renewedAt, out var renewedUid))
+                     && TryGetSessionToken(serverUrl, out var renewedToken, out var renewedUserId))
             {
-                accessToken = renewedAt;
-                userId = renewedUid;
+                accessToken = renewedToken;
+                userId = renewedUserId;
             }
 
             if (string.IsNullOrEmpty(accessToken))
@@ -1652,7 +1651,7 @@ namespace LoginToCalmeRel
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogException($"Authentication failed", ex);
+                    Logger.LogException("Authentication failed", ex);
                     ExitAddConnection(ex is TaskCanceledException ? null : $"Authentication failed: {ex.Message}\n\nPlease check your credentials and try again.", "Authentication Error");
                     return;
                 }
@@ -1692,7 +1691,7 @@ namespace LoginToCalmeRel
             }
 
             // Validate URL format
-            if (!Uri.TryCreate(engineXmlaUrl, UriKind.Absolute, out var validUri))
+            if (!Uri.TryCreate(engineXmlaUrl, UriKind.Absolute, out _))
             {
                 Logger.LogDebug($"engineXmlaUrl is not a valid URL: {engineXmlaUrl}");
                 ExitAddConnection($"The Server URL '{engineXmlaUrl}' is not a valid URL. Please check your configuration and try again.", "Invalid Server URL");
@@ -1851,12 +1850,12 @@ namespace LoginToCalmeRel
             }
         }
 
-        private List<(string, string, string)> GetCalmeRelConnectionsDatasourceFromWorkbook(Workbook wb, string authUrlTemplate, string tokenUrlTemplate)
+        private List<(string serverUrl, string authUrl, string tokenUrl)> GetCalmeRelConnectionsDatasourceFromWorkbook(Workbook wb, string authUrlTemplate, string tokenUrlTemplate)
         {
             // Duplicates are removed by exact server string. Each tuple is (server URL, auth URL,
             // token URL), built from the templates.
             var dataSources = new HashSet<string>();
-            var result = new List<(string, string, string)>();
+            var result = new List<(string serverUrl, string authUrl, string tokenUrl)>();
             foreach (WorkbookConnection conn in wb.Connections)
             {
                 // Only an OLE DB connection has an OLEDBConnection; reading it on another type throws.
@@ -1882,14 +1881,14 @@ namespace LoginToCalmeRel
             return result;
         }
 
-        private List<(string, string, string)> GetCalmeRelConnectionsDatasourceFromWorksheet(
+        private List<(string serverUrl, string authUrl, string tokenUrl)> GetCalmeRelConnectionsDatasourceFromWorksheet(
             Workbook wb, 
             Worksheet ws,
             string authUrlTemplate,
             string tokenUrlTemplate)
         {
             var dataSources = new HashSet<string>();
-            var result = new List<(string, string, string)>();
+            var result = new List<(string serverUrl, string authUrl, string tokenUrl)>();
             var connectionNames = GetConnectionNamesFromWorksheet(ws);
 
             foreach (string connectionName in connectionNames)
@@ -1987,13 +1986,13 @@ namespace LoginToCalmeRel
                 foreach (var ds in GetCalmeRelConnectionsDatasourceFromWorkbook(wb, config.AuthUrlTemplate, config.TokenUrlTemplate))
                 {
                     // A datasource that already has a valid token is left unblocked.
-                    if (TryGetSessionToken(ds.Item1, out _, out _)) continue;
+                    if (TryGetSessionToken(ds.serverUrl, out _, out _)) continue;
                     // The datasource is marked blocked only when at least one pivot was actually
                     // disabled. StoreSessionToken later checks that mark to unblock it.
-                    if (PivotTableManager.BlockPivotTablesForDatasource(wb, ds.Item1) > 0)
+                    if (PivotTableManager.BlockPivotTablesForDatasource(wb, ds.serverUrl) > 0)
                     {
-                        LoginToCalmeRel.Services.SessionKeepAlive.MarkBlocked(ds.Item1);
-                        Logger.LogInfo($"Blocked pivot tables for '{ds.Item1}' until sign-in completes");
+                        SessionKeepAlive.MarkBlocked(ds.serverUrl);
+                        Logger.LogInfo($"Blocked pivot tables for '{ds.serverUrl}' until sign-in completes");
                     }
                 }
             }
@@ -2077,13 +2076,13 @@ namespace LoginToCalmeRel
             try
             {
                 var blocked = new List<string>();
-                foreach (var ds in LoginToCalmeRel.Services.SessionKeepAlive.BlockedDatasources()) blocked.Add(ds);
+                foreach (var ds in SessionKeepAlive.BlockedDatasources()) blocked.Add(ds);
 
                 // Nothing is shown when no datasource is blocked.
                 if (blocked.Count == 0) return;
                 Logger.LogInfo($"Sign-in on open was cancelled; {blocked.Count} datasource(s) left blocked");
                 MessageBox.Show(
-                    LoginToCalmeRel.Services.SessionKeepAlive.BuildSignInRequiredMessage(string.Join(", ", blocked)),
+                    SessionKeepAlive.BuildSignInRequiredMessage(string.Join(", ", blocked)),
                     "CalmeRel sign-in required",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
@@ -2110,7 +2109,7 @@ namespace LoginToCalmeRel
                 if (!string.IsNullOrEmpty(onlyServerUrl))
                 {
                     var scoped = wbDataSources
-                        .Where(ds => string.Equals(ds.Item1, onlyServerUrl, StringComparison.OrdinalIgnoreCase))
+                        .Where(ds => string.Equals(ds.serverUrl, onlyServerUrl, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     // A server filter that matches nothing falls back to all CalmeRel connections
                     // instead of doing nothing.
@@ -2123,12 +2122,12 @@ namespace LoginToCalmeRel
                     {
                         // Datasources whose auth or token URL template produced nothing are
                         // skipped with an error instead of opening a broken sign-in.
-                        if (string.IsNullOrEmpty(ds.Item2) || string.IsNullOrEmpty(ds.Item3))
+                        if (string.IsNullOrEmpty(ds.authUrl) || string.IsNullOrEmpty(ds.tokenUrl))
                         {
-                            Logger.LogError($"RefreshConnectionsFromWorkbook: skipping '{ds.Item1}' — authUrl/tokenUrl are not configured in calmerelPlugin.config");
+                            Logger.LogError($"RefreshConnectionsFromWorkbook: skipping '{ds.serverUrl}' — authUrl/tokenUrl are not configured in calmerelPlugin.config");
                             continue;
                         }
-                        try { await ExecuteRefreshConnection(wb, config.ClientId, config.CodeChallengeMethod, ds.Item2, ds.Item3, config.RedirectUrl, config.Scopes, shouldRefreshConnection, ds.Item1); }
+                        try { await ExecuteRefreshConnection(wb, config.ClientId, config.CodeChallengeMethod, ds.authUrl, ds.tokenUrl, config.RedirectUrl, config.Scopes, shouldRefreshConnection, ds.serverUrl); }
                         catch (TaskCanceledException) { throw; }
                         catch (Exception ex) { Logger.LogException("RefreshConnectionsFromWorkbook: Error refreshing connection", ex); }
                     }
@@ -2145,7 +2144,7 @@ namespace LoginToCalmeRel
                 catch (Exception ex) { Logger.LogWarning("Error updating connection timestamp: " + ex.Message); }
                 // Metadata caches are cleared after the tokens change, so the prefetch below reads
                 // with the new credentials.
-                LoginToCalmeRel.Services.CalmeRelMetadataService.InvalidateMetadataCaches();
+                CalmeRelMetadataService.InvalidateMetadataCaches();
                 new LoginToCalmeRel.Services.PivotTableManager(this)
                     .PrefetchFilterableLevelsForWorkbook(wb);
                 Logger.LogInfo("RefreshConnectionsFromWorkbook: Refresh completed successfully");
@@ -2178,12 +2177,12 @@ namespace LoginToCalmeRel
                 {
                     foreach (var ds in worksheetDataSources)
                     {
-                        if (string.IsNullOrEmpty(ds.Item2) || string.IsNullOrEmpty(ds.Item3))
+                        if (string.IsNullOrEmpty(ds.authUrl) || string.IsNullOrEmpty(ds.tokenUrl))
                         {
-                            Logger.LogError($"RefreshConnectionsFromWorksheet: skipping '{ds.Item1}' — authUrl/tokenUrl are not configured in calmerelPlugin.config");
+                            Logger.LogError($"RefreshConnectionsFromWorksheet: skipping '{ds.serverUrl}' — authUrl/tokenUrl are not configured in calmerelPlugin.config");
                             continue;
                         }
-                        try { await ExecuteRefreshWorksheetConnection(wb, ws, config.ClientId, config.CodeChallengeMethod, ds.Item2, ds.Item3, config.RedirectUrl, config.Scopes, ds.Item1); }
+                        try { await ExecuteRefreshWorksheetConnection(wb, ws, config.ClientId, config.CodeChallengeMethod, ds.authUrl, ds.tokenUrl, config.RedirectUrl, config.Scopes, ds.serverUrl); }
                         catch (Exception ex) { Logger.LogException("RefreshConnectionsFromWorksheet: Error refreshing connection", ex); }
                     }
                 }
