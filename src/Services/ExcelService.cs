@@ -146,7 +146,7 @@ namespace LoginToCalmeRel.Services
                         odcFilePath = Path.Combine(odcFolder, sanitized + ".odc");
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Logger.LogException("Error during SaveAsODC, falling back to manual ODC file generation", ex);
                     // Fallback to manual generation if SaveAsODC fails
@@ -231,7 +231,7 @@ namespace LoginToCalmeRel.Services
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogException("Unexpected error creating connection", ex);
                 throw;
@@ -271,7 +271,7 @@ namespace LoginToCalmeRel.Services
 
                 // A password still parsed from the rewritten file means the scrub failed;
                 // returning false lets the caller treat the secret as left behind.
-                if (!string.IsNullOrEmpty(Utils.ConnectionStringParser.GetPassword(content)))
+                if (!string.IsNullOrEmpty(ConnectionStringParser.GetPassword(content)))
                 {
                     Logger.LogWarning("Could not remove the credential from ODC file: " + odcPath);
                     removed = false;
@@ -298,7 +298,7 @@ namespace LoginToCalmeRel.Services
         /// is nothing to do, so a clean file produces no write.
         /// </summary>
         internal static string ScrubOdcContent(string content) =>
-            SetOdcSavePassword(RepairOrphanedValue(Utils.ConnectionStringParser.StripPassword(content)), false);
+            SetOdcSavePassword(RepairOrphanedValue(ConnectionStringParser.StripPassword(content)), false);
 
         // Removes a value with no key from the connection string of the .odc content;
         // keys are left as they are.
@@ -338,7 +338,7 @@ namespace LoginToCalmeRel.Services
             if (element.Success)
             {
                 var inner = element.Groups[2];
-                var injected = Utils.ConnectionStringParser.SetPassword(inner.Value, token);
+                var injected = ConnectionStringParser.SetPassword(inner.Value, token);
                 spliced = content.Substring(0, inner.Index) +
                           injected +
                           content.Substring(inner.Index + inner.Length);
@@ -445,7 +445,7 @@ namespace LoginToCalmeRel.Services
                 // Falls back to the same default name SanitizeConnectionName uses for blank input.
                 if (string.IsNullOrWhiteSpace(sanitizedName)) sanitizedName = "CalmeRelConnection";
                 // Strip any Password attribute before writing the file.
-                connectionString = Utils.ConnectionStringParser.StripPassword(connectionString);
+                connectionString = ConnectionStringParser.StripPassword(connectionString);
                 Directory.CreateDirectory(odcDir);
 
                 var odcFilePath = Path.Combine(odcDir, sanitizedName + ".odc");
@@ -459,7 +459,7 @@ namespace LoginToCalmeRel.Services
                     new XElement(ns + "Connection",
                         new XElement(ns + "ConnectionString", connectionString ?? string.Empty),
                         new XElement(ns + "CommandType", "Cube"),
-                        new XElement(ns + "CommandText", Utils.ConnectionStringParser.GetCube(connectionString) ?? string.Empty),
+                        new XElement(ns + "CommandText", ConnectionStringParser.GetCube(connectionString) ?? string.Empty),
                         new XElement(ns + "AlwaysUseConnectionFile", bool.FalseString),
                         new XElement(ns + "Description", BuildDescription(description, connectionString))
                     ),
@@ -571,7 +571,7 @@ namespace LoginToCalmeRel.Services
             // Create a simple 8-character hash
             using (var sha1 = System.Security.Cryptography.SHA1.Create())
             {
-                var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+                var bytes = Encoding.UTF8.GetBytes(text);
                 var hash = sha1.ComputeHash(bytes);
                 // Keeps the first 4 bytes of the digest as 8 uppercase hex characters; this is for
                 // uniqueness only.
@@ -584,8 +584,7 @@ namespace LoginToCalmeRel.Services
             if (activeWorkbook == null) throw new ArgumentNullException(nameof(activeWorkbook));
             if (string.IsNullOrWhiteSpace(connectionName)) throw new ArgumentException(nameof(connectionName));
 
-            var wsRaw = activeWorkbook.ActiveSheet;
-            var ws = wsRaw as ExcelWorksheet;
+            var ws = activeWorkbook.ActiveSheet as ExcelWorksheet;
             if (ws == null)
                 throw new InvalidOperationException("ActiveSheet is not a worksheet.");
 

@@ -23,8 +23,8 @@ namespace LoginToCalmeRel.Services
     internal class OdcPrewarm
     {
         /// <summary>
-        /// This is the backstop's poll interval while waiting for Excel to open the connection, and
-        /// the slowdown step once the deadline has passed.
+        /// This is the backstop's poll interval while waiting for Excel to open the connection;
+        /// once the deadline has passed it polls every ScrubDeadlineMs.
         /// </summary>
         private const int ScrubPollMs = 1000;
         private const int ScrubDeadlineMs = 30000;

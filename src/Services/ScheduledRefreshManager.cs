@@ -73,7 +73,7 @@ namespace LoginToCalmeRel.Services
         }
 
         /// <summary>Arm (runAt has a value) or disarm (runAt is null) the schedule for a workbook.
-        /// An unsaved workbook (no FullName) cannot be keyed and returns silently.</summary>
+        /// An unsaved workbook is keyed for this session only (see WorkbookKey.For).</summary>
         /// <param name="keepAwake">When true, the computer is kept awake while the schedule is due
         /// (so an unattended weekend refresh actually runs); the lock screen may still engage.</param>
         public void SetSchedule(Workbook wb, DateTime? runAt, bool repeatDaily, bool keepAwake)
@@ -199,7 +199,7 @@ namespace LoginToCalmeRel.Services
                 string k = WorkbookKey.For(wbk);
                 // A workbook with no key, or a second one with the same key, is released here,
                 // since only the first per key is tracked.
-                if (k != null && !open.ContainsKey(k)) open[k] = wbk; else LoginToCalmeRel.Utils.ComRelease.Release(wbk);
+                if (k != null && !open.ContainsKey(k)) open[k] = wbk; else ComRelease.Release(wbk);
             }
             try
             {
@@ -234,7 +234,7 @@ namespace LoginToCalmeRel.Services
 
                 if (changed) UpdatePowerState();
             }
-            finally { foreach (Workbook wbk in open.Values) LoginToCalmeRel.Utils.ComRelease.Release(wbk); }
+            finally { foreach (Workbook wbk in open.Values) ComRelease.Release(wbk); }
         }
 
         public void OnTimerTick()
@@ -277,7 +277,7 @@ namespace LoginToCalmeRel.Services
                             : ScheduledRefreshOutcome.MissedWindow;
                         var record = RecordOutcome(pair.Key, entry, dueAt, outcome, null, 0);
                         PersistQuietly(wb, entry, AdvanceOrDisarm(pair.Key, entry, now));
-                        LoginToCalmeRel.Utils.ComRelease.Release(wb);
+                        ComRelease.Release(wb);
                         UpdatePowerState();
                         NotifyRunCompleted(record);
                         continue;
@@ -295,7 +295,7 @@ namespace LoginToCalmeRel.Services
                             Logger.LogInfo($"ScheduledRefresh: '{pair.Key}' is due but Excel is busy " +
                                 $"(a dialog is open, or a cell is being edited); will retry until {dueAt + CatchUpWindow:g}");
                         }
-                        LoginToCalmeRel.Utils.ComRelease.Release(wb);
+                        ComRelease.Release(wb);
                         continue;
                     }
 
@@ -352,7 +352,7 @@ namespace LoginToCalmeRel.Services
                     bool stillArmed = AdvanceOrDisarm(key, entry, _now());
                     PersistQuietly(wb, entry, stillArmed);
                 }
-                LoginToCalmeRel.Utils.ComRelease.Release(wb);
+                ComRelease.Release(wb);
                 UpdatePowerState();
                 NotifyRunCompleted(record);
             }
@@ -525,7 +525,7 @@ namespace LoginToCalmeRel.Services
                 {
                     if (string.Equals(WorkbookKey.For(wbk), workbookKey, StringComparison.OrdinalIgnoreCase))
                         return wbk;
-                    LoginToCalmeRel.Utils.ComRelease.Release(wbk);
+                    ComRelease.Release(wbk);
                 }
             }
             catch (Exception ex)
@@ -566,7 +566,7 @@ namespace LoginToCalmeRel.Services
                     {
                         Logger.LogDebug($"FindSchedulePart: read failed: {ex.Message}");
                     }
-                    if (!kept) LoginToCalmeRel.Utils.ComRelease.Release(part);
+                    if (!kept) ComRelease.Release(part);
                 }
             }
             catch (Exception ex)
@@ -575,7 +575,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (parts != null) LoginToCalmeRel.Utils.ComRelease.Release(parts);
+                if (parts != null) ComRelease.Release(parts);
             }
             return found;
         }
@@ -623,7 +623,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (part != null) LoginToCalmeRel.Utils.ComRelease.Release(part);
+                if (part != null) ComRelease.Release(part);
             }
         }
 
@@ -644,7 +644,7 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (existing != null) LoginToCalmeRel.Utils.ComRelease.Release(existing);
+                if (existing != null) ComRelease.Release(existing);
             }
 
             if (entry == null)
@@ -678,8 +678,8 @@ namespace LoginToCalmeRel.Services
             }
             finally
             {
-                if (added != null) LoginToCalmeRel.Utils.ComRelease.Release(added);
-                if (parts != null) LoginToCalmeRel.Utils.ComRelease.Release(parts);
+                if (added != null) ComRelease.Release(added);
+                if (parts != null) ComRelease.Release(parts);
             }
         }
 

@@ -1,11 +1,11 @@
 namespace LoginToCalmeRel.Services
 {
-    // Overall outcome of one scheduled refresh window.
+    /// <summary>
+    /// Overall outcome of one scheduled refresh window. One value sums up a whole refresh window,
+    /// not a single item.
+    /// </summary>
     public enum ScheduledRefreshOutcome
     {
-        /// <summary>
-        /// One value sums up a whole refresh window, not a single item.
-        /// </summary>
         Success,
         AuthFailed,
         NetworkFailed,

@@ -49,9 +49,9 @@ namespace LoginToCalmeRel.Services
         /// The access-token lifetime the server has been observed granting, so the
         /// renewal cadence can be clamped to it. Zero until the first token lands.
         ///
-        /// Static because OAuthManager sees every token fetch while the monitor
+        /// Static because Helper sees every token fetch while the monitor
         /// lives on a per-connection COM client, and because one server fixes the
-        /// value in practice. Started here rather than in OAuthManager because
+        /// value in practice. Started here rather than in Helper because
         /// every other lifetime default is a constant on this class, not a fact
         /// learned at runtime.
         /// </summary>
@@ -140,7 +140,7 @@ namespace LoginToCalmeRel.Services
 
         internal static void MarkSignInRequired(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             // A null or empty URL has no key and is ignored, so nothing is ever queued under an
             // empty name.
             if (key == null)
@@ -154,7 +154,7 @@ namespace LoginToCalmeRel.Services
 
         internal static void ClearPendingSignIn(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             if (key != null)
                 _pendingSignIn.TryRemove(key, out _);
         }
@@ -178,7 +178,7 @@ namespace LoginToCalmeRel.Services
 
         internal static void ClearPendingSignInsForTests() => _pendingSignIn.Clear();
 
-        private static string BlockKey(string serverUrl)
+        private static string ServerKey(string serverUrl)
         {
             // Null and empty URLs map to null, which every caller treats as "no such host". This
             // is why lookups and removals on them return false.
@@ -201,7 +201,7 @@ namespace LoginToCalmeRel.Services
         /// </summary>
         internal static void MarkBlocked(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             if (key != null)
                 _blockedDatasources.TryAdd(key, 0);
         }
@@ -211,12 +211,11 @@ namespace LoginToCalmeRel.Services
         /// replaced, so the next keep-alive beat may use it again.
         ///
         /// Returns whether anything was blocked, because the common case is
-        /// nothing: OAuthHandler calls this on every save, renewals included,
-        /// and should not pay for a SaveChanges that has nothing to record.
+        /// nothing.
         /// </summary>
         internal static bool TryClearBlocked(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             // The return is true only when an entry was actually removed, so a clear on a host
             // that was never blocked reports nothing to save.
             return key != null && _blockedDatasources.TryRemove(key, out _);
@@ -224,7 +223,7 @@ namespace LoginToCalmeRel.Services
 
         internal static bool IsBlocked(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             return key != null && _blockedDatasources.ContainsKey(key);
         }
 
@@ -322,7 +321,7 @@ namespace LoginToCalmeRel.Services
         /// </summary>
         internal static void ForgetRenewalStamp(string serverUrl)
         {
-            var key = BlockKey(serverUrl);
+            var key = ServerKey(serverUrl);
             if (key != null)
                 _lastRenewal.TryRemove(key, out _);
         }
@@ -345,7 +344,7 @@ namespace LoginToCalmeRel.Services
         internal static void RecordSuccessfulRenewal(string serverUrl, DateTimeOffset at)
         {
             if (!string.IsNullOrEmpty(serverUrl))
-                _lastRenewal[BlockKey(serverUrl)] = at;
+                _lastRenewal[ServerKey(serverUrl)] = at;
         }
 
         /// <summary>
@@ -359,8 +358,8 @@ namespace LoginToCalmeRel.Services
             if (string.IsNullOrEmpty(serverUrl))
                 return false;
 
-            // Stamps are kept under BlockKey, so a trailing slash finds the same entry.
-            if (!_lastRenewal.TryGetValue(BlockKey(serverUrl), out var renewedAt))
+            // Stamps are kept under ServerKey, so a trailing slash finds the same entry.
+            if (!_lastRenewal.TryGetValue(ServerKey(serverUrl), out var renewedAt))
                 return false;
 
             elapsed = now - renewedAt;
@@ -413,12 +412,12 @@ namespace LoginToCalmeRel.Services
             // Stranded means at least one cached entry that is neither invalidated nor renewable.
             // With nothing cached, or with every cached entry invalidated, there is nothing to
             // report.
-            bool everyCachedEntryIsStranded =
+            bool stranded =
                 cachedDatasources > 0
                 && renewableDatasources == 0
                 && invalidatedDatasources < cachedDatasources;
 
-            if (!everyCachedEntryIsStranded)
+            if (!stranded)
             {
                 // A renewable entry appeared. Re-arm, so a *later* stranded state
                 // reports again instead of inheriting this morning's silence.
@@ -506,15 +505,15 @@ namespace LoginToCalmeRel.Services
         {
             // Without a renewal recorded in this process there is no interval to compare against,
             // so nothing is logged.
-            if (!TryGetTimeSinceRenewal(serverUrl, DateTimeOffset.UtcNow, out var lastRenewed))
+            if (!TryGetTimeSinceRenewal(serverUrl, DateTimeOffset.UtcNow, out var sinceLastRenewal))
                 return;
 
-            if (!IsIntervalLikelyTooLong(lastRenewed, ConfiguredIntervalMinutes))
+            if (!IsIntervalLikelyTooLong(sinceLastRenewal, ConfiguredIntervalMinutes))
                 return;
 
             // A loss under one minute would print "0 minute(s)", so the figure is floored at 1.
             // For example, 0:40 elapsed prints 1 and 7:50 prints 7.
-            int lostAfter = Math.Max(1, (int)lastRenewed.TotalMinutes);
+            int lostAfter = Math.Max(1, (int)sinceLastRenewal.TotalMinutes);
             Logger.LogWarning(
                 $"'{serverUrl}' lost its session about {lostAfter} minute(s) after the last "
                 + $"successful renewal, which is sooner than the {ConfiguredIntervalMinutes}-minute "
