@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -19,32 +20,32 @@ namespace LoginToCalmeRel.Services
         {
             // Read the static slot once into a local, so the null check, the server match and the
             // run all use the same request even if the slot is replaced meanwhile.
-            PivotTableManager.PendingRefresh pendingRefresh = PivotTableManager.pendingRefresh;
-            if (pendingRefresh == null)
+            PendingRefresh pending = pendingRefresh;
+            if (pending == null)
             {
                 return;
             }
             // A sign-in for a different server leaves the pending refresh in place, waiting for
             // its own server.
-            if (!PendingRefreshMatches(pendingRefresh.ServerUrl, serverUrl))
+            if (!PendingRefreshMatches(pending.ServerUrl, serverUrl))
             {
                 return;
             }
             // Clear the slot before running, not after. A refresh that throws, or that leads to
             // another sign-in, then cannot replay the same pending request. Only one pending
             // refresh is held at a time.
-            PivotTableManager.pendingRefresh = null;
+            pendingRefresh = null;
             try
             {
-                if (pendingRefresh.Pivot != null)
+                if (pending.Pivot != null)
                 {
                     Logger.LogInfo("Running the Refresh Selected that was waiting on the sign-in");
-                    this.RefreshSelectedPivotTable(pendingRefresh.Workbook, pendingRefresh.Pivot);
+                    this.RefreshSelectedPivotTable(pending.Workbook, pending.Pivot);
                 }
                 else
                 {
                     Logger.LogInfo("Running the Refresh All that was waiting on the sign-in");
-                    this.helper.RefreshAllConnectionsWithoutAuth(pendingRefresh.Workbook, false);
+                    this.helper.RefreshAllConnectionsWithoutAuth(pending.Workbook, false);
                 }
             }
             catch (Exception ex)
@@ -73,8 +74,8 @@ namespace LoginToCalmeRel.Services
                 Logger.LogException("Refresh Selected: authentication failed", ex);
                 return false;
             }
-            PivotTableManager.SessionCheck pivotSession = await this.SessionStillAcceptedForPivotAsync(pivot);
-            if (pivotSession == PivotTableManager.SessionCheck.SignInRequired)
+            SessionCheck pivotSession = await this.SessionStillAcceptedForPivotAsync(pivot);
+            if (pivotSession == SessionCheck.SignInRequired)
             {
                 // Remember this pivot so the same Refresh Selected runs once the user signs in
                 // again to this pivot's server.
@@ -82,7 +83,7 @@ namespace LoginToCalmeRel.Services
                 Logger.LogInfo("Refresh Selected: the server refused the current sign-in — deferred until the user signs in again");
                 return false;
             }
-            if (pivotSession == PivotTableManager.SessionCheck.NotPermitted)
+            if (pivotSession == SessionCheck.NotPermitted)
             {
                 ReportRefreshNotPermitted(this.GetPivotServerUrl(pivot));
                 return false;
@@ -96,10 +97,10 @@ namespace LoginToCalmeRel.Services
         {
             try
             {
-                string text = this.ParseConnectionParts(pt).Item1;
+                string engineUrl = this.ParseConnectionParts(pt).Item1;
                 // Null means the pivot has no engine URL or the connection could not be parsed.
                 // Callers then act with no server.
-                return (!string.IsNullOrEmpty(text) ? new UrlParser().GetServerUrl(text) : null);
+                return (!string.IsNullOrEmpty(engineUrl) ? new UrlParser().GetServerUrl(engineUrl) : null);
             }
             catch (Exception ex)
             {
@@ -129,10 +130,10 @@ namespace LoginToCalmeRel.Services
                     // Drop this workbook's record of opened connections, so the silent
                     // authentication sees every connection again on each scheduled run.
                     Helper.ForgetOpenedConnections(WorkbookKey.For(wb));
-                    ScheduledRefreshOutcome scheduledRefreshOutcome = await this.helper.AuthenticateWorkbookSilentlyAsync(wb);
-                    if (scheduledRefreshOutcome != ScheduledRefreshOutcome.Success)
+                    ScheduledRefreshOutcome authOutcome = await this.helper.AuthenticateWorkbookSilentlyAsync(wb);
+                    if (authOutcome != ScheduledRefreshOutcome.Success)
                     {
-                        result = new ScheduledRefreshRunResult(scheduledRefreshOutcome, 0, null);
+                        result = new ScheduledRefreshRunResult(authOutcome, 0, null);
                     }
                     else
                     {
@@ -140,21 +141,22 @@ namespace LoginToCalmeRel.Services
                         // succeeds. The original connection strings are kept so they can be
                         // restored afterwards.
                         timeoutSaved = Helper.ApplyCommandTimeout(wb, Helper.GetScheduledCommandTimeoutSeconds());
-                        var tuple = this.helper.RefreshAllConnectionsWithoutAuth(wb, true);
-                        // Item1 is the number of connections found and Item2 the number refreshed.
+                        var counts = this.helper.RefreshAllConnectionsWithoutAuth(wb, true);
+                        // counts.attempted is the number of connections found and counts.refreshed the number
+                        // refreshed.
                         // For example, 3 found and 0 refreshed gives Error, while 3 found and 2
                         // refreshed gives Success with a count of 2.
-                        if (tuple.Item1 == 0)
+                        if (counts.attempted == 0)
                         {
                             result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.NothingToRefresh, 0, null);
                         }
-                        else if (tuple.Item2 == 0)
+                        else if (counts.refreshed == 0)
                         {
-                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, string.Format("none of the {0} CalmeRel connection(s) could be refreshed — ", tuple.Item1) + "the query may have timed out or the server may have stopped responding");
+                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, string.Format("none of the {0} CalmeRel connection(s) could be refreshed — ", counts.attempted) + "the query may have timed out or the server may have stopped responding");
                         }
                         else
                         {
-                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, tuple.Item2, null);
+                            result = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, counts.refreshed, null);
                         }
                     }
                 }
@@ -179,8 +181,8 @@ namespace LoginToCalmeRel.Services
                 Logger.LogInfo("Authentication was cancelled by user");
                 return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.AuthFailed, 0, null);
             }
-            PivotTableManager.SessionCheck sessionCheck = await this.SessionsStillAcceptedAsync(wb);
-            if (sessionCheck == PivotTableManager.SessionCheck.SignInRequired)
+            SessionCheck sessionCheck = await this.SessionsStillAcceptedAsync(wb);
+            if (sessionCheck == SessionCheck.SignInRequired)
             {
                 // With no pivot and no server, the pending request is a Refresh All, and
                 // RunPendingRefreshAfterSignIn takes its Refresh All branch.
@@ -188,7 +190,7 @@ namespace LoginToCalmeRel.Services
                 Logger.LogInfo("Refresh All: the server refused the current sign-in — deferred until the user signs in again");
                 return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.AuthFailed, 0, null);
             }
-            if (sessionCheck == PivotTableManager.SessionCheck.NotPermitted)
+            if (sessionCheck == SessionCheck.NotPermitted)
             {
                 ReportRefreshNotPermitted(null);
                 return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Error, 0, null);
@@ -197,14 +199,13 @@ namespace LoginToCalmeRel.Services
             this.helper.RefreshAllConnectionsWithoutAuth(wb, false);
             // An interactive Refresh All reports Success with a count of 0. The number of
             // refreshed connections is not carried back on this path.
-            ScheduledRefreshRunResult scheduledRefreshRunResult = new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, 0, null);
-            return scheduledRefreshRunResult;
+            return new ScheduledRefreshRunResult(ScheduledRefreshOutcome.Success, 0, null);
         }
 
-        private async Task<PivotTableManager.SessionCheck> SessionsStillAcceptedAsync(Workbook wb)
+        private async Task<SessionCheck> SessionsStillAcceptedAsync(Workbook wb)
         {
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            List<ValueTuple<string, string>> list = new List<ValueTuple<string, string>>();
+            HashSet<string> checkedEngineUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            List<ValueTuple<string, string>> sessionsToCheck = new List<ValueTuple<string, string>>();
             try
             {
                 foreach (Worksheet worksheet in wb.Worksheets)
@@ -217,27 +218,27 @@ namespace LoginToCalmeRel.Services
                             {
                                 continue;
                             }
-                            ValueTuple<string, string, string, string> valueTuple = this.ParseConnectionParts(pivotTable);
-                            string item = valueTuple.Item1;
-                            string item2 = valueTuple.Item2;
-                            if (string.IsNullOrEmpty(item))
+                            ValueTuple<string, string, string, string> parts = this.ParseConnectionParts(pivotTable);
+                            string engineUrl = parts.Item1;
+                            string token = parts.Item2;
+                            if (string.IsNullOrEmpty(engineUrl))
                             {
                                 continue;
                             }
-                            if (string.IsNullOrEmpty(item2))
+                            if (string.IsNullOrEmpty(token))
                             {
-                                Helper.TryResolveSessionToken(item, out item2);
+                                Helper.TryResolveSessionToken(engineUrl, out token);
                             }
-                            if (string.IsNullOrEmpty(item2))
+                            if (string.IsNullOrEmpty(token))
                             {
                                 continue;
                             }
                             // Each engine URL is checked once, compared case-insensitively. If
                             // several pivots share a server, the token of the first such pivot is
                             // the one verified.
-                            if (hashSet.Add(item))
+                            if (checkedEngineUrls.Add(engineUrl))
                             {
-                                list.Add(new ValueTuple<string, string>(item, item2));
+                                sessionsToCheck.Add(new ValueTuple<string, string>(engineUrl, token));
                             }
                         }
                         catch (Exception ex)
@@ -252,46 +253,46 @@ namespace LoginToCalmeRel.Services
                 Logger.LogDebug("SessionsStillAccepted: could not enumerate pivots: " + ex2.Message);
                 // If the pivots cannot be enumerated at all, the check passes and Refresh All goes
                 // ahead. Refresh is never blocked just because the check itself could not run.
-                return PivotTableManager.SessionCheck.Accepted;
+                return SessionCheck.Accepted;
             }
-            foreach (ValueTuple<string, string> valueTuple2 in list)
+            foreach (ValueTuple<string, string> session in sessionsToCheck)
             {
-                string item3 = valueTuple2.Item1;
-                string item4 = valueTuple2.Item2;
+                string engineUrl = session.Item1;
+                string token = session.Item2;
                 // Servers are checked one after another. The first result that is not Accepted is
                 // returned and the remaining servers are not contacted, so a SignInRequired on the
                 // first server hides a NotPermitted on a later one.
-                PivotTableManager.SessionCheck sessionCheck = await this.SessionStillAcceptedAsync(item3, item4);
-                if (sessionCheck != PivotTableManager.SessionCheck.Accepted)
+                SessionCheck sessionCheck = await this.SessionStillAcceptedAsync(engineUrl, token);
+                if (sessionCheck != SessionCheck.Accepted)
                 {
                     return sessionCheck;
                 }
             }
-            return PivotTableManager.SessionCheck.Accepted;
+            return SessionCheck.Accepted;
         }
 
-        private async Task<PivotTableManager.SessionCheck> SessionStillAcceptedForPivotAsync(PivotTable pivot)
+        private async Task<SessionCheck> SessionStillAcceptedForPivotAsync(PivotTable pivot)
         {
-            string text;
+            string engineUrl;
             string token;
             try
             {
-                ValueTuple<string, string, string, string> valueTuple = this.ParseConnectionParts(pivot);
-                text = valueTuple.Item1;
-                token = valueTuple.Item2;
-                if (string.IsNullOrEmpty(text))
+                ValueTuple<string, string, string, string> parts = this.ParseConnectionParts(pivot);
+                engineUrl = parts.Item1;
+                token = parts.Item2;
+                if (string.IsNullOrEmpty(engineUrl))
                 {
                     // A pivot with no engine URL, or with no token even after resolving one, has
                     // no session to verify, so it is let through.
-                    return PivotTableManager.SessionCheck.Accepted;
+                    return SessionCheck.Accepted;
                 }
                 if (string.IsNullOrEmpty(token))
                 {
-                    Helper.TryResolveSessionToken(text, out token);
+                    Helper.TryResolveSessionToken(engineUrl, out token);
                 }
                 if (string.IsNullOrEmpty(token))
                 {
-                    return PivotTableManager.SessionCheck.Accepted;
+                    return SessionCheck.Accepted;
                 }
             }
             catch (Exception ex)
@@ -299,43 +300,42 @@ namespace LoginToCalmeRel.Services
                 // A connection that cannot be parsed is also let through rather than blocking
                 // Refresh Selected.
                 Logger.LogDebug("Could not read the pivot's connection to check the session (" + ex.Message + "); refreshing anyway");
-                return PivotTableManager.SessionCheck.Accepted;
+                return SessionCheck.Accepted;
             }
-            PivotTableManager.SessionCheck result = await this.SessionStillAcceptedAsync(text, token);
-            return result;
+            return await this.SessionStillAcceptedAsync(engineUrl, token);
         }
 
         /// <summary>
         /// Only 403 means the user lacks permission. Every other refusal status, such as 401, is
         /// treated as needing a new sign-in.
         /// </summary>
-        internal static PivotTableManager.SessionCheck ClassifyRefusal(int statusCode)
+        internal static SessionCheck ClassifyRefusal(int statusCode)
         {
-            if (statusCode != 403)
+            if (statusCode != (int)HttpStatusCode.Forbidden)
             {
-                return PivotTableManager.SessionCheck.SignInRequired;
+                return SessionCheck.SignInRequired;
             }
-            return PivotTableManager.SessionCheck.NotPermitted;
+            return SessionCheck.NotPermitted;
         }
 
-        private async Task<PivotTableManager.SessionCheck> SessionStillAcceptedAsync(string engineXmlaUrl, string token)
+        private async Task<SessionCheck> SessionStillAcceptedAsync(string engineXmlaUrl, string token)
         {
-            PivotTableManager.SessionCheck result;
+            SessionCheck result;
             try
             {
                 await MetadataService.VerifySessionAsync(engineXmlaUrl, token);
-                result = PivotTableManager.SessionCheck.Accepted;
+                result = SessionCheck.Accepted;
             }
             catch (CalmeRelAuthenticationException ex)
             {
-                result = PivotTableManager.ClassifyRefusal(ex.StatusCode);
+                result = ClassifyRefusal(ex.StatusCode);
             }
             catch (Exception ex2)
             {
                 // Network errors, timeouts and other non-authentication failures count as
                 // Accepted. Only an explicit authentication refusal stops the refresh.
                 Logger.LogDebug("Session check did not complete for " + engineXmlaUrl + " (" + ex2.Message + "); refreshing anyway");
-                result = PivotTableManager.SessionCheck.Accepted;
+                result = SessionCheck.Accepted;
             }
             return result;
         }
@@ -369,20 +369,20 @@ namespace LoginToCalmeRel.Services
                 {
                     this.EnableConnectionsForDatasource(wb, onlyServerUrl);
                 }
-                string text = ((exclude != null) ? exclude.Name : null);
+                string excludeName = exclude?.Name;
                 // The excluded pivot is matched by both its name and its sheet name, because pivot
                 // names are only unique within a sheet.
-                string excludeSheetName = (((exclude != null) ? exclude.Parent : null) as Worksheet)?.Name;
+                string excludeSheetName = (exclude?.Parent as Worksheet)?.Name;
                 // Stays -1 when there is no excluded pivot or its cache cannot be read. In that
                 // case no pivot is skipped for sharing a cache.
-                int num = -1;
+                int excludeCacheIndex = -1;
                 if (exclude != null)
                 {
                     PivotCache pivotCache = null;
                     try
                     {
                         pivotCache = exclude.PivotCache();
-                        num = ((pivotCache != null) ? pivotCache.Index : -1);
+                        excludeCacheIndex = pivotCache?.Index ?? -1;
                     }
                     catch (Exception ex)
                     {
@@ -392,39 +392,39 @@ namespace LoginToCalmeRel.Services
                     {
                         if (pivotCache != null)
                         {
-                            Utils.ComRelease.Release(pivotCache);
+                            ComRelease.Release(pivotCache);
                         }
                     }
                 }
                 // Collect first, then modify. Changing pivots while the same COM collections are
                 // being enumerated is avoided.
-                List<ValueTuple<PivotTable, PivotCache>> list = new List<ValueTuple<PivotTable, PivotCache>>();
+                List<ValueTuple<PivotTable, PivotCache>> pivotsToEnable = new List<ValueTuple<PivotTable, PivotCache>>();
                 foreach (Worksheet worksheet in wb.Worksheets)
                 {
                     try
                     {
                         foreach (PivotTable pivotTable in ((_Worksheet)worksheet).PivotTables(Type.Missing))
                         {
-                            PivotCache pivotCache2 = null;
+                            PivotCache cache = null;
                             WorkbookConnection workbookConnection = null;
-                            bool flag = false;
+                            bool collected = false;
                             try
                             {
-                                if (text == null || !(pivotTable.Name == text) || !(worksheet.Name == excludeSheetName))
+                                if (excludeName == null || pivotTable.Name != excludeName || worksheet.Name != excludeSheetName)
                                 {
                                     // Pivots that share the excluded pivot's cache are skipped
                                     // too, since changing EnableRefresh on a shared cache would
                                     // also affect the excluded pivot.
-                                    if (num >= 0)
+                                    if (excludeCacheIndex >= 0)
                                     {
-                                        PivotCache pivotCache3 = null;
+                                        PivotCache probeCache = null;
                                         try
                                         {
-                                            pivotCache3 = pivotTable.PivotCache();
-                                            if (pivotCache3.Index == num)
+                                            probeCache = pivotTable.PivotCache();
+                                            if (probeCache.Index == excludeCacheIndex)
                                             {
                                                 // The continue still runs the finally blocks.
-                                                // pivotCache2 is null at this point, so nothing
+                                                // cache is null at this point, so nothing
                                                 // extra is released.
                                                 continue;
                                             }
@@ -435,23 +435,23 @@ namespace LoginToCalmeRel.Services
                                         }
                                         finally
                                         {
-                                            if (pivotCache3 != null)
+                                            if (probeCache != null)
                                             {
-                                                Utils.ComRelease.Release(pivotCache3);
+                                                ComRelease.Release(probeCache);
                                             }
                                         }
                                     }
-                                    pivotCache2 = pivotTable.PivotCache();
-                                    if (pivotCache2 != null && pivotCache2.SourceType == XlPivotTableSourceType.xlExternal)
+                                    cache = pivotTable.PivotCache();
+                                    if (cache != null && cache.SourceType == XlPivotTableSourceType.xlExternal)
                                     {
-                                        workbookConnection = pivotCache2.WorkbookConnection;
+                                        workbookConnection = cache.WorkbookConnection;
                                         if (workbookConnection != null && calmeRelConnectionNames.Contains(workbookConnection.Name))
                                         {
                                             // Ownership of the pivot and its cache passes to this
                                             // list. The second loop releases both, so they must
                                             // not be released here.
-                                            list.Add(new ValueTuple<PivotTable, PivotCache>(pivotTable, pivotCache2));
-                                            flag = true;
+                                            pivotsToEnable.Add(new ValueTuple<PivotTable, PivotCache>(pivotTable, cache));
+                                            collected = true;
                                         }
                                     }
                                 }
@@ -464,13 +464,13 @@ namespace LoginToCalmeRel.Services
                             {
                                 if (workbookConnection != null)
                                 {
-                                    Utils.ComRelease.Release(workbookConnection);
+                                    ComRelease.Release(workbookConnection);
                                 }
                                 // A cache is released here only when it was not collected.
                                 // Otherwise it would be released twice.
-                                if (!flag && pivotCache2 != null)
+                                if (!collected && cache != null)
                                 {
-                                    Utils.ComRelease.Release(pivotCache2);
+                                    ComRelease.Release(cache);
                                 }
                             }
                         }
@@ -480,54 +480,54 @@ namespace LoginToCalmeRel.Services
                         Logger.LogDebug("Error iterating pivot tables in '" + worksheet.Name + "': " + ex4.Message);
                     }
                 }
-                foreach (ValueTuple<PivotTable, PivotCache> valueTuple in list)
+                foreach (ValueTuple<PivotTable, PivotCache> entry in pivotsToEnable)
                 {
-                    PivotTable pivotTable2 = valueTuple.Item1;
-                    PivotCache pivotCache4 = valueTuple.Item2;
-                    WorkbookConnection workbookConnection2 = null;
+                    PivotTable pivotTable = entry.Item1;
+                    PivotCache cache = entry.Item2;
+                    WorkbookConnection workbookConnection = null;
                     try
                     {
                         // Cache refresh is switched off before the visual properties change, so
                         // those changes do not start a server query. It is switched back on only
                         // when enableCacheAfter is set.
-                        pivotCache4.EnableRefresh = false;
-                        this.EnablePivotTableVisualProperties(pivotTable2);
+                        cache.EnableRefresh = false;
+                        this.EnablePivotTableVisualProperties(pivotTable);
                         if (enableCacheAfter)
                         {
-                            pivotCache4.EnableRefresh = true;
+                            cache.EnableRefresh = true;
                         }
-                        workbookConnection2 = pivotCache4.WorkbookConnection;
-                        if (workbookConnection2 != null)
+                        workbookConnection = cache.WorkbookConnection;
+                        if (workbookConnection != null)
                         {
-                            OLEDBConnection oleDbconnection = workbookConnection2.OLEDBConnection;
+                            OLEDBConnection oleDbconnection = workbookConnection.OLEDBConnection;
                             if (oleDbconnection != null)
                             {
                                 // The connection-level refresh flag is set on every collected
                                 // pivot, whether or not the cache itself was re-armed.
                                 oleDbconnection.EnableRefresh = true;
-                                Utils.ComRelease.Release(oleDbconnection);
+                                ComRelease.Release(oleDbconnection);
                             }
                         }
                     }
                     catch (Exception ex5)
                     {
-                        Logger.LogDebug("Error enabling pivot table '" + pivotTable2.Name + "': " + ex5.Message);
+                        Logger.LogDebug("Error enabling pivot table '" + pivotTable.Name + "': " + ex5.Message);
                     }
                     finally
                     {
-                        if (workbookConnection2 != null)
+                        if (workbookConnection != null)
                         {
-                            Utils.ComRelease.Release(workbookConnection2);
+                            ComRelease.Release(workbookConnection);
                         }
-                        if (pivotCache4 != null)
+                        if (cache != null)
                         {
-                            Utils.ComRelease.Release(pivotCache4);
+                            ComRelease.Release(cache);
                         }
-                        if (pivotTable2 != null)
+                        if (pivotTable != null)
                         {
                             // The pivot table object from enumeration is released here once it has
                             // been handled.
-                            Utils.ComRelease.Release(pivotTable2);
+                            ComRelease.Release(pivotTable);
                         }
                     }
                 }
@@ -553,27 +553,27 @@ namespace LoginToCalmeRel.Services
         /// </summary>
         public IList<string> RemoveValueFilters(Workbook wb, PivotTable pt, IList<string> hierarchyUniqueNames)
         {
-            List<string> list = new List<string>();
-            IList<string> list2;
+            List<string> failed = new List<string>();
+            IList<string> result;
             if (wb == null || pt == null || hierarchyUniqueNames == null || hierarchyUniqueNames.Count == 0)
             {
-                list2 = list;
+                result = failed;
             }
             else
             {
                 List<KeyValuePair<string, string>> cleared = new List<KeyValuePair<string, string>>();
                 // Null and empty names are dropped silently. They appear in neither the cleared
                 // list nor the failed list.
-                List<string> list3 = (from h in hierarchyUniqueNames
+                List<string> names = (from h in hierarchyUniqueNames
                                       where !string.IsNullOrEmpty(h)
                                       select h).ToList<string>();
-                if (list3.Count > 0)
+                if (names.Count > 0)
                 {
-                    this.ClearInManualUpdateBatch(wb, pt, list3, cleared, list);
+                    this.ClearInManualUpdateBatch(wb, pt, names, cleared, failed);
                 }
                 if (cleared.Count == 0)
                 {
-                    list2 = list;
+                    result = failed;
                 }
                 else
                 {
@@ -583,13 +583,13 @@ namespace LoginToCalmeRel.Services
                         // Failed fields keep their state, and the state is saved once after the
                         // loop.
                         FilterStateStore.ForgetFieldState(FilterStateStore.BuildFilterStateKey(wb, pt, keyValuePair.Value));
-                        Logger.LogInfo(string.Concat(new string[] { "RemoveValueFilter: cleared ", keyValuePair.Key, " (", keyValuePair.Value, ") on '", SafePivotName(pt), "'" }));
+                        Logger.LogInfo($"RemoveValueFilter: cleared {keyValuePair.Key} ({keyValuePair.Value}) on '{SafePivotName(pt)}'");
                     }
                     FilterStateStore.PersistFilterState(wb);
-                    list2 = list;
+                    result = failed;
                 }
             }
-            return list2;
+            return result;
         }
 
         private void ClearInManualUpdateBatch(Workbook wb, PivotTable pt, List<string> batched, List<KeyValuePair<string, string>> cleared, List<string> failed)
@@ -597,22 +597,22 @@ namespace LoginToCalmeRel.Services
             // Keep the caller's ManualUpdate value so the finally block can put it back, even if a
             // clear throws.
             bool manualUpdate = pt.ManualUpdate;
-            PivotTableManager.BeginSuppressPivotChangeSync();
+            BeginSuppressPivotChangeSync();
             try
             {
                 // ManualUpdate batches all the field clears into one layout pass instead of one
                 // pass per field.
                 pt.ManualUpdate = true;
-                foreach (string text in batched)
+                foreach (string hierarchyUniqueName in batched)
                 {
-                    string text2 = this.ClearFilterOnField(wb, pt, text);
-                    if (!string.IsNullOrEmpty(text2))
+                    string cubeFieldName = this.ClearFilterOnField(wb, pt, hierarchyUniqueName);
+                    if (!string.IsNullOrEmpty(cubeFieldName))
                     {
-                        cleared.Add(new KeyValuePair<string, string>(text, text2));
+                        cleared.Add(new KeyValuePair<string, string>(hierarchyUniqueName, cubeFieldName));
                     }
                     else
                     {
-                        failed.Add(text);
+                        failed.Add(hierarchyUniqueName);
                     }
                 }
             }
@@ -620,7 +620,7 @@ namespace LoginToCalmeRel.Services
             {
                 // Cache refresh is disabled before ManualUpdate is restored, so restoring it does
                 // not start a query. It is re-armed after 500 ms.
-                PivotTableManager.SetCacheRefreshEnabled(pt, false);
+                SetCacheRefreshEnabled(pt, false);
                 try
                 {
                     pt.ManualUpdate = manualUpdate;
@@ -629,10 +629,10 @@ namespace LoginToCalmeRel.Services
                 {
                     Logger.LogDebug("RemoveValueFilters: restore ManualUpdate: " + ex.Message);
                 }
-                PivotTableManager.ScheduleCacheRefreshRearm(pt, 500);
+                ScheduleCacheRefreshRearm(pt, 500);
                 // Change sync stays suppressed until the rearm is scheduled, so the clears above
                 // are not treated as user filter changes.
-                PivotTableManager.EndSuppressPivotChangeSync();
+                EndSuppressPivotChangeSync();
             }
         }
 
@@ -644,12 +644,12 @@ namespace LoginToCalmeRel.Services
             PivotField pivotField = this.FindLevelPivotField(pt, hierarchyUniqueName);
             if (pivotField == null)
             {
-                result = PivotTableManager.ClearFilterOnOffAxisField(wb, pt, hierarchyUniqueName);
+                result = ClearFilterOnOffAxisField(wb, pt, hierarchyUniqueName);
             }
             else
             {
-                string text = null;
-                bool flag = false;
+                string cubeFieldName = null;
+                bool cleared = false;
                 CubeField cubeField = null;
                 try
                 {
@@ -657,30 +657,30 @@ namespace LoginToCalmeRel.Services
                     try
                     {
                         cubeField = pivotField.CubeField;
-                        text = ((cubeField != null) ? cubeField.Name : null);
-                        orient = (XlPivotFieldOrientation)((cubeField != null) ? cubeField.Orientation : 0);
+                        cubeFieldName = cubeField?.Name;
+                        orient = (cubeField != null) ? cubeField.Orientation : XlPivotFieldOrientation.xlHidden;
                     }
                     catch (Exception ex)
                     {
                         Logger.LogDebug("RemoveValueFilter: read CubeField: " + ex.Message);
                     }
                     bool wasExclude = false;
-                    if (!string.IsNullOrEmpty(text))
+                    if (!string.IsNullOrEmpty(cubeFieldName))
                     {
                         // TryGetValue leaves wasExclude false when nothing is tracked, so an
                         // untracked field is treated as an include filter.
-                        FilterStateStore.lastFilterModeByCubeField.TryGetValue(FilterStateStore.BuildFilterStateKey(wb, pt, text), out wasExclude);
+                        FilterStateStore.lastFilterModeByCubeField.TryGetValue(FilterStateStore.BuildFilterStateKey(wb, pt, cubeFieldName), out wasExclude);
                     }
-                    flag = PivotTableManager.TryClearFilterOnField(pt, pivotField, cubeField, text, orient, wasExclude);
+                    cleared = TryClearFilterOnField(pt, pivotField, cubeField, cubeFieldName, orient, wasExclude);
                 }
                 finally
                 {
-                    PivotTableManager.ReleaseCom(cubeField);
-                    PivotTableManager.ReleaseCom(pivotField);
+                    ReleaseCom(cubeField);
+                    ReleaseCom(pivotField);
                 }
-                if (flag)
+                if (cleared)
                 {
-                    result = text;
+                    result = cubeFieldName;
                 }
                 else
                 {
@@ -714,21 +714,21 @@ namespace LoginToCalmeRel.Services
                         return false;
                     }
                 }
-                bool flag = false;
+                bool hidden = false;
                 try
                 {
                     cubeField.Orientation = XlPivotFieldOrientation.xlHidden;
-                    flag = true;
+                    hidden = true;
                 }
                 catch (Exception ex2)
                 {
                     Logger.LogDebug("RemoveValueFilter: Orientation=xlHidden failed: " + ex2.Message);
                 }
-                if (flag)
+                if (hidden)
                 {
                     if (!string.IsNullOrEmpty(cubeFieldName))
                     {
-                        PivotTableManager.ClearCubeFieldVisibleItemsList(pt, cubeFieldName);
+                        ClearCubeFieldVisibleItemsList(pt, cubeFieldName);
                     }
                     return true;
                 }
@@ -772,20 +772,20 @@ namespace LoginToCalmeRel.Services
 
         private static string ClearFilterOnOffAxisField(Workbook wb, PivotTable pt, string hierarchyUniqueName)
         {
-            string text = PivotTableManager.ResolveTrackedCubeFieldName(wb, pt, hierarchyUniqueName);
-            if (string.IsNullOrEmpty(text))
+            string cubeFieldName = ResolveTrackedCubeFieldName(wb, pt, hierarchyUniqueName);
+            if (string.IsNullOrEmpty(cubeFieldName))
             {
                 Logger.LogDebug("RemoveValueFilter: no PivotField on any axis and no tracked state for " + hierarchyUniqueName);
                 return null;
             }
-            if (!PivotTableManager.ClearCubeFieldLabelFilters(pt, text, hierarchyUniqueName))
+            if (!ClearCubeFieldLabelFilters(pt, cubeFieldName, hierarchyUniqueName))
             {
-                Logger.LogInfo("RemoveValueFilter: off-axis clear failed for '" + text + "', keeping tracked state");
+                Logger.LogInfo("RemoveValueFilter: off-axis clear failed for '" + cubeFieldName + "', keeping tracked state");
                 return null;
             }
-            PivotTableManager.ClearCubeFieldVisibleItemsList(pt, text);
-            Logger.LogInfo("RemoveValueFilter: cleared off-axis (dormant) filter on '" + text + "'");
-            return text;
+            ClearCubeFieldVisibleItemsList(pt, cubeFieldName);
+            Logger.LogInfo("RemoveValueFilter: cleared off-axis (dormant) filter on '" + cubeFieldName + "'");
+            return cubeFieldName;
         }
 
         private static string ResolveTrackedCubeFieldName(Workbook wb, PivotTable pt, string hierarchyUniqueName)
@@ -799,7 +799,7 @@ namespace LoginToCalmeRel.Services
             return (from kv in FilterStateStore.lastFilteredLevelByCubeField
                     where kv.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && string.Equals(kv.Value, hierarchyUniqueName, StringComparison.OrdinalIgnoreCase)
                     select kv.Key.Substring(prefix.Length)).FirstOrDefault<string>()
-                   ?? PivotTableManager.ExtractHierarchyForm(hierarchyUniqueName);
+                   ?? ExtractHierarchyForm(hierarchyUniqueName);
         }
 
         private static bool ClearCubeFieldLabelFilters(PivotTable pt, string cubeFieldName, string hierarchyUniqueName)
@@ -807,7 +807,7 @@ namespace LoginToCalmeRel.Services
             CubeFields cubeFields = null;
             CubeField cubeField = null;
             PivotFields pivotFields = null;
-            bool flag2;
+            bool cleared;
             try
             {
                 cubeFields = pt.CubeFields;
@@ -823,26 +823,26 @@ namespace LoginToCalmeRel.Services
                 {
                     // If the cube field no longer exists there is no filter left to clear, so this
                     // counts as success.
-                    flag2 = true;
+                    cleared = true;
                 }
                 else
                 {
                     pivotFields = cubeField.PivotFields;
-                    flag2 = !(pivotFields == null) && PivotTableManager.ClearLabelFiltersOnMatchingLevels(pivotFields, cubeFieldName, hierarchyUniqueName);
+                    cleared = pivotFields != null && ClearLabelFiltersOnMatchingLevels(pivotFields, cubeFieldName, hierarchyUniqueName);
                 }
             }
             catch (Exception ex2)
             {
                 Logger.LogDebug("ClearCubeFieldLabelFilters '" + cubeFieldName + "': " + ex2.Message);
-                flag2 = false;
+                cleared = false;
             }
             finally
             {
-                PivotTableManager.ReleaseCom(pivotFields);
-                PivotTableManager.ReleaseCom(cubeField);
-                PivotTableManager.ReleaseCom(cubeFields);
+                ReleaseCom(pivotFields);
+                ReleaseCom(cubeField);
+                ReleaseCom(cubeFields);
             }
-            return flag2;
+            return cleared;
         }
 
         private static bool ClearLabelFiltersOnMatchingLevels(PivotFields levelPfs, string cubeFieldName, string hierarchyUniqueName)
@@ -850,8 +850,8 @@ namespace LoginToCalmeRel.Services
             // Success unless a ClearAllFilters call throws. No matching level, or a level that
             // cannot be read, still returns true.
             bool result = true;
-            bool flag = false;
-            string form = PivotTableManager.ExtractHierarchyForm(hierarchyUniqueName);
+            bool anyMatched = false;
+            string form = ExtractHierarchyForm(hierarchyUniqueName);
             int count = levelPfs.Count;
             for (int i = 1; i <= count; i++)
             {
@@ -859,9 +859,9 @@ namespace LoginToCalmeRel.Services
                 try
                 {
                     pivotField = levelPfs.Item(i);
-                    if (PivotTableManager.IsLevelFieldNamed(pivotField, hierarchyUniqueName, form))
+                    if (IsLevelFieldNamed(pivotField, hierarchyUniqueName, form))
                     {
-                        flag = true;
+                        anyMatched = true;
                         try
                         {
                             pivotField.ClearAllFilters();
@@ -879,10 +879,10 @@ namespace LoginToCalmeRel.Services
                 }
                 finally
                 {
-                    PivotTableManager.ReleaseCom(pivotField);
+                    ReleaseCom(pivotField);
                 }
             }
-            if (!flag)
+            if (!anyMatched)
             {
                 Logger.LogInfo("ClearCubeFieldLabelFilters: no level PivotField matched " + hierarchyUniqueName + " on '" + cubeFieldName + "'");
             }
