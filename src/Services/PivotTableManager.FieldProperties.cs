@@ -21,7 +21,7 @@ namespace LoginToCalmeRel.Services
             PivotField result = null;
             try
             {
-                int count = (int)collection.Count;
+                int count = collection.Count;
                 string shortName = ExtractHierarchyForm(hierarchyUniqueName);
                 // COM collections are 1-based, so the index runs from 1 through Count inclusive.
                 for (int i = 1; i <= count; i++)
@@ -61,7 +61,7 @@ namespace LoginToCalmeRel.Services
         {
             PivotCache pCache = null;
             WorkbookConnection wbConnection = null;
-            OLEDBConnection oLEDBConnection = null;
+            OLEDBConnection oledbConnection = null;
             try
             {
                 pCache = pt.PivotCache();
@@ -70,18 +70,18 @@ namespace LoginToCalmeRel.Services
                 if (pCache == null) return (null, null, null, null);
                 wbConnection = pCache.WorkbookConnection;
                 if (wbConnection == null) return (null, null, null, null);
-                oLEDBConnection = wbConnection.OLEDBConnection;
-                if (oLEDBConnection == null) return (null, null, null, null);
+                oledbConnection = wbConnection.OLEDBConnection;
+                if (oledbConnection == null) return (null, null, null, null);
                 // A null connection is treated as an empty string, so each parser gets a string
                 // rather than null.
-                string connectionString = (string)oLEDBConnection.Connection ?? string.Empty;
+                string connectionString = (string)oledbConnection.Connection ?? string.Empty;
                 return (
                     Utils.ConnectionStringParser.GetDataSource(connectionString),
                     Utils.ConnectionStringParser.GetPassword(connectionString),
                     Utils.ConnectionStringParser.GetCatalog(connectionString),
                     Utils.ConnectionStringParser.GetCube(connectionString));
             }
-            finally { ReleaseCom(oLEDBConnection); ReleaseCom(wbConnection); ReleaseCom(pCache); }
+            finally { ReleaseCom(oledbConnection); ReleaseCom(wbConnection); ReleaseCom(pCache); }
         }
 
         private void DisablePivotFieldFilters(PivotTable pt)

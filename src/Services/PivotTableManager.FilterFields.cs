@@ -162,10 +162,9 @@ namespace LoginToCalmeRel.Services
                 }
                 else
                 {
-                    string removedRange;
                     // With no source range, any range stored earlier under this key is removed so
                     // it cannot be paired with the new filter.
-                    FilterStateStore.lastFilterRangeByCubeField.TryRemove(stateKey, out removedRange);
+                    FilterStateStore.lastFilterRangeByCubeField.TryRemove(stateKey, out _);
                 }
                 FilterStateStore.PersistFilterState(wb);
             }
@@ -656,8 +655,8 @@ namespace LoginToCalmeRel.Services
         {
             // The level name is reduced to its hierarchy, because cube fields are named by
             // hierarchy. For example "[Date].[Calendar].[Month]" becomes "[Date].[Calendar]".
-            string uniqueNameForm = ExtractHierarchyForm(levelUniqueName);
-            if (string.IsNullOrEmpty(uniqueNameForm)) return;
+            string hierarchyForm = ExtractHierarchyForm(levelUniqueName);
+            if (string.IsNullOrEmpty(hierarchyForm)) return;
 
             Microsoft.Office.Interop.Excel.CubeFields cfs = null;
             Exception lastError = null;
@@ -675,7 +674,7 @@ namespace LoginToCalmeRel.Services
                     try
                     {
                         cf = cfs[i];
-                        if (!string.Equals(cf.Name, uniqueNameForm, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!string.Equals(cf.Name, hierarchyForm, StringComparison.OrdinalIgnoreCase)) continue;
 
                         hierarchyFound = true;
 
@@ -700,7 +699,7 @@ namespace LoginToCalmeRel.Services
                             {
                                 Logger.LogInfo(string.Format(
                                     "EnsureCubeFieldFilterable: moving {0} to page axis (was {1}, pivot has measures)",
-                                    uniqueNameForm, orient));
+                                    hierarchyForm, orient));
                                 try
                                 {
                                     cf.Orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlPageField;
@@ -720,14 +719,14 @@ namespace LoginToCalmeRel.Services
                             {
                                 Logger.LogInfo(string.Format(
                                     "EnsureCubeFieldFilterable: filtering {0} in place on {1} (no measures on pivot — moving to page would empty it)",
-                                    uniqueNameForm, orient));
+                                    hierarchyForm, orient));
                                 return;
                             }
                         }
 
                         Logger.LogInfo(string.Format(
                             "EnsureCubeFieldFilterable: adding {0} to page axis (was {1})",
-                            uniqueNameForm, orient));
+                            hierarchyForm, orient));
                         try
                         {
                             cf.Orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlPageField;
@@ -745,7 +744,7 @@ namespace LoginToCalmeRel.Services
                             try
                             {
                                 cf.Orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlPageField;
-                                Logger.LogInfo($"EnsureCubeFieldFilterable: orientation set succeeded after reset for {uniqueNameForm}");
+                                Logger.LogInfo($"EnsureCubeFieldFilterable: orientation set succeeded after reset for {hierarchyForm}");
                                 return;
                             }
                             catch (Exception ex2)
@@ -770,7 +769,7 @@ namespace LoginToCalmeRel.Services
                 // A hierarchy not on the pivot is only logged. The method returns without throwing
                 // and callers proceed.
                 if (!hierarchyFound)
-                    Logger.LogDebug($"EnsureCubeFieldFilterable: cube field '{uniqueNameForm}' not found on pivot");
+                    Logger.LogDebug($"EnsureCubeFieldFilterable: cube field '{hierarchyForm}' not found on pivot");
             }
             catch (Exception ex)
             {
@@ -781,9 +780,9 @@ namespace LoginToCalmeRel.Services
             finally { ReleaseCom(cfs); }
 
             if (isDataField)
-                throw new Exception($"'{uniqueNameForm}' is currently a measure on the pivot and can't be filtered as a dimension.");
+                throw new Exception($"'{hierarchyForm}' is currently a measure on the pivot and can't be filtered as a dimension.");
             if (lastError != null)
-                throw new Exception($"Could not place '{uniqueNameForm}' on the page axis. Excel rejected the orientation change: {lastError.Message}");
+                throw new Exception($"Could not place '{hierarchyForm}' on the page axis. Excel rejected the orientation change: {lastError.Message}");
         }
 
         private static bool HasAnyMeasure(Microsoft.Office.Interop.Excel.PivotTable pt)

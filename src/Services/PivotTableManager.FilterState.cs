@@ -186,9 +186,8 @@ namespace LoginToCalmeRel.Services
                     PivotFilter f = null;
                     try
                     {
-                        // PivotFilters is 1-based; an entry that is not a PivotFilter is skipped
-                        // rather than treated as an error.
-                        f = filters[j] as PivotFilter;
+                        // PivotFilters is 1-based; a null entry is skipped.
+                        f = filters[j];
                         if (f == null) continue;
                         if (f.FilterType != XlPivotFilterType.xlCaptionDoesNotEqual) continue;
                         string v = f.Value1 == null ? null : f.Value1.ToString();
@@ -232,8 +231,8 @@ namespace LoginToCalmeRel.Services
                 // A cube field that already has state for this pivot is never overwritten by a
                 // sibling's state.
                 if (FilterStateStore.lastFilteredLevelByCubeField.ContainsKey(keyPrefix + cubeField)) continue;
-                if (!byField.TryGetValue(cubeField, out var sheets)) byField[cubeField] = sheets = new List<string>();
-                sheets.Add(key);
+                if (!byField.TryGetValue(cubeField, out var siblingKeys)) byField[cubeField] = siblingKeys = new List<string>();
+                siblingKeys.Add(key);
             }
 
             int adopted = 0;

@@ -251,7 +251,7 @@ namespace LoginToCalmeRel.Services
                     }
                 }
 
-                var wbName = WorkbookKey.For(wb);
+                var wbKey = WorkbookKey.For(wb);
                 var blockedPivots = new List<(string SheetName, string PivotTableName)>();
 
                 foreach (Microsoft.Office.Interop.Excel.Worksheet ws in wb.Worksheets)
@@ -335,8 +335,8 @@ namespace LoginToCalmeRel.Services
                     // This replaces whatever list was tracked for the workbook, unlike the merge
                     // in TrackBlockedPivots. Any entries from an earlier block pass are dropped.
                     // If no pivot was blocked, the old entry is left as it is.
-                    configuredPivotTables[wbName] = blockedPivots;
-                    Logger.LogDebug($"Tracked {blockedPivots.Count} pivot tables for deferred auth restoration in workbook '{wbName}'");
+                    configuredPivotTables[wbKey] = blockedPivots;
+                    Logger.LogDebug($"Tracked {blockedPivots.Count} pivot tables for deferred auth restoration in workbook '{wbKey}'");
                 }
             }
             catch (Exception ex)
@@ -436,7 +436,7 @@ namespace LoginToCalmeRel.Services
         {
             try
             {
-                string wbName = WorkbookKey.For(wb);
+                string wbKey = WorkbookKey.For(wb);
 
                 foreach (WorkbookConnection conn in wb.Connections)
                 {
@@ -455,7 +455,7 @@ namespace LoginToCalmeRel.Services
                     }
                 }
 
-                if (configuredPivotTables.TryGetValue(wbName, out var pivotList) && pivotList.Count > 0)
+                if (configuredPivotTables.TryGetValue(wbKey, out var pivotList) && pivotList.Count > 0)
                 {
                     foreach (var (sheetName, pivotTableName) in pivotList)
                     {
@@ -523,7 +523,7 @@ namespace LoginToCalmeRel.Services
                     // The tracked list is removed only after every entry has been tried, including
                     // ones that failed or could not be found. A second call therefore restores no
                     // pivots.
-                    configuredPivotTables.TryRemove(wbName, out _);
+                    configuredPivotTables.TryRemove(wbKey, out _);
                 }
             }
             catch (Exception ex)

@@ -41,7 +41,7 @@ namespace LoginToCalmeRel.Services
                     {
                         pf = pivotFields.Item(i) as Microsoft.Office.Interop.Excel.PivotField;
                         if (pf == null) continue;
-                        cf = pf.CubeField as Microsoft.Office.Interop.Excel.CubeField;
+                        cf = pf.CubeField;
                         if (cf == null) continue;
 
                         string uname = null;
@@ -68,8 +68,7 @@ namespace LoginToCalmeRel.Services
                         int hi = visList.GetUpperBound(0);
                         for (int k = lo; k <= hi; k++)
                         {
-                            object o = visList.GetValue(k);
-                            string s = o?.ToString();
+                            string s = visList.GetValue(k)?.ToString();
                             if (!string.IsNullOrEmpty(s)) bucket.Add(s);
                         }
                     }
@@ -303,23 +302,23 @@ namespace LoginToCalmeRel.Services
             if (string.IsNullOrEmpty(uniqueName)) return null;
             // The last '[' is used, so with "[Dim].[Hier].[Level]" the result is "Level". A name
             // without brackets, or with no closing bracket after the last '[', is returned whole.
-            int end = uniqueName.LastIndexOf('[');
-            if (end < 0) return uniqueName;
-            int closeBracket = uniqueName.IndexOf(']', end + 1);
+            int openBracket = uniqueName.LastIndexOf('[');
+            if (openBracket < 0) return uniqueName;
+            int closeBracket = uniqueName.IndexOf(']', openBracket + 1);
             if (closeBracket < 0) return uniqueName;
-            return uniqueName.Substring(end + 1, closeBracket - end - 1);
+            return uniqueName.Substring(openBracket + 1, closeBracket - openBracket - 1);
         }
 
         /// <summary>
-        /// Find the caption of the level whose unique name matches <paramref name="hierarchyUniqueName"/>.
+        /// Find the caption of the level whose unique name matches <paramref name="levelUniqueName"/>.
         /// Returns null if the level is unknown or has no caption.
         /// </summary>
-        internal static string FindLevelCaption(IEnumerable<FilterableLevel> levels, string hierarchyUniqueName)
+        internal static string FindLevelCaption(IEnumerable<FilterableLevel> levels, string levelUniqueName)
         {
-            // Despite the parameter name, this compares against LevelUniqueName, ignoring case. A
+            // This compares against LevelUniqueName, ignoring case. A
             // null level list gives null.
             var level = (levels ?? Enumerable.Empty<FilterableLevel>()).FirstOrDefault(l =>
-                l != null && string.Equals(l.LevelUniqueName, hierarchyUniqueName, StringComparison.OrdinalIgnoreCase));
+                l != null && string.Equals(l.LevelUniqueName, levelUniqueName, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrEmpty(level?.LevelCaption))
                 return level.LevelCaption;
 
@@ -330,11 +329,11 @@ namespace LoginToCalmeRel.Services
         /// Resolve the user-friendly label for a levelUniqueName using the same fallback chain
         /// as <see cref="ApplyValueFilter"/>: level caption → UName bracket extraction → full UName.
         /// </summary>
-        internal static string ResolveLevelDisplayLabel(IEnumerable<FilterableLevel> levels, string hierarchyUniqueName)
+        internal static string ResolveLevelDisplayLabel(IEnumerable<FilterableLevel> levels, string levelUniqueName)
         {
-            return FindLevelCaption(levels, hierarchyUniqueName)
-                   ?? ExtractCaptionFromUName(hierarchyUniqueName)
-                   ?? hierarchyUniqueName;
+            return FindLevelCaption(levels, levelUniqueName)
+                   ?? ExtractCaptionFromUName(levelUniqueName)
+                   ?? levelUniqueName;
         }
 
         /// <summary>
@@ -584,7 +583,7 @@ namespace LoginToCalmeRel.Services
                     Microsoft.Office.Interop.Excel.CubeField cf = null;
                     try
                     {
-                        cf = levelField.CubeField as Microsoft.Office.Interop.Excel.CubeField;
+                        cf = levelField.CubeField;
                         cubeFieldName = cf != null ? cf.Name : null;
                     }
                     catch { cubeFieldName = null; }

@@ -121,7 +121,7 @@ namespace LoginToCalmeRel.Services
             // We strip the prefix to recover the bare cubeField key from each entry.
             string keyPrefix = FilterStateStore.BuildFilterStatePrefix(wb, pt);
 
-            var cubeFieldToLevel = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var cubeFieldToRange = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in FilterStateStore.lastFilterRangeByCubeField)
             {
                 // Keys are matched case-insensitively against this pivot's prefix, so entries for
@@ -134,10 +134,10 @@ namespace LoginToCalmeRel.Services
                 string cubeField = kvp.Key.Substring(keyPrefix.Length);
                 // If two stored keys differ only in case, the later one overwrites the earlier
                 // one.
-                cubeFieldToLevel[cubeField] = value;
+                cubeFieldToRange[cubeField] = value;
             }
             // If nothing is recorded for this pivot, the COM page-field walk is skipped entirely.
-            if (cubeFieldToLevel.Count == 0) return result;
+            if (cubeFieldToRange.Count == 0) return result;
 
             PivotFields pageFields = null;
             try
@@ -156,7 +156,7 @@ namespace LoginToCalmeRel.Services
                         string cubeFieldName = cf?.Name;
                         if (string.IsNullOrEmpty(cubeFieldName)) continue;
 
-                        if (!cubeFieldToLevel.TryGetValue(cubeFieldName, out var range)) continue;
+                        if (!cubeFieldToRange.TryGetValue(cubeFieldName, out var range)) continue;
 
                         // The page field does not record which hierarchy level its filter was set to,
                         // so the level is derived from the filter's active selection.
@@ -340,7 +340,7 @@ namespace LoginToCalmeRel.Services
                         {
                             // A missing mode entry counts as include mode, so the move clears the
                             // state.
-                            bool wasInExcludeMode = FilterStateStore.lastFilterModeByCubeField.TryGetValue(fieldKey, out bool wasInExcludeMode2) && wasInExcludeMode2;
+                            bool wasInExcludeMode = FilterStateStore.lastFilterModeByCubeField.TryGetValue(fieldKey, out bool storedExcludeMode) && storedExcludeMode;
                             if (wasInExcludeMode)
                             {
                                 // Exclude mode: keep the filter state, only record the new orientation.
